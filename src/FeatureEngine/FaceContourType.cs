@@ -1,0 +1,7 @@
+namespace cyrolor.FeatureEngine
+{
+    /// <summary>
+    /// default(FaceContourType) is None.
+    /// </summary>
+    public enum FaceContourType { None, Planar, NonPlanar, PlanarWithFeatures, NonPlanarWithFeatures }
+}

@@ -1,0 +1,7 @@
+namespace cyrolor.FeatureEngine
+{
+    /// <summary>
+    /// default(PocketBaseShape) is None.
+    /// </summary>
+    public enum PocketBaseShape { None, Flat, Spherical, Other }
+}

@@ -1,0 +1,7 @@
+namespace cyrolor.FeatureEngine
+{
+    /// <summary>
+    /// default(SlotType) is None.
+    /// </summary>
+    public enum SlotType { None, Straight, Irregular }
+}
