@@ -1,0 +1,128 @@
+// Stand-in for Grasshopper's GH_Component: parameter registration, and one solution over the
+// inputs (ComputeData), done the way Grasshopper does it for the cases cyrolor meets.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Grasshopper.Kernel.Parameters;
+
+namespace Grasshopper.Kernel
+{
+    /// <summary>The input and output parameters of a component.</summary>
+    public class GH_ComponentParamServer
+    {
+        public List<IGH_Param> Input { get; } = new List<IGH_Param>();
+        public List<IGH_Param> Output { get; } = new List<IGH_Param>();
+    }
+
+    /// <summary>A canvas object that turns input data into output data in SolveInstance.</summary>
+    public abstract class GH_Component : GH_ActiveObject
+    {
+        protected GH_Component(string name, string nickname, string description, string category, string subCategory)
+            : base(name, nickname, description, category, subCategory)
+        {
+            RegisterInputParams(new GH_InputParamManager(this));
+            RegisterOutputParams(new GH_OutputParamManager(this));
+        }
+
+        public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
+
+        protected abstract void RegisterInputParams(GH_InputParamManager pManager);
+        protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
+        protected abstract void SolveInstance(IGH_DataAccess DA);
+        protected virtual void BeforeSolveInstance() { }
+        protected virtual void AfterSolveInstance() { }
+
+        /// <summary>
+        /// One solution. Outputs and messages are cleared and the inputs collect their data; a
+        /// required input without data stops the solve with a warning. Item inputs are iterated
+        /// longest-list (a shorter list repeats its last item); list and tree inputs are whole.
+        /// </summary>
+        public void ComputeData()
+        {
+            ClearRuntimeMessages();
+            foreach (var output in Params.Output) output.ClearData();
+            foreach (var input in Params.Input) input.CollectData();
+            foreach (var input in Params.Input)
+            {
+                if (!input.Optional && input.VolatileDataCount == 0)
+                {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {input.NickName} failed to collect data");
+                    return;
+                }
+            }
+
+            int iterations = Params.Input
+                .Where(p => p.Access == GH_ParamAccess.item)
+                .Select(p => p.VolatileDataCount)
+                .DefaultIfEmpty(1)
+                .Max();
+            iterations = Math.Max(1, iterations);
+
+            BeforeSolveInstance();
+            for (int i = 0; i < iterations; i++)
+            {
+                try
+                {
+                    SolveInstance(new GH_DataAccess(this, i, iterations));
+                }
+                catch (Exception ex)
+                {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + ex.Message);
+                }
+            }
+            AfterSolveInstance();
+        }
+
+        /// <summary>Registers parameters, on either side of a component.</summary>
+        public abstract class GH_ParamManager
+        {
+            private readonly List<IGH_Param> m_list;
+
+            internal GH_ParamManager(List<IGH_Param> list) { m_list = list; }
+
+            public int ParamCount => m_list.Count;
+            public IGH_Param this[int index] => m_list[index];
+
+            public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
+            {
+                param.Name = name;
+                param.NickName = nickname;
+                param.Description = description;
+                param.Access = access;
+                m_list.Add(param);
+                return m_list.Count - 1;
+            }
+
+            private int Add<T>(GH_PersistentParam<T> param, string name, string nickname, string description, GH_ParamAccess access, object[] defaults)
+                where T : class, Types.IGH_Goo
+            {
+                int index = AddParameter(param, name, nickname, description, access);
+                if (defaults.Length > 0) param.SetPersistentData(defaults);
+                return index;
+            }
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access, new object[0]);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(new Param_Number(), name, nickname, description, access, new object[] { @default });
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access, new object[0]);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(new Param_Integer(), name, nickname, description, access, new object[] { @default });
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access, new object[0]);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access, new object[0]);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(new Param_String(), name, nickname, description, access, new object[] { @default });
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access, new object[0]);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access, new object[0]);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access, new object[0]);
+        }
+
+        public class GH_InputParamManager : GH_ParamManager
+        {
+            internal GH_InputParamManager(GH_Component owner) : base(owner.Params.Input) { }
+        }
+
+        public class GH_OutputParamManager : GH_ParamManager
+        {
+            internal GH_OutputParamManager(GH_Component owner) : base(owner.Params.Output) { }
+        }
+    }
+}

@@ -1,0 +1,139 @@
+// Stand-in for Grasshopper's IGH_DataAccess: what SolveInstance reads from its inputs and writes
+// to its outputs during one iteration.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace Grasshopper.Kernel
+{
+    public interface IGH_DataAccess
+    {
+        int Iteration { get; }
+        bool GetData<T>(int index, ref T destination);
+        bool GetData<T>(string name, ref T destination);
+        bool GetDataList<T>(int index, List<T> list);
+        bool GetDataList<T>(string name, List<T> list);
+        bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
+        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
+        bool SetData(int paramIndex, object data);
+        bool SetDataList(int paramIndex, IEnumerable data);
+        bool SetDataTree(int paramIndex, IGH_Structure tree);
+        bool SetDataTree(int paramIndex, IGH_DataTree tree);
+    }
+
+    internal class GH_DataAccess : IGH_DataAccess
+    {
+        private readonly GH_Component m_owner;
+        private readonly int m_iterations;
+
+        internal GH_DataAccess(GH_Component owner, int iteration, int iterations)
+        {
+            m_owner = owner;
+            Iteration = iteration;
+            m_iterations = iterations;
+        }
+
+        public int Iteration { get; }
+
+        private int IndexOf(string name)
+        {
+            int i = m_owner.Params.Input.FindIndex(p => p.Name == name);
+            if (i < 0) i = m_owner.Params.Input.FindIndex(p => p.NickName == name);
+            if (i < 0) throw new ArgumentException($"No input parameter named {name}");
+            return i;
+        }
+
+        /// <summary>Goo to T: the goo itself when it is a T, else its CastTo, else a T goo cast from it.</summary>
+        private bool Cast<T>(IGH_Goo goo, ref T destination)
+        {
+            if (goo == null) return false;
+            if (goo is T same) { destination = same; return true; }
+            T target = default(T);
+            if (goo.CastTo(ref target)) { destination = target; return true; }
+            if (typeof(IGH_Goo).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract && !typeof(T).IsInterface)
+            {
+                var wrapped = (IGH_Goo)Activator.CreateInstance(typeof(T));
+                if (wrapped.CastFrom(goo) || wrapped.CastFrom(goo.ScriptVariable())) { destination = (T)wrapped; return true; }
+            }
+            m_owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
+                $"Data conversion failed from {goo.TypeName} to {typeof(T).Name}");
+            return false;
+        }
+
+        public bool GetData<T>(int index, ref T destination)
+        {
+            var items = m_owner.Params.Input[index].VolatileData.AllData(false).ToList();
+            if (items.Count == 0) return false;
+            return Cast(items[Math.Min(Iteration, items.Count - 1)], ref destination);
+        }
+
+        public bool GetData<T>(string name, ref T destination) => GetData(IndexOf(name), ref destination);
+
+        public bool GetDataList<T>(int index, List<T> list)
+        {
+            var tree = m_owner.Params.Input[index].VolatileData;
+            if (tree.PathCount == 0) return false;
+            foreach (var item in tree.get_Branch(tree.Paths[0]))
+            {
+                T value = default(T);
+                if (Cast((IGH_Goo)item, ref value)) list.Add(value);
+            }
+            return list.Count > 0;
+        }
+
+        public bool GetDataList<T>(string name, List<T> list) => GetDataList(IndexOf(name), list);
+
+        public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
+        {
+            var data = m_owner.Params.Input[index].VolatileData;
+            tree = data as GH_Structure<T>;
+            if (tree != null) return true;
+            tree = new GH_Structure<T>();
+            foreach (var path in data.Paths)
+                foreach (var item in data.get_Branch(path))
+                {
+                    T value = default(T);
+                    if (Cast((IGH_Goo)item, ref value)) tree.Append(value, path);
+                }
+            return true;
+        }
+
+        public bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo => GetDataTree(IndexOf(name), out tree);
+
+        /// <summary>Item outputs fill branch {0}; list outputs get a branch per iteration when there are several.</summary>
+        private GH_Path OutputPath(IGH_Param param) =>
+            param.Access != GH_ParamAccess.item && m_iterations > 1 ? new GH_Path(0, Iteration) : new GH_Path(0);
+
+        public bool SetData(int paramIndex, object data)
+        {
+            var param = m_owner.Params.Output[paramIndex];
+            var path = OutputPath(param);
+            param.AddVolatileData(path, param.VolatileData.get_Branch(path)?.Count ?? 0, data);
+            return true;
+        }
+
+        public bool SetDataList(int paramIndex, IEnumerable data)
+        {
+            var param = m_owner.Params.Output[paramIndex];
+            param.AddVolatileDataList(OutputPath(param), data ?? new object[0]);
+            return true;
+        }
+
+        public bool SetDataTree(int paramIndex, IGH_Structure tree)
+        {
+            var param = m_owner.Params.Output[paramIndex];
+            foreach (var path in tree.Paths) param.AddVolatileDataList(path, tree.get_Branch(path));
+            return true;
+        }
+
+        public bool SetDataTree(int paramIndex, IGH_DataTree tree)
+        {
+            var param = m_owner.Params.Output[paramIndex];
+            foreach (var path in tree.Paths) param.AddVolatileDataList(path, tree.Branch(path));
+            return true;
+        }
+    }
+}

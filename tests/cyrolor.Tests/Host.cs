@@ -1,0 +1,63 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using cyrolor.License;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace cyrolor.Tests
+{
+    /// <summary>
+    /// Plays Grasshopper for the tests: fills inputs, solves once, reads outputs. Tests run behind the
+    /// licence check: the host sets the licence state through reflection, as no key can.
+    /// </summary>
+    internal static class Host
+    {
+        public static void Licensed(bool on) =>
+            typeof(LicenseManager).GetProperty(nameof(LicenseManager.IsLicensed)).SetValue(null, on);
+
+        /// <summary>
+        /// Input i gets inputs[i]: null leaves it unset, an array or List&lt;T&gt; fills a list in {0},
+        /// a tree is copied branch by branch, anything else is one item.
+        /// </summary>
+        public static T Solve<T>(T component, params object[] inputs) where T : GH_Component
+        {
+            Licensed(true);
+            for (int i = 0; i < inputs.Length; i++)
+            {
+                var value = inputs[i];
+                if (value == null) continue;
+                var param = component.Params.Input[i];
+                param.ClearData();
+                if (value is IGH_Structure tree)
+                    foreach (var path in tree.Paths) param.AddVolatileDataList(path, tree.get_Branch(path));
+                else if (value is IEnumerable list && (value is System.Array || value.GetType().IsGenericType))
+                    param.AddVolatileDataList(new GH_Path(0), list);
+                else
+                    param.AddVolatileData(new GH_Path(0), 0, value);
+            }
+            component.ComputeData();
+            return component;
+        }
+
+        /// <summary>The values (unwrapped from their goo) of output i, all branches in order.</summary>
+        public static List<object> Out(GH_Component component, int i) =>
+            component.Params.Output[i].VolatileData.AllData(false).Select(g => g?.ScriptVariable()).ToList();
+
+        public static T Out<T>(GH_Component component, int i) => (T)Out(component, i).Single();
+
+        public static IList<string> Messages(GH_Component component, GH_RuntimeMessageLevel level) =>
+            component.RuntimeMessages(level);
+
+        /// <summary>A new empty folder under the temp folder.</summary>
+        public static string TempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "cyrolor-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
