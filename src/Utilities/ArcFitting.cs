@@ -81,6 +81,15 @@ namespace cyrolor.Utilities
         // describes a circular-arc segment (arcs are always circular).
         private static void AddArcSegment(List<ArcSegment> segments, Arc arc)
         {
+            // The direction test below reads the short way round, and a whole circle would be one
+            // zero-length move, so arcs of half a turn or more are emitted as two halves.
+            if (arc.Angle >= Math.PI - 1e-9)
+            {
+                var circle = new Circle(arc.Plane, arc.Radius);
+                AddArcSegment(segments, new Arc(circle, new Interval(arc.AngleDomain.T0, arc.AngleDomain.Mid)));
+                AddArcSegment(segments, new Arc(circle, new Interval(arc.AngleDomain.Mid, arc.AngleDomain.T1)));
+                return;
+            }
             var start = arc.StartPoint;
             var end = arc.EndPoint;
             double dx = end.X - start.X;

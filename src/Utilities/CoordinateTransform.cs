@@ -18,7 +18,7 @@ namespace cyrolor.Utilities
         /// </summary>
         /// <param name="normal">单位化后的 [dx,dy,dz] 表面法向.</param>
         /// <returns>(C angle in degrees, B angle in degrees)</returns>
-        public static (double C, double B) NormalToCB(Vector3d normal)
+        public static (double CAngle, double BAngle) NormalToCB(Vector3d normal)
         {
             double dx = normal.X;
             double dy = normal.Y;
@@ -46,7 +46,7 @@ namespace cyrolor.Utilities
         /// <summary>
         /// 将 "刀轴方向向量" 转成 C/B 角度
         /// </summary>
-        public static (double C, double B) DirectionToCB(Vector3d direction)
+        public static (double CAngle, double BAngle) DirectionToCB(Vector3d direction)
         {
             double dx = direction.X;
             double dy = direction.Y;

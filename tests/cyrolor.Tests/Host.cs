@@ -2,7 +2,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using cyrolor.DataModels;
 using cyrolor.License;
+using cyrolor.ToolDataModels;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 
@@ -51,6 +53,20 @@ namespace cyrolor.Tests
 
         public static IList<string> Messages(GH_Component component, GH_RuntimeMessageLevel level) =>
             component.RuntimeMessages(level);
+
+        /// <summary>A tool as a tool file would give it, with a Biesse entry when a name is given.</summary>
+        public static ToolDefinition Tool(string id, ToolType type, double diameter, double stepDown = 0, string biesseName = null, string subroutine = null)
+        {
+            var tool = new ToolDefinition
+            {
+                ToolId = id,
+                Physical = { Type = type, Diameter = diameter },
+                Defaults = { SpindleSpeed = 18000, FeedRate = 8, PlungeRate = 4, RetractRate = 12, StepDown = stepDown }
+            };
+            if (biesseName != null)
+                tool.Machines["biesse_rover"] = new MachineToolRef { ToolName = biesseName, Subroutine = subroutine };
+            return tool;
+        }
 
         /// <summary>A new empty folder under the temp folder.</summary>
         public static string TempDir()

@@ -10,6 +10,8 @@ using cyrolor.Params;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Turns fabrication operations into ISO text and can also save that text as a .iso file.
     /// </summary>

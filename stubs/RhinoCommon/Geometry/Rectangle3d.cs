@@ -74,5 +74,7 @@ namespace Rhino.Geometry
         };
 
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
+
+        public Brep ToBrep() => IsValid ? Brep.FromCorners(GetCorners()) : null;
     }
 }

@@ -38,4 +38,39 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_Plane() : base("Plane", "Pln", "Contains a collection of three-dimensional axis-systems", "Params", "Geometry", GH_ParamAccess.item) { }
     }
+
+    public class Param_Vector : GH_PersistentParam<GH_Vector>
+    {
+        public Param_Vector() : base("Vector", "Vec", "Contains a collection of three-dimensional vectors", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Line : GH_PersistentParam<GH_Line>
+    {
+        public Param_Line() : base("Line", "Ln", "Contains a collection of line segments", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Curve : GH_PersistentParam<GH_Curve>
+    {
+        public Param_Curve() : base("Curve", "Crv", "Contains a collection of generic curves", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Circle : GH_PersistentParam<GH_Circle>
+    {
+        public Param_Circle() : base("Circle", "Cir", "Contains a collection of circles", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Rectangle : GH_PersistentParam<GH_Rectangle>
+    {
+        public Param_Rectangle() : base("Rectangle", "Rec", "Contains a collection of rectangles", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Brep : GH_PersistentParam<GH_Brep>
+    {
+        public Param_Brep() : base("Brep", "Brep", "Contains a collection of Breps (Boundary REPresentations)", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
+
+    public class Param_Geometry : GH_PersistentParam<IGH_GeometricGoo>
+    {
+        public Param_Geometry() : base("Geometry", "Geo", "Contains a collection of generic geometry", "Params", "Geometry", GH_ParamAccess.item) { }
+    }
 }

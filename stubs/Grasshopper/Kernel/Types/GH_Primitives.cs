@@ -166,6 +166,7 @@ namespace Grasshopper.Kernel.Types
         public override bool CastFrom(object source)
         {
             if (source is Line l) { m_value = l; return true; }
+            if (source is Curve c && c.IsLinear()) { m_value = new Line(c.PointAtStart, c.PointAtEnd); return true; }
             return false;
         }
     }
@@ -212,10 +213,20 @@ namespace Grasshopper.Kernel.Types
         public override string TypeDescription => "A curve";
         public override IGH_Goo Duplicate() => new GH_Curve(m_value?.DuplicateCurve());
         public override string ToString() => m_value == null ? "Null Curve" : m_value.GetType().Name;
+
+        /// <summary>Curves, and the curve-like values Grasshopper turns into curves.</summary>
         public override bool CastFrom(object source)
         {
-            if (source is Curve c) { m_value = c; return true; }
-            return false;
+            switch (source)
+            {
+                case Curve c: m_value = c; return true;
+                case Line l: m_value = new LineCurve(l); return true;
+                case Circle ci: m_value = new ArcCurve(ci); return true;
+                case Arc a: m_value = new ArcCurve(a); return true;
+                case Polyline pl: m_value = new PolylineCurve(pl); return true;
+                case Rectangle3d r: m_value = new PolylineCurve(r.ToPolyline()); return true;
+                default: return false;
+            }
         }
     }
 
@@ -230,8 +241,13 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => m_value == null ? "Null Brep" : "Brep";
         public override bool CastFrom(object source)
         {
-            if (source is Brep b) { m_value = b; return true; }
-            return false;
+            switch (source)
+            {
+                case Brep b: m_value = b; return true;
+                case Surface srf: m_value = srf.ToBrep(); return true;
+                case Box box: m_value = box.ToBrep(); return true;
+                default: return false;
+            }
         }
     }
 }

@@ -4,16 +4,19 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry.Collections
 {
-    /// <summary>The faces of a Brep.</summary>
-    public class BrepFaceList : IEnumerable<BrepFace>
+    /// <summary>A read-only indexed list.</summary>
+    public abstract class BrepPartList<T> : IEnumerable<T>
     {
-        private readonly List<BrepFace> m_items;
+        private readonly List<T> m_items;
 
-        internal BrepFaceList(List<BrepFace> items) { m_items = items; }
+        internal BrepPartList(List<T> items) { m_items = items; }
 
         public int Count => m_items.Count;
-        public BrepFace this[int index] => m_items[index];
-        public IEnumerator<BrepFace> GetEnumerator() => m_items.GetEnumerator();
+        public T this[int index] => m_items[index];
+        public IEnumerator<T> GetEnumerator() => m_items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => m_items.GetEnumerator();
     }
+
+    public class BrepFaceList : BrepPartList<BrepFace> { internal BrepFaceList(List<BrepFace> items) : base(items) { } }
+    public class BrepEdgeList : BrepPartList<BrepEdge> { internal BrepEdgeList(List<BrepEdge> items) : base(items) { } }
 }

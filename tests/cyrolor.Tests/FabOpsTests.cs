@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using cyrolor.Components.Generate;
+using cyrolor.Components.Path;
+using cyrolor.DataModels;
+using cyrolor.ToolDataModels;
+using cyrolor.Types;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Rhino.Geometry;
+using Xunit;
+using static cyrolor.Tests.Host;
+
+namespace cyrolor.Tests
+{
+    /// <summary>The operation components, each solved as Grasshopper solves it.</summary>
+    public class FabOpsTests
+    {
+        internal static readonly ToolDefinition Drill = Tool("d8", ToolType.Drill, 8, 5, "D8", "GPREPTP");
+        internal static readonly ToolDefinition Endmill = Tool("em12", ToolType.Endmill, 12, 8, "EM12");
+        internal static readonly ToolDefinition Saw = Tool("saw", ToolType.Saw, 200, 0, "SAW200", "GPRELAMA5AX");
+        private static readonly Rectangle3d Sheet = new Rectangle3d(new Plane(new Point3d(100, 50, 0), Vector3d.ZAxis), 800, 600);
+
+        private static List<T> Ops<T>(GH_Component c) => Out(c, 0).Cast<T>().ToList();
+
+        [Fact]
+        public void DrillMakesOneOpPerPointThroughTheBoard()
+        {
+            var pts = new List<Point3d> { new Point3d(110, 60, 18), new Point3d(300, 250, 18) };
+            var ops = Ops<DrillOp>(Solve(new FabDrillComponent(), pts, Drill, null, null, 18.0, Sheet));
+            Assert.Equal(new[] { "drill_0", "drill_1" }, ops.Select(o => o.OperationId));
+            Assert.Equal(new[] { new Point3d(10, 10, 18), new Point3d(200, 200, 18) }, ops.Select(o => o.Position));
+            var op = ops[0];
+            Assert.Equal((20.0, -12.08, 0.0, 0.0, 5.0), (op.Depth, op.StartZ, op.CAngle, op.BAngle, op.PeckCycle.StepDown));
+            Assert.NotSame(Drill, op.Tool);
+        }
+
+        [Fact]
+        public void RouteFitsCurveWithPassesCompensationAndLeads()
+        {
+            var path = new PolylineCurve(new[] { new Point3d(100, 50, 0), new Point3d(200, 50, 0), new Point3d(200, 150, 0) });
+            var c = Solve(new FabRouteComponent(), path, Endmill, null, 2, 18.0, 3.0, null, 2.0);
+            var op = Ops<RouteOp>(c).Single();
+            Assert.Equal(new[] { 10.0, 2.0, -2.0 }, op.DepthPasses);
+            Assert.Equal(ToolCompensation.Right, op.ToolCompensation);
+            Assert.Equal((-7.0, 0.0, 0.0, 7.0), (op.Approach.DeltaX, op.Approach.DeltaY, op.Retract.DeltaX, op.Retract.DeltaY));
+            Assert.Equal(new[] { (100.0, 0.0), (0.0, 100.0) }, op.ArcSegments.Select(s => (s.DeltaX, s.DeltaY)));
+            Assert.Equal(-(9 + 3.23), op.StartZ, 9);
+
+            op = Ops<RouteOp>(Solve(new FabRouteComponent(), path, Endmill, new List<double> { 12.0, 0.0 }, 0, null, null, Sheet)).Single();
+            Assert.Equal(new[] { 12.0, 0.0 }, op.DepthPasses);
+            Assert.Equal(ToolCompensation.None, op.ToolCompensation);
+            Assert.Equal(new Point3d(0, 0, 0), op.SourceCurve.PointAtStart);
+            Assert.Equal(new Point3d(100, 50, 0), path.PointAtStart);
+        }
+
+        [Fact]
+        public void SawMakesOneOpPerLineWithOverrun()
+        {
+            var lines = new List<Line> { new Line(0, 0, 0, 1000, 0, 0), new Line(0, 0, 0, 0, 500, 0) };
+            var ops = Ops<SawOp>(Solve(new FabSawComponent(), lines, Saw, 100.0));
+            Assert.Equal((180.0, 90.0, -100.0, 0.0, -209.0, 1200.0, 14.5), (ops[0].CAngle, ops[0].BAngle, ops[0].QX, ops[0].QY, ops[0].QZ, ops[0].DDX, ops[0].DepthPerPass));
+            Assert.Equal((90.0, 0.0, -100.0), (ops[1].CAngle, ops[1].QX, ops[1].QY));
+        }
+
+        [Fact]
+        public void PocketSpiralsAroundTheFaceCentre()
+        {
+            var box = new Box(Plane.WorldXY, new Interval(0, 100), new Interval(0, 60), new Interval(0, 10)).ToBrep();
+            var floor = box.Faces.First(f => f.NormalAt(0, 0).Z < -0.5).DuplicateFace(false);
+            var op = Ops<SurfaceOp>(Solve(new FabSurfaceComponent(), floor, Endmill, 20.0)).Single();
+            Assert.Equal((new Point3d(50, 30, 0), 0.0, 20.0), (op.StartPosition, op.BAngle, op.StepOver));
+            Assert.Equal(new[] { 10.0, 30.0, 50.0 }, op.Spirals.Select(s => s.Segments[1].DeltaX));
+            Assert.All(op.Spirals, s => Assert.Equal(5, s.Segments.Count));
+        }
+
+        [Fact]
+        public void FiveAxisSamplesTwoRails()
+        {
+            var railA = new LineCurve(new Point3d(0, 0, 0), new Point3d(100, 0, 0));
+            var railB = new LineCurve(new Point3d(0, 0, -20), new Point3d(100, 0, -20));
+            var op = Ops<FiveAxisOp>(Solve(new Fab5AxisComponent(), railA, railB, Endmill, 4, 2)).Single();
+            Assert.Equal(2, op.Passes.Count);
+            var pass = op.Passes[0];
+            Assert.Equal(new[] { 0.0, 25, 50, 75, 100 }, pass.Points.Select(p => p.Position.X));
+            Assert.All(pass.Points, p => Assert.Equal((-10.0, 0.0), (p.Position.Z, p.BAngle)));
+            Assert.Equal(new double?[] { 4, null, null, 8, null }, pass.Points.Select(p => p.FeedRate));
+            Assert.Equal((0.0, -5.0), (pass.ApproachStart.Position.Z, pass.ApproachMid.Position.Z));
+            Assert.Equal(new Point3d(0, 0, 0), op.StartPosition);
+        }
+
+        [Fact]
+        public void StopCarriesItsId()
+        {
+            var op = Ops<StopOp>(Solve(new StopComponent(), "pause_1")).Single();
+            Assert.Equal(("pause_1", OperationType.Stop, null), (op.OperationId, op.OperationType, op.Tool));
+            Assert.Equal("stop_user", Ops<StopOp>(Solve(new StopComponent())).Single().OperationId);
+        }
+
+        [Fact]
+        public void IsoWriterComponentWritesProgram()
+        {
+            var dir = TempDir();
+            var ops = new List<FabOperation>
+            {
+                new DrillOp { OperationId = "d", Tool = Drill, Position = new Point3d(50, 50, 18), Depth = 20, StartZ = -12.08 },
+                new StopOp { OperationId = "s" },
+                new SawOp { OperationId = "c", Tool = Saw, BAngle = 90, DepthPerPass = 10, DDX = 800 },
+            };
+            var material = new MaterialDef(800, 600, 18, 1);
+            var c = Solve(new BiesseISOWriterComponent(), ops, material, new NestConfig { JigThickness = 3 }, dir, "part", true);
+            var iso = Out<string>(c, 0);
+            Assert.Contains("LY=600.000 PLPZ=18.000 PCSG=3.000 PDM=0 PUOS=1", iso);
+            Assert.Equal(File.ReadAllText(Path.Combine(dir, "part.iso")), iso);
+            Assert.StartsWith("Written to", Out<string>(c, 1));
+
+            c = Solve(new BiesseISOWriterComponent(), new List<FabOperation>(), material, new NestConfig());
+            Assert.Empty(Out(c, 0));
+            Assert.Single(Messages(c, GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void MergeJoinsBranchesWithStopsBetween()
+        {
+            var tree = new GH_Structure<GH_FabOperation>();
+            tree.Append(new GH_FabOperation(new StopOp { OperationId = "a" }), new GH_Path(0));
+            tree.Append(new GH_FabOperation(new StopOp { OperationId = "b" }), new GH_Path(2));
+            tree.Append(new GH_FabOperation(new StopOp { OperationId = "c" }), new GH_Path(2));
+            var c = Solve(new MergeFabOperationsComponent(), tree, true);
+            Assert.Equal(new[] { "a", "stop_merge_0", "b", "c" }, Ops<FabOperation>(c).Select(o => o.OperationId));
+            Assert.Equal("Merged 2 branch(es) → 3 op(s) + 1 stop(s)", Out<string>(c, 1));
+            Assert.Equal(new[] { "a", "b", "c" }, Ops<FabOperation>(Solve(new MergeFabOperationsComponent(), tree)).Select(o => o.OperationId));
+        }
+
+        [Fact]
+        public void ToolResolverBuildsToolSetAndNotesMissingTypes()
+        {
+            var cut = new GH_Structure<GH_ToolDefinition>();
+            cut.Append(new GH_ToolDefinition(Saw), new GH_Path(1));
+            var c = Solve(new ToolResolverComponent(), new List<ToolDefinition> { Endmill }, cut);
+            var set = Out<ToolSet>(c, 0);
+            Assert.Equal(("em12", 1, 0), (set.ToolList.Single().ToolId, set.CutTools.DataCount, set.DrillTools.DataCount));
+            Assert.Equal(2, Messages(c, GH_RuntimeMessageLevel.Remark).Count);
+            Assert.Contains("CutTools  (CT): 1 tool(s) over 1 branch(es)", Out<string>(c, 1));
+        }
+    }
+}
