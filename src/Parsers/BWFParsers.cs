@@ -31,11 +31,11 @@ namespace cyrolor.Parsers
         public double LY { get; set; }
         /// <summary>材料 Z サイズ [mm]</summary>
         public double LZ { get; set; }
-        /// <summary>サーフェラインデータ[mm]</summary>
+        /// <summary>板厚 [mm]</summary>
         public double PLPZ { get; set; }
         /// <summary>UOS(user origin system)情報</summary>
         public int PUOS { get; set; } = 5;
-        /// <summary>刃物の直径[mm]</summary>
+        /// <summary>ジグ（捨て板）の厚さ [mm]</summary>
         public double PCSG { get; set; }
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using cyrolor.DataModels;
+using cyrolor.Parsers;
 using cyrolor.Utilities;
 using cyrolor.Writers;
 using Rhino.Geometry;
@@ -142,6 +143,32 @@ namespace cyrolor.Tests
 
             // A route that ends the program stops without parking.
             Assert.DoesNotContain("PORTO A RIPOSO", Contour(Iso(Route(new LineCurve(Point3d.Origin, new Point3d(10, 0, 0))))));
+        }
+
+        [Fact]
+        public void ParserKeepsFrameMovesTakesElseBranchAndIgnoresComments()
+        {
+            var file = System.IO.Path.Combine(Host.TempDir(), "p.iso");
+            System.IO.File.WriteAllText(file, string.Join("\n",
+                "[PARAMETRI01]", "N10  G71 HC=1 LY=300.000 PLPZ=20.000 PCSG=2.000 PDM=0 PUOS=1 LZ=22.000 LX=400.000", "%",
+                "[UTENSILI01]", "T1", "T2", "%",
+                "[CONTORNATURA05]",
+                "N100 PAN=1 ST1=\"T1\" ST2=\"NULL\" ST4=\"NULL\" L=PCUA",
+                "N110 G1 G300 X=5.000 Y=5.000 Z=-240.380",
+                "N120 L=PTRZ", "N130 G81",
+                ":IF (PSC2=1)", "N140 G1 G300 X=999.000 Y=999.000", ":ELSE",
+                "N150 G1 G300 X=10.000 Y=20.000 Z=-5.000", ":ENDIF",
+                "N160 ;Point X=1.000 Y=2.000 Z=-10.000",
+                "N170 G1 ZI=(PLPZ-5.000) F=3.000",
+                "N180 G5 R-10.000 XI=-10.000 YI=10.000 F=6.000",
+                "N190 G1 G300 Z=PRK FX=100", "N200 G82 ; X=X", "N210 G1 X=500.000 Y=500.000", "%", "[]"));
+            var data = new ISOParser().Parse(file);
+            Assert.Equal((400.0, 300.0, 22.0, 20.0, 2.0, 1), (data.Material.LX, data.Material.LY, data.Material.LZ, data.Material.PLPZ, data.Material.PCSG, data.Material.PUOS));
+            Assert.Equal(new[] { "T1", "T2" }, data.ToolNames);
+            var moves = data.ToolPaths.Single().Moves;
+            Assert.Equal(new[] { MoveType.Rapid, MoveType.Linear, MoveType.ArcCCW }, moves.Select(m => m.Type).ToArray());
+            Assert.Equal(new[] { new Point3d(10, 20, 5), new Point3d(10, 20, -10), new Point3d(0, 30, -10) }, moves.Select(m => m.Position));
+            Assert.Equal((10.0, 6.0, -10.0), (moves[2].Radius, moves[2].Feed, moves[2].DeltaX));
         }
 
         [Fact]

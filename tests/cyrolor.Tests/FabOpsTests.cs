@@ -3,11 +3,14 @@ using System.IO;
 using System.Linq;
 using cyrolor.Components.Generate;
 using cyrolor.Components.Path;
+using cyrolor.Components.Utility;
 using cyrolor.DataModels;
+using cyrolor.Utilities;
 using cyrolor.ToolDataModels;
 using cyrolor.Types;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Xunit;
 using static cyrolor.Tests.Host;
@@ -118,6 +121,43 @@ namespace cyrolor.Tests
             c = Solve(new BiesseISOWriterComponent(), new List<FabOperation>(), material, new NestConfig());
             Assert.Empty(Out(c, 0));
             Assert.Single(Messages(c, GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void IsoViewerReadsBackWhatTheWriterWrote()
+        {
+            var dir = TempDir();
+            var path = new PolyCurve();
+            path.Append(new LineCurve(new Point3d(100, 100, 0), new Point3d(200, 100, 0)));
+            path.Append(new ArcCurve(new Arc(new Point3d(200, 100, 0), new Point3d(250, 150, 0), new Point3d(200, 200, 0))));
+            var ops = new List<FabOperation>
+            {
+                new DrillOp { Tool = Drill, Position = new Point3d(50, 40, 0), Depth = 20, StartZ = -12 },
+                new RouteOp { Tool = Endmill, SourceCurve = path, ArcSegments = ArcFitting.FitCurve(path), DepthPasses = { 10, -2 }, StartZ = -12 },
+                new SawOp { Tool = Saw, BAngle = 90, DepthPerPass = 10, DDX = 700, QX = -100, QY = 300, QZ = -209, QAX = -100, QAY = 300 },
+            };
+            Solve(new BiesseISOWriterComponent(), ops, new MaterialDef(800, 600, 18, 1), new NestConfig { JigThickness = 3 }, dir, "prog", true);
+
+            var c = Solve(new BiesseISOViewerComponent(), Path.Combine(dir, "prog.iso"));
+            Assert.Equal(new[] { "D8", "EM12", "SAW200" }, Out(c, 3));
+            Assert.Equal(new Point3d(50, 40, 0), Out<Point3d>(c, 2));
+            var curves = c.Params.Output[0].VolatileData;
+            var arcs = curves.get_Branch(new GH_Path(1)).Cast<GH_Curve>().Select(g => g.Value).OfType<ArcCurve>().ToList();
+            Assert.Equal(4, arcs.Count);
+            Assert.All(arcs, a => Assert.Equal(50, a.Arc.Radius, 6));
+            Assert.Equal(new[] { -8.0, -20.0 }, arcs.Select(a => a.Arc.Center.Z).Distinct());
+            Assert.All(arcs, a => Assert.Equal(50, a.PointAtNormalizedLength(0.5).DistanceTo(new Point3d(200, 150, a.Arc.Center.Z)), 6));
+            Assert.Equal(5, curves.get_Branch(new GH_Path(2)).Count);
+            Assert.Single(c.Params.Output[1].VolatileData.get_Branch(new GH_Path(1)));
+            Assert.Equal((800.0, 600.0), (Out<Rectangle3d>(c, 4).Width, Out<Rectangle3d>(c, 4).Height));
+            var board = Out<Brep>(c, 5).GetBoundingBox(true);
+            var jig = Out<Brep>(c, 6).GetBoundingBox(true);
+            Assert.Equal((-18.0, 0.0, -21.0, -18.0), (board.Min.Z, board.Max.Z, jig.Min.Z, jig.Max.Z));
+            Assert.Contains("Board: 800 x 600 x 18.0 mm (PUOS=1)", Out<string>(c, 7));
+            Assert.Contains("Moves: 19 (arcs: 4)", Out<string>(c, 7));
+
+            c = Solve(new BiesseISOViewerComponent(), Path.Combine(dir, "none.iso"));
+            Assert.Equal("ISO file not found", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
         }
 
         [Fact]

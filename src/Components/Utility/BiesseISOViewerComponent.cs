@@ -255,9 +255,11 @@ namespace cyrolor.Components.Utility
 
       Point3d center = clockwise ? mid - perp * dist : mid + perp * dist;
 
+      // The arc runs from start to end through the point of the circle opposite the centre, seen
+      // from the chord: the short way round, on the side the direction gives.
       try
       {
-        var arc = new Arc(start, end, center);
+        var arc = new Arc(start, clockwise ? center + perp * radius : center - perp * radius, end);
         if (arc.IsValid && arc.Radius > 0)
           return new ArcCurve(arc);
       }

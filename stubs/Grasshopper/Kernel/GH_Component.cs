@@ -34,6 +34,12 @@ namespace Grasshopper.Kernel
         protected virtual void BeforeSolveInstance() { }
         protected virtual void AfterSolveInstance() { }
 
+        // Preview: Grasshopper's viewport calls these; no viewport exists here, so nothing does.
+        public virtual bool IsPreviewCapable => false;
+        public virtual BoundingBox ClippingBox => BoundingBox.Empty;
+        public virtual void DrawViewportWires(IGH_PreviewArgs args) { }
+        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { }
+
         /// <summary>
         /// One solution. Outputs and messages are cleared and the inputs collect their data; a
         /// required input without data stops the solve with a warning. Item inputs are iterated
