@@ -2,7 +2,7 @@ namespace cyrolor
 {
     using System.Collections.Generic;
     using cyrolor.Types;
-    using static cyrolor.ToolPathGenerator;
+    using cyrolor.ToolPathGenerator;
 
     /// <summary>
     /// A single PTP move segment containing interpolated cutting planes and PTP axis planes.

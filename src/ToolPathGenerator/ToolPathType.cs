@@ -1,7 +1,7 @@
 namespace cyrolor.ToolPathGenerator
 {
     /// <summary>
-    /// None is declared last, so default(ToolPathType) is Move.
+    /// Move is declared first, so default(ToolPathType) is Move; new values go at the end.
     /// </summary>
     public enum ToolPathType
     {
@@ -10,6 +10,7 @@ namespace cyrolor.ToolPathGenerator
         PTP,
         CircularCut,
         ToolChange,
-        None
+        None,
+        OriginalData
     }
 }

@@ -159,10 +159,10 @@ namespace cyrolor.Utilities
 
                 // Two elbow solutions
                 double q2_A = Math.PI / 2 - (2 * Math.Atan2(hArea, sp - h) + gamma);
-                double q3_A = 3 * Math.PI / 2 - 2 * Math.Atan2(hArea, sp - d) - phi2b;
+                double q3_A = Math.PI - 2 * Math.Atan2(hArea, sp - d) + phi2b;
 
-                double q2_B = 2 * Math.Atan2(hArea, sp - h) + gamma - Math.PI / 2;
-                double q3_B = 2 * Math.Atan2(hArea, sp - d) + Math.Atan2((double)a03, a03length) - Math.PI / 2;
+                double q2_B = (Math.PI / 2 - gamma) + 2 * Math.Atan2(hArea, sp - h);
+                double q3_B = 2 * Math.Atan2(hArea, sp - d) - Math.PI + phi2b;
 
                 var elbowSols = new[] {
                     (q2: q2_A, q3: q3_A),

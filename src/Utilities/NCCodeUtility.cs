@@ -417,9 +417,9 @@ namespace cyrolor.Utilities
                 ToolDefinition tool;
                 if (!toolLookup.TryGetValue(gh.Value.ToolID, out tool)) break;
                 MachineToolRef machine;
-                // The tool number is read from the "shopbot" machine entry. Without that entry,
+                // The tool number is read from the "kuka_kr210" machine entry. Without that entry,
                 // tool 1 is used.
-                if (tool.Machines.TryGetValue("shopbot", out machine))
+                if (tool.Machines.TryGetValue("kuka_kr210", out machine))
                     kukaToolNumber = machine.ToolNumber;
                 // A non-positive default speed keeps defaultMoveSpeed.
                 if (tool.Defaults.MoveSpeed > 0)
@@ -491,8 +491,8 @@ namespace cyrolor.Utilities
         public static string FormatSptpLine(GCodeModel m)
         {
             return string.Format(
-                "  SPTP {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}}}",
-                m.X, m.Y, m.Z, m.A, m.B, m.C);
+                "  SPTP {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}",
+                m.X, m.Y, m.Z, m.A, m.B, m.C) + "}";
         }
 
         /// <summary>

@@ -22,8 +22,9 @@ namespace cyrolor.Tests
             typeof(LicenseManager).GetProperty(nameof(LicenseManager.IsLicensed)).SetValue(null, on);
 
         /// <summary>
-        /// Input i gets inputs[i]: null leaves it unset, an array or List&lt;T&gt; fills a list in {0},
-        /// a tree is copied branch by branch, anything else is one item.
+        /// Input i is wired to a parameter of its own kind holding inputs[i]: null leaves it unwired,
+        /// an array or List&lt;T&gt; is a list in {0}, a tree is copied branch by branch, anything
+        /// else is one item.
         /// </summary>
         public static T Solve<T>(T component, params object[] inputs) where T : GH_Component
         {
@@ -32,8 +33,10 @@ namespace cyrolor.Tests
             {
                 var value = inputs[i];
                 if (value == null) continue;
-                var param = component.Params.Input[i];
-                param.ClearData();
+                var input = component.Params.Input[i];
+                var param = (IGH_Param)System.Activator.CreateInstance(input.GetType());
+                input.Sources.Clear();
+                input.AddSource(param);
                 if (value is IGH_Structure tree)
                     foreach (var path in tree.Paths) param.AddVolatileDataList(path, tree.get_Branch(path));
                 else if (value is IEnumerable list && (value is System.Array || value.GetType().IsGenericType))

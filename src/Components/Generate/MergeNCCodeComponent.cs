@@ -10,6 +10,8 @@ using cyrolor.Utilities;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     public class MergeNCCodeComponent : GH_Component
     {
         // Cartesian speed limits [m/s].

@@ -162,8 +162,8 @@ namespace cyrolor.Components.Generate {
                     var m = models[j++];
                     // Position comes from the plane origin and rotation from the model, so the
                     // post-processed angles, not the raw plane orientation, reach the KRL line.
-                    krlStrings.Add(string.Format("LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}}}",
-                        p.OriginX, p.OriginY, p.OriginZ, m.A, m.B, m.C));
+                    krlStrings.Add(string.Format("LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}",
+                        p.OriginX, p.OriginY, p.OriginZ, m.A, m.B, m.C) + "}");
                 }
             }
             return krlStrings;

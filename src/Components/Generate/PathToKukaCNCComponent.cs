@@ -1030,7 +1030,7 @@ namespace cyrolor.Components.Generate
 
                 if (ptp)
                 {
-                    sb.AppendLine($"  SPTP {{X {pl.OriginX:F4}, Y {pl.OriginY:F4}, Z {pl.OriginZ:F4}, A {abcA:F4}, B {abcB:F4}, C {abcC:F4}}}");
+                    sb.AppendLine($"  SPTP {{X {pl.OriginX:F4}, Y {pl.OriginY:F4}, Z {pl.OriginZ:F4}, A {abcA:F4}, B {abcB:F4}, C {abcC.ToString("F4")}}}");
                 }
                 else
                 {

@@ -12,6 +12,8 @@ using cyrolor.Utilities;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Converts a list of <see cref="Plane"/> poses directly to KUKA.CNC NC code,
     /// treating each plane as the tool tip position and orientation.

@@ -15,6 +15,8 @@ using cyrolor.Types;
 
 namespace cyrolor.Components.Utility
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Grasshopper component that maps toolpath planes, plane lists and NC code from world
     /// coordinates into the frame of a taught BASE plane, so rotation and translation are both

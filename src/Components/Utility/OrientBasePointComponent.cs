@@ -17,6 +17,8 @@ using cyrolor.Utilities;
 
 namespace cyrolor.Components.Utility
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Translation-only counterpart of Orient Base Plane. Subtracting the BASE origin is correct
     /// only when the BASE axes are parallel to the world axes.

@@ -11,6 +11,8 @@ namespace Rhino.Geometry
 {
     public enum BrepLoopType { Unknown, Outer, Inner, Slit, CurveOnSurface, PointOnSurface }
 
+    public enum BrepTrimType { Unknown, Boundary, Mated, Seam, Singular, CurveOnSurface, PointOnSurface, Slit }
+
     /// <summary>A boundary representation solid or surface.</summary>
     [Serializable]
     public class Brep : GeometryBase
@@ -114,6 +116,19 @@ namespace Rhino.Geometry
         public Brep Brep { get; }
         public int FaceIndex => Brep.m_faces.IndexOf(this);
         public bool OrientationIsReversed => m_reversed;
+        public BrepLoopList Loops => new BrepLoopList(m_loops);
+        public BrepLoop OuterLoop => m_loops.FirstOrDefault(l => l.LoopType == BrepLoopType.Outer);
+
+        /// <summary>
+        /// Whether a point of the face's plane lies on the trimmed face: inside the outer loop and
+        /// outside the holes, or within tolerance of a boundary.
+        /// </summary>
+        internal bool RegionContains(Point3d point, Plane plane, double tolerance)
+        {
+            var pieces = m_loops.SelectMany(l => l.m_trims.SelectMany(t => t.Edge.Pieces)).ToList();
+            if (pieces.Any(p => p.PointAt(p.ClosestParameter(point)).DistanceTo(point) <= tolerance)) return true;
+            return Math.Abs(m_loops.Sum(l => Planar.Winding(point, l.m_trims.SelectMany(t => t.Curve().Pieces), plane))) > 0.5;
+        }
 
         public override Interval Domain(int direction) => m_surface.Domain(direction);
         public override Point3d PointAt(double u, double v) => m_surface.PointAt(u, v);
@@ -155,6 +170,7 @@ namespace Rhino.Geometry
 
         public BrepFace Face { get; }
         public BrepLoopType LoopType { get; }
+        public BrepTrimList Trims => new BrepTrimList(m_trims);
     }
 
     /// <summary>The use of an edge by a loop, in the loop's direction.</summary>
@@ -168,6 +184,17 @@ namespace Rhino.Geometry
         public BrepLoop Loop { get; }
         public BrepEdge Edge { get; }
         public BrepFace Face => Loop.Face;
+
+        /// <summary>Boundary for a naked edge, Mated for one two faces share, Seam for one used twice by this face.</summary>
+        public BrepTrimType TrimType
+        {
+            get
+            {
+                var uses = Edge.Brep.m_faces.SelectMany(f => f.m_loops).SelectMany(l => l.m_trims).Where(t => t.Edge == Edge).ToList();
+                if (uses.Count < 2) return BrepTrimType.Boundary;
+                return uses.All(t => t.Face == Face) ? BrepTrimType.Seam : BrepTrimType.Mated;
+            }
+        }
 
         /// <summary>True when the trim runs against its edge.</summary>
         public bool IsReversed() => m_opposite;

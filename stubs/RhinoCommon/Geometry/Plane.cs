@@ -83,6 +83,11 @@ namespace Rhino.Geometry
         /// <summary>Rotates the axes about rotationAxis through the origin.</summary>
         public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
 
+        public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
+        public static bool operator !=(Plane a, Plane b) => !(a == b);
+        public override bool Equals(object obj) => obj is Plane p && this == p;
+        public override int GetHashCode() => Origin.GetHashCode() ^ ZAxis.GetHashCode();
+
         public override string ToString() => $"Origin={Origin} XAxis={XAxis}, YAxis={YAxis}, ZAxis={ZAxis}";
     }
 }

@@ -120,6 +120,8 @@ namespace Rhino.Geometry
             return a != 0.0;
         }
 
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
+
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 

@@ -38,6 +38,7 @@ namespace Grasshopper.Kernel.Data
         public List<T> get_Branch(GH_Path path) => m_data.TryGetValue(path, out var b) ? b : null;
         public List<T> get_Branch(int index) => m_data.Values[index];
         public List<T> Branch(GH_Path path) => get_Branch(path);
+        public List<T> get_DataList(GH_Path path) => get_Branch(path);
         IList IGH_Structure.get_Branch(GH_Path path) => get_Branch(path);
 
         public List<T> EnsurePath(GH_Path path)

@@ -19,4 +19,6 @@ namespace Rhino.Geometry.Collections
 
     public class BrepFaceList : BrepPartList<BrepFace> { internal BrepFaceList(List<BrepFace> items) : base(items) { } }
     public class BrepEdgeList : BrepPartList<BrepEdge> { internal BrepEdgeList(List<BrepEdge> items) : base(items) { } }
+    public class BrepLoopList : BrepPartList<BrepLoop> { internal BrepLoopList(List<BrepLoop> items) : base(items) { } }
+    public class BrepTrimList : BrepPartList<BrepTrim> { internal BrepTrimList(List<BrepTrim> items) : base(items) { } }
 }

@@ -1,0 +1,103 @@
+// Stand-in for RhinoCommon's Rhino.Geometry.Intersect: intersections of the stand-in's line and
+// arc curves with planar faces. Free-form surfaces need a CAD kernel: they give no result here.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry.Intersect
+{
+    /// <summary>One intersection: a point, or an overlap over a range of the first curve.</summary>
+    public class IntersectionEvent
+    {
+        public bool IsOverlap { get; internal set; }
+        public bool IsPoint => !IsOverlap;
+        public double ParameterA { get; internal set; }
+        public Point3d PointA { get; internal set; }
+        public Interval OverlapA { get; internal set; }
+    }
+
+    public class CurveIntersections : IEnumerable<IntersectionEvent>
+    {
+        private readonly List<IntersectionEvent> m_events;
+
+        internal CurveIntersections(List<IntersectionEvent> events) { m_events = events; }
+
+        public int Count => m_events.Count;
+        public IntersectionEvent this[int index] => m_events[index];
+        public IEnumerator<IntersectionEvent> GetEnumerator() => m_events.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => m_events.GetEnumerator();
+    }
+
+    public static class Intersection
+    {
+        /// <summary>
+        /// A curve against a planar surface or face: the parts of a curve lying in the plane and on
+        /// the (trimmed) face are overlaps, the points where it crosses the face are points.
+        /// </summary>
+        public static CurveIntersections CurveSurface(Curve curve, Surface surface, double tolerance, double overlapTolerance)
+        {
+            if (!surface.TryGetPlane(out Plane plane)) return null;
+            Func<Point3d, bool> onFace = p => surface is BrepFace face
+                ? face.RegionContains(p, plane, tolerance)
+                : surface.Domain(0).IncludesParameter(Coordinate(plane, p, 0)) && surface.Domain(1).IncludesParameter(Coordinate(plane, p, 1));
+
+            var events = new List<IntersectionEvent>();
+            if (curve.SamplePoints().All(p => Math.Abs(plane.DistanceTo(p)) <= tolerance))
+            {
+                // Cut the curve where it crosses the face's edges and keep the parts on the face.
+                var cuts = new List<double> { curve.Domain.T0, curve.Domain.T1 };
+                if (surface is BrepFace face)
+                    foreach (var piece in curve.Pieces)
+                        foreach (var edge in face.m_loops.SelectMany(l => l.m_trims).SelectMany(t => t.Edge.Pieces))
+                            cuts.AddRange(Planar.Cross(piece, edge, plane, tolerance).Select(c => c.A));
+                cuts = cuts.Distinct().OrderBy(t => t).ToList();
+                for (int i = 0; i + 1 < cuts.Count; i++)
+                {
+                    if (!onFace(curve.PointAt(0.5 * (cuts[i] + cuts[i + 1])))) continue;
+                    var last = events.LastOrDefault();
+                    if (last != null && last.OverlapA.T1 == cuts[i]) last.OverlapA = new Interval(last.OverlapA.T0, cuts[i + 1]);
+                    else events.Add(new IntersectionEvent { IsOverlap = true, OverlapA = new Interval(cuts[i], cuts[i + 1]), ParameterA = cuts[i], PointA = curve.PointAt(cuts[i]) });
+                }
+                return new CurveIntersections(events);
+            }
+            foreach (var piece in curve.Pieces)
+                foreach (double t in PlaneCrossings(piece, plane))
+                {
+                    var p = piece.PointAt(t);
+                    if (onFace(p)) events.Add(new IntersectionEvent { ParameterA = t, PointA = p });
+                }
+            return new CurveIntersections(events);
+        }
+
+        private static double Coordinate(Plane plane, Point3d p, int direction)
+        {
+            plane.ClosestParameter(p, out double u, out double v);
+            return direction == 0 ? u : v;
+        }
+
+        /// <summary>The curve parameters where a line or arc piece passes through the plane.</summary>
+        private static IEnumerable<double> PlaneCrossings(CurvePiece piece, Plane plane)
+        {
+            double d0 = plane.DistanceTo(piece.Start), d1 = plane.DistanceTo(piece.End);
+            if (!piece.IsArc)
+            {
+                if (d0 * d1 <= 0 && d0 != d1) yield return piece.Domain.ParameterAt(d0 / (d0 - d1));
+                yield break;
+            }
+            // Distance along the normal is k + a cos(t) + b sin(t) over the arc's angle t.
+            var arc = piece.Arc;
+            double k = plane.DistanceTo(arc.Center);
+            double a = arc.Radius * (arc.Plane.XAxis * plane.ZAxis), b = arc.Radius * (arc.Plane.YAxis * plane.ZAxis);
+            double amp = Math.Sqrt(a * a + b * b);
+            if (amp < 1e-12 || Math.Abs(k) > amp) yield break;
+            double phase = Math.Atan2(b, a), spread = Math.Acos(-k / amp);
+            foreach (var t in new[] { phase + spread, phase - spread })
+            {
+                double rel = t - arc.AngleDomain.T0;
+                rel -= 2 * Math.PI * Math.Floor(rel / (2 * Math.PI));
+                if (rel <= arc.Angle) yield return piece.Domain.ParameterAt(rel / arc.Angle);
+            }
+        }
+    }
+}

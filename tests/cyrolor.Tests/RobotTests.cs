@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using cyrolor.Components.Generate;
+using cyrolor.Components.Utility;
+using cyrolor.DataModels;
+using cyrolor.ToolDataModels;
+using cyrolor.ToolPathGenerator;
+using cyrolor.Types;
+using cyrolor.Utilities;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
+using Xunit;
+using static cyrolor.Tests.Host;
+
+namespace cyrolor.Tests
+{
+    /// <summary>The KUKA components, each solved as Grasshopper solves it.</summary>
+    public class RobotTests
+    {
+        internal static void SamePlane(Plane expected, Plane actual, double tol = 1e-6)
+        {
+            Assert.True(expected.Origin.DistanceTo(actual.Origin) < tol, $"origin {actual.Origin} != {expected.Origin}");
+            Assert.True((expected.XAxis - actual.XAxis).Length < tol && (expected.YAxis - actual.YAxis).Length < tol, $"axes of {actual} != {expected}");
+        }
+
+        [Fact]
+        public void Kr210KinematicsSolvesForwardAndInverse()
+        {
+            var c = Solve(new KR210KinematicsComponent(), 10.0, -80.0, 70.0, 20.0, 30.0, 40.0);
+            var fk = Out<Plane>(c, 0);
+            Assert.Empty(Out(c, 1));
+
+            c = Solve(new KR210KinematicsComponent(), 0.0, -90.0, 90.0, 0.0, 0.0, 0.0, fk, new List<double> { 10, -80, 70, 20, 30, 40 });
+            var nearest = Enumerable.Range(1, 6).Select(i => Out<double>(c, i)).ToArray();
+            Assert.Equal(new[] { 10.0, -80, 70, 20, 30, 40 }, nearest.Select(a => Math.Round(a, 6)));
+            var solutions = Out(c, 7).Cast<string>().ToList();
+            Assert.True(solutions.Count >= 2);
+            Assert.StartsWith("Sol", solutions.Single(s => s.Contains("*")));
+            foreach (var sol in KR210Kinematics.InverseKinematics(fk))
+                SamePlane(fk, KR210Kinematics.ForwardKinematics(sol[0], sol[1], sol[2], sol[3], sol[4], sol[5]));
+        }
+    
+        private static readonly Plane Down = new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.YAxis);
+
+        internal static GH_ToolPathPlane Tpp(double x, double y, ToolPathType type, string tool = "em10")
+        {
+            var plane = Down;
+            plane.Origin = new Point3d(x, y, 20);
+            return new GH_ToolPathPlane(new ToolPathPlaneModel(plane, type, tool));
+        }
+
+        /// <summary>Two cuts on one solid, each entered by a PTP move.</summary>
+        internal static GH_Structure<GH_ToolPathPlane> TwoCuts()
+        {
+            var tree = new GH_Structure<GH_ToolPathPlane>();
+            foreach (var (branch, x, y) in new[] { (0, 0.0, 0.0), (1, 50.0, 50.0) })
+            {
+                tree.Append(Tpp(x, y, ToolPathType.PTP), new GH_Path(0, branch));
+                for (int i = 1; i <= 4; i++)
+                    tree.Append(Tpp(x + 10 * i, y, ToolPathType.LineCut), new GH_Path(0, branch));
+            }
+            return tree;
+        }
+
+        internal static ToolDefinition KukaTool()
+        {
+            var tool = Tool("em10", ToolType.Endmill, 10);
+            tool.Machines["kuka_kr210"] = new MachineToolRef { ToolNumber = 5 };
+            tool.Defaults.MoveSpeed = 12000;
+            return tool;
+        }
+
+        [Fact]
+        public void PlaneToKukaWritesOneProgramPerBranch()
+        {
+            var tree = new GH_Structure<GH_Plane>();
+            var p0 = new Plane(new Point3d(100, 200, 50), Vector3d.XAxis, Vector3d.YAxis);
+            var p1 = p0;
+            p1.Rotate(Math.PI * 40 / 180, Vector3d.ZAxis);
+            p1.Origin = new Point3d(200, 200, 50);
+            tree.AppendRange(new[] { new GH_Plane(p0), new GH_Plane(p1) }, new GH_Path(0));
+            tree.AppendRange(new[] { new GH_Plane(p0), new GH_Plane(new Plane(new Point3d(100, 250, 50), Vector3d.XAxis, Vector3d.YAxis)) }, new GH_Path(1));
+            var dir = TempDir();
+            var c = Solve(new PlaneToKukaCNCComponent(), tree, null, dir, "cut", 3, true, null, null, null, new List<int> { 2 });
+
+            var nc = Out(c, 0).Cast<string>().ToList();
+            Assert.Equal(2, nc.Count);
+            Assert.StartsWith("%cut1" + Environment.NewLine + "G90 G94" + Environment.NewLine + "T3 M6", nc[0]);
+            Assert.Contains("G01 X133.3333 Y200.0000 Z50.0000 A0.0000 B90.0000 C-13.3333 F1500", nc[0]);
+            Assert.DoesNotContain("#HSC", nc[0]);
+            Assert.Contains("#HSC ON [BSPLINE PATH_DEV=0.1 TRACK_DEV=1.0 MERGE=1]", nc[1]);
+            Assert.Equal(4, c.Params.Output[1].VolatileData.get_Branch(new GH_Path(0)).Count);
+            Assert.Equal(nc[1], File.ReadAllText(Path.Combine(dir, "cut2.nc")));
+        }
+
+        [Fact]
+        public void PtpPlanesInterpolateInJointSpace()
+        {
+            var start = new Plane(new Point3d(1500, 0, 1500), Vector3d.ZAxis, Vector3d.YAxis);
+            var end = new Plane(new Point3d(1500, 500, 1200), Vector3d.ZAxis, Vector3d.YAxis);
+            var robotBase = new Plane(new Point3d(100, 0, 0), Vector3d.XAxis, Vector3d.YAxis);
+            var moved = new[] { start, end }.Select(p => { p.Transform(Transform.Translation(new Vector3d(100, 0, 0))); return p; }).ToArray();
+            var c = Solve(new PTPInterpolateToKukaCNCComponent(), moved[0], moved[1], null, 4, null, null, "PTP", robotBase);
+            var planes = Out(c, 0).Cast<Plane>().ToList();
+            Assert.Equal(6, planes.Count);
+            SamePlane(moved[0], planes[0]);
+            SamePlane(moved[1], planes[5]);
+            // Joint-space steps do not follow the straight line between the ends.
+            Assert.True(planes[2].Origin.DistanceTo(new Line(moved[0].Origin, moved[1].Origin).ClosestPoint(planes[2].Origin, true)) > 10);
+            var lines = Out<string>(c, 1).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.Equal("%PTP", lines[0]);
+            Assert.Equal("G01 X1500.0000 Y0.0000 Z1500.0000 A0.0000 B0.0000 C0.0000 F1500", lines[3]);
+            Assert.Equal("G01 X1500.0000 Y500.0000 Z1200.0000 A0.0000 B0.0000 C0.0000 F1500", lines[8]);
+        }
+
+        [Fact]
+        public void PathToKukaCutsLinearOnCutSurfacesAndMovesPtpElsewhere()
+        {
+            var box = new Box(Plane.WorldXY, new Interval(0, 100), new Interval(0, 40), new Interval(0, 50)).ToBrep();
+            var front = box.Faces.First(f => f.NormalAt(0, 0).Y < -0.5).DuplicateFace(false);
+            var path = new PolylineCurve(new[] { new Point3d(-50, 0, 30), new Point3d(0, 0, 30), new Point3d(100, 0, 30), new Point3d(150, 0, 30) });
+
+            var c = Solve(new PathToKukaCNCComponent(), new List<Curve> { path }, new List<Brep> { front }, 25.0);
+            Assert.Equal(new[] { "PTP", "LIN", "LIN", "LIN", "LIN", "LIN", "PTP" }, Out(c, 3));
+            var nc = Out<string>(c, 0);
+            Assert.Contains("G01 X25.0000 Y0.0000 Z30.0000 A90.0000 B0.0000 C180.0000 F1500", nc);
+            Assert.Contains("  SPTP {X 150.0000, Y 0.0000, Z 30.0000, A 90.0000, B 0.0000, C 180.0000}", nc);
+            Assert.All(Out(c, 1).Cast<Plane>(), p => Assert.Equal(-1, p.ZAxis.Y, 9));
+            Assert.Equal(new Point3d(100, 0, 30), Out<Point3d>(c, 10));
+
+            c = Solve(new PathToKukaCNCComponent(), new List<Curve> { path });
+            Assert.Equal(4, Out(c, 3).Count(t => (string)t == "PTP"));
+            Assert.DoesNotContain("G01", Out<string>(c, 0));
+        }
+
+        [Fact]
+        public void NcGeneratorWritesCutFilesAndKrl()
+        {
+            var dir = TempDir();
+            var c = Solve(new NCGeneratorComponent(), TwoCuts(), null, new List<ToolDefinition> { KukaTool() }, null, dir, true);
+            var nc = Out<string>(c, 0);
+            Assert.StartsWith("  SPTP {X 0.0000, Y 0.0000, Z 20.0000, A -180.0000, B -90.0000, C 0.0000}", nc);
+            Assert.Contains("%cut1\r\nG90 G94\r\nT5 M6\r\nG01 X10.0000 Y0.0000 Z20.0000 A0.0000 B-90.0000 C0.0000 F12000", nc);
+            Assert.Contains("\r\nM30\r\n  SPTP {X 50.0000, Y 50.0000, Z 20.0000, A -180.0000, B -90.0000, C 0.0000}", nc);
+            Assert.Contains("%cut2", nc);
+            Assert.Equal(10, Out(c, 1).Count);
+            Assert.Equal("LIN {X 90.0000, Y 50.0000, Z 20.0000, A 0.0000, B -90.0000, C 0.0000}", Out(c, 1).Last());
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "test.zip")))
+            {
+                Assert.Equal(new[] { "NC/Cut/cut1.nc", "NC/Cut/cut2.nc", "test.dat", "test.src" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+                using (var src = new StreamReader(zip.GetEntry("test.src").Open()))
+                    Assert.Contains("gCodeExecute(\"Cut/cut1.nc\")", src.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void MergeNcCodeWritesCutFilesAndKrlProgram()
+        {
+            var dir = TempDir();
+            var inputs = new List<string>
+            {
+                "%a\nG90 G94\nT2 M6\nG01 X100 Y200 Z50 A0 B90 C0 F1500\nG01 X110 Y200 Z50 A0 B90 C0\nM30",
+                "G01 X1 Y2 Z3 A0 B90 C0\n  SPTP {X 1, Y 2, Z 3, A 0, B 90, C 0}",
+            };
+            var c = Solve(new MergeNCCodeComponent(), inputs, dir, "job", true);
+            var cuts = Out(c, 0).Cast<string>().ToList();
+            Assert.Equal("%job2\r\nG90 G94\r\nT1 M6\r\nG01 X1 Y2 Z3 A0 B90 C0\r\nM30\r\n", cuts[1]);
+            var src = Out<string>(c, 2);
+            Assert.Contains("DEF job( )", src);
+            Assert.Contains("  SPTP {X 100, Y 200, Z 700, A 0, B 90, C 0}\r\n  SLIN {X 100, Y 200, Z 600, A 0, B 90, C 0}", src);
+            Assert.Contains("gCodeExecute(\"Cut/job2.nc\")", src);
+            Assert.Contains("DEFDAT job", Out<string>(c, 3));
+            Assert.Equal(src, File.ReadAllText(Path.Combine(dir, "job", "job.src")));
+            Assert.Equal(cuts[0], File.ReadAllText(Path.Combine(dir, "job", "Cut", "a.nc")));
+            Assert.Contains(Messages(c, GH_RuntimeMessageLevel.Warning), m => m.Contains("dropped 1 SPTP/SLIN"));
+        }
+
+        [Fact]
+        public void OrientBaseMovesPlanesAndCodeToWorld()
+        {
+            var dir = TempDir();
+            var nc = "G01 X510.0000 Y200.0000 Z30.0000 A0.0000 B90.0000 C0.0000 F1500\n  SPTP {X 510.0000, Y 200.0000, Z 30.0000, A 0.0000, B 90.0000, C 0.0000}\n";
+            var planes = new GH_Structure<GH_Plane>();
+            planes.Append(new GH_Plane(new Plane(new Point3d(510, 200, 0), Vector3d.ZAxis)), new GH_Path(3));
+            var basePlane = new Plane(new Point3d(500, 200, 0), Vector3d.YAxis, -Vector3d.XAxis);
+            GH_Component c = Solve(new OrientBasePlaneComponent(), basePlane, TwoCuts(), planes, nc, dir, "obp", true);
+            var first = (ToolPathPlaneModel)Out(c, 0)[0];
+            Assert.Equal((new Point3d(-200, 500, 20), ToolPathType.PTP), (first.ToolPathPlane.Origin, first.ToolPathType));
+            Assert.Equal((new Point3d(0, -10, 0), new Vector3d(0, -1, 0)), (Out<Plane>(c, 1).Origin, Out<Plane>(c, 1).XAxis));
+            Assert.Equal("G01 X0.0000 Y-10.0000 Z30.0000 A0.0000 B90.0000 C0.0000 F1500\n  SPTP {X 0.0000, Y -10.0000, Z 30.0000, A 0.0000, B 90.0000, C 0.0000}\n\n", Out<string>(c, 2));
+            Assert.Equal(Out<string>(c, 2), File.ReadAllText(Path.Combine(dir, "obp.nc")));
+
+            c = Solve(new OrientBasePointComponent(), new Point3d(500, 200, 0), TwoCuts(), planes, nc, dir, "obpt", true, new List<ToolDefinition> { KukaTool() });
+            Assert.Equal(new Point3d(-500, -200, 20), ((ToolPathPlaneModel)Out(c, 0)[0]).ToolPathPlane.Origin);
+            Assert.Equal(new Point3d(10, 0, 0), Out<Plane>(c, 1).Origin);
+            Assert.Contains("G01 X-490.0000 Y-200.0000 Z20.0000", Out<string>(c, 2));
+        }
+    
+        [Fact]
+        public void KukaAnglesRoundTripAndUnwrap()
+        {
+            PlaneUtility.PlaneToKukaABC(new Plane(new Point3d(100, 200, 50), Vector3d.XAxis, Vector3d.YAxis), out double a, out double b, out double c);
+            Assert.Equal((0.0, 90.0, 0.0), (Math.Round(a, 9) + 0, Math.Round(b, 9), Math.Round(c, 9) + 0));
+            var rnd = new Random(7);
+            for (int i = 0; i < 50; i++)
+            {
+                var plane = new Plane(new Point3d(rnd.Next(1000), rnd.Next(1000), rnd.Next(1000)),
+                    new Vector3d(rnd.NextDouble() - 0.5, rnd.NextDouble() - 0.5, rnd.NextDouble() - 0.5),
+                    new Vector3d(rnd.NextDouble() - 0.5, rnd.NextDouble() - 0.5, rnd.NextDouble() - 0.5));
+                PlaneUtility.PlaneToKukaABC(plane, out a, out b, out c);
+                SamePlane(plane, PlaneUtility.KukaABCToPlane(plane.OriginX, plane.OriginY, plane.OriginZ, a, b, c), 1e-6);
+            }
+            Assert.Equal(370.0, PlaneUtility.ClosestAngle(350, 10), 9);
+            Assert.Equal(-190.0, PlaneUtility.ClosestAngle(-170, 170), 9);
+        }
+
+        [Fact]
+        public void InverseKinematicsReproducesEveryReachablePose()
+        {
+            var rnd = new Random(3);
+            for (int i = 0; i < 100; i++)
+            {
+                var q = Enumerable.Range(0, 6).Select(j => KR210Kinematics.MinLimits[j] + rnd.NextDouble() * (KR210Kinematics.MaxLimits[j] - KR210Kinematics.MinLimits[j])).ToArray();
+                var pose = KR210Kinematics.ForwardKinematics(q[0], q[1], q[2], q[3], q[4], q[5]);
+                var solutions = KR210Kinematics.InverseKinematics(pose);
+                Assert.NotEmpty(solutions);
+                foreach (var s in solutions)
+                    SamePlane(pose, KR210Kinematics.ForwardKinematics(s[0], s[1], s[2], s[3], s[4], s[5]), 1e-6);
+            }
+        }
+
+        [Fact]
+        public void CutFilesSplitAtPtpAndTakeTheKukaToolNumber()
+        {
+            var (leading, segments) = NCCodeUtility.SplitByPtp(TwoCuts());
+            Assert.Equal(new Point3d(0, 0, 20), leading.Single().ToolPathPlane.Origin);
+            Assert.Equal(new[] { 1, 0 }, segments.Select(s => s.PtpPlanes.Count).ToArray());
+            Assert.Equal(new[] { 4, 4 }, segments.Select(s => s.CuttingPlanes.Count).ToArray());
+
+            var header = NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition> { KukaTool() }, "cut2", false, 15000);
+            Assert.StartsWith("%cut2\r\nG90 G94\r\nT5 M6\r\nG01 X60.0000 Y50.0000", header);
+            var shopbotOnly = Tool("em10", ToolType.Endmill, 10);
+            shopbotOnly.Machines["shopbot"] = new MachineToolRef { ToolNumber = 9 };
+            Assert.Contains("T1 M6", NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition> { shopbotOnly }, "cut2", false, 15000));
+            Assert.EndsWith("F15000\r\nM30\r\n", NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition>(), "cut2", false, 15000));
+        }
+    }
+}
