@@ -9,6 +9,8 @@ using cyrolor.ToolDataModels;
 using cyrolor.ToolPathGenerator;
 using cyrolor.Types;
 using cyrolor.Utilities;
+using KUKAprcCore.PRC_Classes;
+using KUKAprcGH.PRC_IOClasses;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -247,6 +249,88 @@ namespace cyrolor.Tests
             shopbotOnly.Machines["shopbot"] = new MachineToolRef { ToolNumber = 9 };
             Assert.Contains("T1 M6", NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition> { shopbotOnly }, "cut2", false, 15000));
             Assert.EndsWith("F15000\r\nM30\r\n", NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition>(), "cut2", false, 15000));
+        }
+    
+        [Fact]
+        public void GCodeBecomesPrcLinAndPtpCommands()
+        {
+            var nc = "%p\nG90 G94\n  SPTP {X 100, Y 0, Z 50, A 0, B 90, C 0}\nN10 G01 X110.5 Y0 Z50 A0 B90 C0 F1500\nM30";
+            var commands = Out(Solve(new GCodeToPRCComponent(), nc), 0).Cast<PRC_CommandData>().ToList();
+            Assert.Equal(new[] { PRC_CommandType.PTPmove, PRC_CommandType.LINmove }, commands.Select(c => c.Type).ToArray());
+            Assert.Equal((110.5, 90.0, "C_DIS"), (commands[1].Move.CartVals.X, commands[1].Move.CartVals.B, commands[1].Move.NameAppendix));
+            Assert.Equal(("010", "C_PTP"), (commands[0].Move.BaseFrame, commands[0].Move.NameAppendix));
+            // B=90 turns the frame's X axis (the tool) from world Z to world X.
+            Assert.Equal(1, commands[1].Move.Pos.XAxis.X, 9);
+            var c0 = Solve(new GCodeToPRCComponent(), "M30");
+            Assert.Empty(Out(c0, 0));
+            Assert.Single(Messages(c0, GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void KrlProjectFollowsTheProgramIntoItsCutFiles()
+        {
+            var dir = TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "Cut"));
+            File.WriteAllText(Path.Combine(dir, "job.src"), "DEF job( )\n  SPTP $H_POS\n  SPTP {X 100, Y 200, Z 700, A 0, B 90, C 0} ; above\n  SLIN {X 100, Y 200, Z 600}\n  gCodeExecute(\"Cut/a.nc\")\n  gCodeExecute(\"Cut/none.nc\")\nEND");
+            File.WriteAllText(Path.Combine(dir, "Cut", "a.nc"), "%a\nG90 G94\nT2 M6\nG01 X100 Y200 Z50 A0 B90 C0 F1500\nG1 X110\nM30");
+            var c = Solve(new KrlProjectToPRCComponent(), dir);
+            var commands = Out(c, 0).Cast<PRC_CommandData>().ToList();
+            Assert.Equal(new[] { PRC_CommandType.PTPmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove }, commands.Select(m => m.Type).ToArray());
+            Assert.Equal(new[] { 700.0, 600, 50, 50 }, commands.Select(m => m.Move.CartVals.Z));
+            Assert.Equal((110.0, 200.0, 90.0), (commands[3].Move.CartVals.X, commands[3].Move.CartVals.Y, commands[3].Move.CartVals.B));
+            Assert.Contains("Cut/a.nc: 2 LIN", Out<string>(c, 1));
+            Assert.Contains(Messages(c, GH_RuntimeMessageLevel.Warning), m => m.EndsWith("Cut/none.nc"));
+            Assert.Single(Messages(c, GH_RuntimeMessageLevel.Remark));
+
+            c = Solve(new KrlProjectToPRCComponent(), Path.Combine(dir, "Cut"));
+            Assert.StartsWith("No .src file", Messages(c, GH_RuntimeMessageLevel.Error).Single());
+        }
+
+        [Fact]
+        public void SetPrcToolsInsertsEachBranchsToolCommand()
+        {
+            var commands = new GH_Structure<IGH_Goo>();
+            for (int b = 0; b < 3; b++)
+                for (int i = 0; i < 8; i++)
+                    commands.Append(new GH_String($"cmd {b}.{i}"), new GH_Path(b));
+            var ids = new GH_Structure<GH_String>();
+            ids.Append(new GH_String("em10"), new GH_Path(0));
+            ids.Append(new GH_String("NONE"), new GH_Path(1));
+            ids.Append(new GH_String("unknown"), new GH_Path(2));
+            var setTools = new List<object> { "Set Tool 4", "Set Tool 5" };
+            var c = Solve(new SetPRCToolsComponent(), commands, ids, new List<ToolDefinition> { KukaTool() }, setTools);
+            var tree = c.Params.Output[0].VolatileData;
+            Assert.Equal("Set Tool 5", tree.get_Branch(new GH_Path(0))[6].ToString());
+            Assert.Equal("Set Tool 5", tree.get_Branch(new GH_Path(1))[6].ToString());
+            Assert.Equal(8, tree.get_Branch(new GH_Path(2)).Count);
+            Assert.Equal("Tool 'unknown' not found in Tool Definition list.", Messages(c, GH_RuntimeMessageLevel.Error).Single());
+        }
+
+        [Fact]
+        public void PtpRobotSimulatesJointMotionBetweenPlanes()
+        {
+            var q0 = new[] { 0.0, -80, 100, 0, 30, 0 };
+            var q1 = new[] { 30.0, -60, 90, 10, 40, 20 };
+            var planes = new[] { q0, q1, q0 }.Select(q => PTPInterpolation.Fk(q[0], q[1], q[2], q[3], q[4], q[5], 645, 330, 1350, 1420, 115, 240)).ToList();
+            var c = Solve(new PTPRobotComponent(), planes, 4);
+            var frames = c.Params.Output[0].VolatileData;
+            Assert.Equal(9, frames.PathCount);
+            var tcp = Enumerable.Range(0, 9).Select(i => ((GH_Plane)frames.get_Branch(new GH_Path(i))[7]).Value).ToList();
+            SamePlane(planes[0], tcp[0], 1e-4);
+            SamePlane(planes[1], tcp[4], 1e-4);
+            SamePlane(planes[0], tcp[8], 1e-4);
+            var joints = c.Params.Output[1].VolatileData;
+            Assert.Equal(6, joints.get_Branch(new GH_Path(2)).Count);
+            var mid = joints.get_Branch(new GH_Path(2)).Cast<GH_Number>().Select(n => n.Value * 180 / Math.PI).ToArray();
+            SamePlane(PTPInterpolation.Fk(mid[0], mid[1], mid[2], mid[3], mid[4], mid[5], 645, 330, 1350, 1420, 115, 240), tcp[2], 1e-4);
+            var nc = Out<string>(c, 2).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { "%PTPROBOT", "G90 G94", "T1 M6" }, nc.Take(3));
+            Assert.Equal(9, nc.Count(l => l.StartsWith("G01 ")));
+
+            c = Solve(new PTPRobotComponent(), planes, 4, "KR6");
+            Assert.StartsWith("Failed to load robot 'KR6'", Messages(c, GH_RuntimeMessageLevel.Error).Single());
+            c = Solve(new PTPRobotComponent(), planes.Take(1).ToList());
+            Assert.Equal("At least 2 planes are required.", Messages(c, GH_RuntimeMessageLevel.Error).Single());
         }
     }
 }

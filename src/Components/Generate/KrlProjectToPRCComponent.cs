@@ -13,6 +13,8 @@ using KUKAprcGH.PRC_IOClasses;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Reads a KUKA.CNC project folder and turns it into a KUKA|prc command
     /// list.
