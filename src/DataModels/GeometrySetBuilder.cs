@@ -132,8 +132,8 @@ namespace cyrolor.DataModels
                 return;
             }
 
-            // Horizontal planar faces are not turned into contour cuts.
-            if (contour.OuterContourType == FaceContourType.Planar &&
+            // Horizontal planar faces, with or without holes, are not turned into contour cuts.
+            if ((contour.OuterContourType == FaceContourType.Planar || contour.OuterContourType == FaceContourType.PlanarWithFeatures) &&
                 contour.BaseFace?.Faces.Count > 0 &&
                 contour.BaseFace.Faces[0].TryGetPlane(out Plane fp) &&
                 Math.Abs(fp.Normal * Vector3d.ZAxis) > 0.99)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Rhino.Geometry;
+using Rhino.Geometry.Collections;
 using Grasshopper.Kernel;
 
 namespace cyrolor.FeatureEngine
@@ -117,7 +118,7 @@ namespace cyrolor.FeatureEngine
                 RhinoApp.WriteLine($"Determine Properties for step pocket");
                 FindBaseFaceByNormalAngleForStepPocket();
             }
-            if (PocketShape == PocketShape.Unknown && BaseFaces.Count > 0)
+            if (PocketShape == PocketShape.None && BaseFaces.Count > 0)
             {
                 DeterminePocketShape();
             }

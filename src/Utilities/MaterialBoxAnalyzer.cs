@@ -19,7 +19,7 @@ namespace cyrolor.Utilities
             if (materialBox == null)
                 throw new System.ArgumentNullException(nameof(materialBox));
 
-            BoundingBox bbox = materialBox.GetBoundingBox(exact: true);
+            BoundingBox bbox = materialBox.GetBoundingBox(true);
             double dx = bbox.Max.X - bbox.Min.X;
             double dy = bbox.Max.Y - bbox.Min.Y;
             double dz = bbox.Max.Z - bbox.Min.Z;

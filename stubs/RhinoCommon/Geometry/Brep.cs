@@ -19,6 +19,7 @@ namespace Rhino.Geometry
     {
         internal readonly List<BrepFace> m_faces = new List<BrepFace>();
         internal readonly List<BrepEdge> m_edges = new List<BrepEdge>();
+        private double m_tolerance = 1e-6;
 
         public BrepFaceList Faces => new BrepFaceList(m_faces);
         public BrepEdgeList Edges => new BrepEdgeList(m_edges);
@@ -34,7 +35,8 @@ namespace Rhino.Geometry
             for (int i = 0; i < loops.Count; i++)
             {
                 var loop = new BrepLoop(face, i == 0 ? BrepLoopType.Outer : BrepLoopType.Inner);
-                foreach (var curve in loops[i])
+                // Edges end at every kink: one edge per line or arc piece.
+                foreach (var curve in loops[i].SelectMany(c => c.DuplicateSegments()))
                 {
                     var edge = FindEdge(curve, out bool opposite);
                     if (edge == null)
@@ -51,14 +53,16 @@ namespace Rhino.Geometry
 
         private BrepEdge FindEdge(Curve curve, out bool opposite)
         {
-            const double tol = 1e-6;
+            double tol = m_tolerance;
             opposite = false;
             var mid = curve.PointAtNormalizedLength(0.5);
+            var quarter = curve.PointAtNormalizedLength(0.25);
             foreach (var e in m_edges)
             {
                 if (e.PointAtNormalizedLength(0.5).DistanceTo(mid) > tol) continue;
-                if (e.PointAtStart.DistanceTo(curve.PointAtStart) <= tol && e.PointAtEnd.DistanceTo(curve.PointAtEnd) <= tol) return e;
-                if (e.PointAtStart.DistanceTo(curve.PointAtEnd) <= tol && e.PointAtEnd.DistanceTo(curve.PointAtStart) <= tol) { opposite = true; return e; }
+                // The quarter point tells the direction, also of a closed edge.
+                if (e.PointAtStart.DistanceTo(curve.PointAtStart) <= tol && e.PointAtNormalizedLength(0.25).DistanceTo(quarter) <= tol) return e;
+                if (e.PointAtStart.DistanceTo(curve.PointAtEnd) <= tol && e.PointAtNormalizedLength(0.75).DistanceTo(quarter) <= tol) { opposite = true; return e; }
             }
             return null;
         }
@@ -78,6 +82,102 @@ namespace Rhino.Geometry
             }
             return brep;
         }
+
+        /// <summary>
+        /// Planar faces from closed planar curves: each curve not inside another is an outer
+        /// boundary, and the curves inside it are its holes. The face normal follows the outer
+        /// curve's turning (counter-clockwise about it).
+        /// </summary>
+        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
+        {
+            var loops = inputLoops.Where(c => c != null && c.IsClosed && c.IsPlanar()).ToList();
+            var result = new List<Brep>();
+            foreach (var outer in loops)
+            {
+                var surface = PlaneSurface.FromLoop(new List<Curve> { outer });
+                surface.TryGetPlane(out Plane plane, tolerance);
+                Func<Curve, Curve, bool> inside = (a, b) => a != b && Math.Abs(Planar.Winding(a.PointAtStart, b.Pieces, plane)) > 0.5;
+                if (loops.Any(other => inside(outer, other))) continue;
+                var faceLoops = new List<List<Curve>> { new List<Curve> { outer.DuplicateCurve() } };
+                foreach (var hole in loops.Where(h => inside(h, outer)))
+                {
+                    var c = hole.DuplicateCurve();
+                    if (Planar.SignedArea(c.Pieces, plane) > 0) c.Reverse();
+                    faceLoops.Add(new List<Curve> { c });
+                }
+                var brep = new Brep();
+                brep.AddFace(surface, false, faceLoops);
+                result.Add(brep);
+            }
+            return result.ToArray();
+        }
+
+        /// <summary>
+        /// Joins Breps along edges that match within tolerance, one Brep per connected group. Faces
+        /// are turned so that neighbours agree, and a closed solid's faces point outward.
+        /// </summary>
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
+        {
+            var faces = brepsToJoin.Where(b => b != null).SelectMany(b => b.m_faces).ToList();
+            var all = new Brep { m_tolerance = tolerance };
+            foreach (var f in faces) all.AddFace((Surface)f.m_surface.Duplicate(), f.m_reversed, f.LoopCurves());
+
+            // Connected groups of faces, through shared edges.
+            var group = Enumerable.Range(0, all.m_faces.Count).ToArray();
+            Func<int, int> root = null;
+            root = i => group[i] == i ? i : (group[i] = root(group[i]));
+            foreach (var e in all.m_edges)
+            {
+                var adjacent = e.AdjacentFaces();
+                for (int k = 1; k < adjacent.Length; k++) group[root(adjacent[k])] = root(adjacent[0]);
+            }
+            var result = new List<Brep>();
+            foreach (var members in Enumerable.Range(0, all.m_faces.Count).GroupBy(root))
+            {
+                var brep = new Brep { m_tolerance = tolerance };
+                foreach (int i in members) brep.AddFace(all.m_faces[i].m_surface, all.m_faces[i].m_reversed, all.m_faces[i].LoopCurves());
+                brep.Orient();
+                result.Add(brep);
+            }
+            return result.ToArray();
+        }
+
+        /// <summary>Turns faces so each shared edge is crossed in opposite directions, then outward when closed.</summary>
+        private void Orient()
+        {
+            var done = new bool[m_faces.Count];
+            for (int start = 0; start < m_faces.Count; start++)
+            {
+                if (done[start]) continue;
+                done[start] = true;
+                var queue = new Queue<BrepFace>(new[] { m_faces[start] });
+                while (queue.Count > 0)
+                {
+                    var face = queue.Dequeue();
+                    foreach (var trim in face.m_loops.SelectMany(l => l.m_trims))
+                        foreach (var other in TrimsOf(trim.Edge).Where(t => t.Face != face && !done[t.Face.FaceIndex]))
+                        {
+                            if (trim.Direction == other.Direction) other.Face.m_reversed = !other.Face.m_reversed;
+                            done[other.Face.FaceIndex] = true;
+                            queue.Enqueue(other.Face);
+                        }
+                }
+            }
+            if (IsSolid && Volume() < 0)
+                foreach (var f in m_faces) f.m_reversed = !f.m_reversed;
+        }
+
+        internal IEnumerable<BrepTrim> TrimsOf(BrepEdge edge) => m_faces.SelectMany(f => f.m_loops).SelectMany(l => l.m_trims).Where(t => t.Edge == edge);
+
+        /// <summary>True when every edge joins two faces.</summary>
+        public bool IsSolid => m_edges.Count > 0 && m_edges.All(e => TrimsOf(e).Count() == 2);
+
+        /// <summary>Enclosed volume by the divergence theorem, positive when the faces point outward.</summary>
+        private double Volume() => m_faces.Sum(f => f.VolumeTerm());
+
+        public Curve[] DuplicateEdgeCurves() => m_edges.Select(e => e.EdgeCurve).ToArray();
+
+        public double GetArea() => m_faces.Sum(f => f.Area());
 
         public override GeometryBase Duplicate() => DuplicateBrep();
 
@@ -149,6 +249,29 @@ namespace Rhino.Geometry
             return box;
         }
 
+        public Surface UnderlyingSurface() => m_surface;
+
+        public SurfaceCurvature CurvatureAt(double u, double v) => m_surface.CurvatureAt(u, v);
+
+        public override Brep ToBrep() => DuplicateFace(false);
+
+        /// <summary>The trimmed area: a plane's loops, or an extrusion's full strip.</summary>
+        internal double Area()
+        {
+            if (m_surface.TryGetPlane(out Plane plane))
+                return Math.Abs(m_loops.Sum(l => Planar.SignedArea(l.m_trims.SelectMany(t => t.Curve().Pieces), plane)));
+            return m_surface is Extrusion ex ? ex.Area : 0;
+        }
+
+        /// <summary>This face's share of the enclosed volume: a third of the integral of p·n.</summary>
+        internal double VolumeTerm()
+        {
+            double sign = m_reversed ? -1 : 1;
+            if (m_surface.TryGetPlane(out Plane plane))
+                return sign * (m_loops.Sum(l => Planar.SignedArea(l.m_trims.SelectMany(t => t.Curve().Pieces), plane))) * ((Vector3d)plane.Origin * plane.ZAxis) / 3;
+            return m_surface is Extrusion ex ? sign * ex.VolumeTerm() : 0;
+        }
+
         /// <summary>The curves of each loop, in loop direction.</summary>
         internal List<List<Curve>> LoopCurves() => m_loops.Select(l => l.m_trims.Select(t => t.Curve()).ToList()).ToList();
 
@@ -171,6 +294,16 @@ namespace Rhino.Geometry
         public BrepFace Face { get; }
         public BrepLoopType LoopType { get; }
         public BrepTrimList Trims => new BrepTrimList(m_trims);
+
+        /// <summary>The loop's edges joined in loop direction.</summary>
+        public Curve To3dCurve()
+        {
+            var curves = m_trims.Select(t => t.Curve()).ToList();
+            if (curves.Count == 1) return curves[0];
+            var pc = new PolyCurve();
+            foreach (var c in curves) pc.Append(c);
+            return pc;
+        }
     }
 
     /// <summary>The use of an edge by a loop, in the loop's direction.</summary>
@@ -196,6 +329,9 @@ namespace Rhino.Geometry
             }
         }
 
+        /// <summary>+1 or -1: the trim's direction along its edge, as the face's orientation turns it.</summary>
+        internal int Direction => (m_opposite ? -1 : 1) * (Face.m_reversed ? -1 : 1);
+
         /// <summary>True when the trim runs against its edge.</summary>
         public bool IsReversed() => m_opposite;
 
@@ -219,6 +355,9 @@ namespace Rhino.Geometry
 
         public Brep Brep { get; }
         public int EdgeIndex => Brep.m_edges.IndexOf(this);
+
+        /// <summary>Indices of the faces using the edge, once per use.</summary>
+        public int[] AdjacentFaces() => Brep.TrimsOf(this).Select(t => t.Face.FaceIndex).ToArray();
 
         /// <summary>A line or arc curve (or a polycurve of them) with this edge's shape.</summary>
         public Curve EdgeCurve => FromPieces(m_pieces);

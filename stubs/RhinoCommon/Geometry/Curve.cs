@@ -8,7 +8,7 @@ namespace Rhino.Geometry
 {
     /// <summary>A parametric curve.</summary>
     [Serializable]
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         internal List<CurvePiece> m_pieces = new List<CurvePiece>();
 
@@ -291,12 +291,14 @@ namespace Rhino.Geometry
                 var chain = new List<Curve> { left[0] };
                 left.RemoveAt(0);
                 bool grown = true;
-                while (grown && !(chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= joinTolerance))
+                // A chain that has closed takes nothing more.
+                while (grown && !(chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= joinTolerance))
                 {
                     grown = false;
                     for (int i = 0; i < left.Count && !grown; i++)
                     {
                         var c = left[i];
+                        if (c.IsClosed) continue;
                         var end = chain[chain.Count - 1].PointAtEnd;
                         var start = chain[0].PointAtStart;
                         if (c.PointAtStart.DistanceTo(end) <= joinTolerance) chain.Add(c);

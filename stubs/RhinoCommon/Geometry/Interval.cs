@@ -79,6 +79,8 @@ namespace Rhino.Geometry
             new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
         };
 
+        public Brep ToBrep() => IsValid ? Brep.FromCorners(GetCorners()) : null;
+
         public override string ToString() => $"{Min} - {Max}";
     }
 }

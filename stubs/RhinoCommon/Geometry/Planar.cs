@@ -141,18 +141,32 @@ namespace Rhino.Geometry
             };
         }
 
-        /// <summary>The area a closed loop encloses, positive when it runs counter-clockwise in the plane.</summary>
-        public static double SignedArea(IEnumerable<CurvePiece> loop, Plane plane)
+        /// <summary>
+        /// Signed area and its first moments (the integrals of x and y) in plane coordinates: the
+        /// polygon of chords plus each arc's circular segment.
+        /// </summary>
+        public static (double Area, double Sx, double Sy) Moments(IEnumerable<CurvePiece> loop, Plane plane)
         {
-            double area = 0;
+            double area = 0, sx = 0, sy = 0;
             foreach (var piece in loop)
             {
                 var f = ToFlat(piece, plane);
-                area += 0.5 * (f.Ax * f.By - f.Bx * f.Ay);
-                // The circular segment between an arc and its chord.
-                if (f.IsArc) area += 0.5 * f.R * f.R * (f.Sweep - Math.Sin(f.Sweep));
+                double cross = f.Ax * f.By - f.Bx * f.Ay;
+                area += cross / 2;
+                sx += (f.Ax + f.Bx) * cross / 6;
+                sy += (f.Ay + f.By) * cross / 6;
+                if (!f.IsArc) continue;
+                double t = Math.Abs(f.Sweep), segment = Math.Sign(f.Sweep) * 0.5 * f.R * f.R * (t - Math.Sin(t));
+                double d = 4 * f.R * Math.Pow(Math.Sin(t / 2), 3) / (3 * (t - Math.Sin(t)));
+                double mid = f.A0 + f.Sweep / 2;
+                area += segment;
+                sx += segment * (f.Cx + d * Math.Cos(mid));
+                sy += segment * (f.Cy + d * Math.Sin(mid));
             }
-            return area;
+            return (area, sx, sy);
         }
+
+        /// <summary>The area a closed loop encloses, positive when it runs counter-clockwise in the plane.</summary>
+        public static double SignedArea(IEnumerable<CurvePiece> loop, Plane plane) => Moments(loop, plane).Area;
     }
 }

@@ -70,6 +70,28 @@ namespace Rhino.Geometry.Intersect
             return new CurveIntersections(events);
         }
 
+        /// <summary>Where two coplanar curves cross, as parameters on the first; nothing when they are not coplanar.</summary>
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            var points = curveA.SamplePoints().Concat(curveB.SamplePoints()).ToList();
+            if (!new PolylineCurve(points).TryGetPlane(out Plane plane, tolerance)) return new CurveIntersections(new List<IntersectionEvent>());
+            var events = new List<IntersectionEvent>();
+            foreach (var a in curveA.Pieces)
+                foreach (var b in curveB.Pieces)
+                    foreach (var (ta, _) in Planar.Cross(a, b, plane, tolerance))
+                        if (!events.Any(e => Math.Abs(e.ParameterA - ta) < 1e-9))
+                            events.Add(new IntersectionEvent { ParameterA = ta, PointA = a.PointAt(ta) });
+            return new CurveIntersections(events.OrderBy(e => e.ParameterA).ToList());
+        }
+
+        /// <summary>Intersection of two solids' surfaces needs a CAD kernel: no result here.</summary>
+        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            intersectionCurves = new Curve[0];
+            intersectionPoints = new Point3d[0];
+            return false;
+        }
+
         private static double Coordinate(Plane plane, Point3d p, int direction)
         {
             plane.ClosestParameter(p, out double u, out double v);
