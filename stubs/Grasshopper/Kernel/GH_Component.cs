@@ -91,6 +91,13 @@ namespace Grasshopper.Kernel
             public int ParamCount => m_list.Count;
             public IGH_Param this[int index] => m_list[index];
 
+            /// <summary>Adds the parameter as it is, with its own name and access.</summary>
+            public int AddParameter(IGH_Param param)
+            {
+                m_list.Add(param);
+                return m_list.Count - 1;
+            }
+
             public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
             {
                 param.Name = name;

@@ -19,6 +19,7 @@ namespace Grasshopper.Kernel
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
         bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int paramIndex, object data);
+        bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_Structure tree);
         bool SetDataTree(int paramIndex, IGH_DataTree tree);
@@ -38,10 +39,12 @@ namespace Grasshopper.Kernel
 
         public int Iteration { get; }
 
-        private int IndexOf(string name)
+        private int IndexOf(string name) => IndexOf(m_owner.Params.Input, name);
+
+        private static int IndexOf(List<IGH_Param> list, string name)
         {
-            int i = m_owner.Params.Input.FindIndex(p => p.Name == name);
-            if (i < 0) i = m_owner.Params.Input.FindIndex(p => p.NickName == name);
+            int i = list.FindIndex(p => p.Name == name);
+            if (i < 0) i = list.FindIndex(p => p.NickName == name);
             if (i < 0) throw new ArgumentException($"No input parameter named {name}");
             return i;
         }
@@ -114,6 +117,8 @@ namespace Grasshopper.Kernel
             param.AddVolatileData(path, param.VolatileData.get_Branch(path)?.Count ?? 0, data);
             return true;
         }
+
+        public bool SetData(string paramName, object data) => SetData(IndexOf(m_owner.Params.Output, paramName), data);
 
         public bool SetDataList(int paramIndex, IEnumerable data)
         {

@@ -177,6 +177,15 @@ namespace Rhino.Geometry
 
         public Curve[] DuplicateEdgeCurves() => m_edges.Select(e => e.EdgeCurve).ToArray();
 
+        /// <summary>Edges of one face only, from outer loops, inner loops or both.</summary>
+        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => m_edges
+            .Where(e => TrimsOf(e).Count() == 1)
+            .Where(e => TrimsOf(e).Single().Loop.LoopType == BrepLoopType.Outer ? outer : inner)
+            .Select(e => e.EdgeCurve).ToArray();
+
+        /// <summary>The face's surfaces, by face index.</summary>
+        public BrepSurfaceList Surfaces => new BrepSurfaceList(m_faces.Select(f => f.m_surface).ToList());
+
         public double GetArea() => m_faces.Sum(f => f.Area());
 
         public override GeometryBase Duplicate() => DuplicateBrep();

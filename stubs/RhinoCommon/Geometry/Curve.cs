@@ -230,6 +230,52 @@ namespace Rhino.Geometry
 
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(Pieces);
 
+        /// <summary>
+        /// The next parameter after t0 (before t1) where the curve stops being smooth: a piece
+        /// boundary with a turn, or where a line meets an arc or one arc another circle.
+        /// </summary>
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            t = RhinoMath.UnsetValue;
+            var pieces = Pieces;
+            for (int i = 0; i + 1 < pieces.Count; i++)
+            {
+                var a = pieces[i];
+                var b = pieces[i + 1];
+                double at = a.Domain.T1;
+                if (at <= t0 + RhinoMath.ZeroTolerance || at >= t1 - RhinoMath.ZeroTolerance) continue;
+                bool smooth = a.IsArc == b.IsArc && a.TangentAt(at) * b.TangentAt(at) > 1 - 1e-12
+                    && (!a.IsArc || (a.Arc.Center.DistanceTo(b.Arc.Center) < 1e-9 && Math.Abs(a.Arc.Radius - b.Arc.Radius) < 1e-9));
+                if (smooth) continue;
+                t = at;
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// A polyline within tolerance of the curve: line pieces keep their ends, arcs get enough
+        /// points for tolerance and angle, segments kept between the minimum and maximum lengths.
+        /// </summary>
+        public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
+        {
+            var points = new List<Point3d> { PointAtStart };
+            foreach (var p in Pieces)
+            {
+                int n = 1;
+                if (p.IsArc)
+                {
+                    double byTolerance = tolerance > 0 && tolerance < p.Arc.Radius ? p.Arc.Angle / (2 * Math.Acos(1 - tolerance / p.Arc.Radius)) : 1;
+                    double byAngle = angleTolerance > 0 ? p.Arc.Angle / angleTolerance : 1;
+                    n = (int)Math.Ceiling(Math.Max(byTolerance, byAngle));
+                }
+                if (maximumLength > 0) n = Math.Max(n, (int)Math.Ceiling(p.Length / maximumLength));
+                if (minimumLength > 0) n = Math.Max(1, Math.Min(n, (int)Math.Floor(p.Length / minimumLength)));
+                for (int i = 1; i <= n; i++) points.Add(p.PointAt(p.Domain.ParameterAt((double)i / n)));
+            }
+            return new PolylineCurve(points);
+        }
+
         /// <summary>The part between t0 and t1 (t0 &lt; t1), with those parameters.</summary>
         public Curve Trim(double t0, double t1)
         {
@@ -311,6 +357,12 @@ namespace Rhino.Geometry
                     }
                 }
                 if (chain.Count == 1) { result.Add(chain[0]); continue; }
+                // Polylines and lines join into one polyline.
+                if (chain.All(c => c is PolylineCurve || c is LineCurve))
+                {
+                    result.Add(new PolylineCurve(chain.SelectMany(c => c.Pieces).Select(p => p.Start).Concat(new[] { chain[chain.Count - 1].PointAtEnd })));
+                    continue;
+                }
                 var pc = new PolyCurve();
                 foreach (var c in chain) pc.Append(c);
                 result.Add(pc);
@@ -344,13 +396,15 @@ namespace Rhino.Geometry
     [Serializable]
     public class PolylineCurve : Curve
     {
+        public PolylineCurve() { }
+
         public PolylineCurve(IEnumerable<Point3d> points)
         {
             var pts = points.ToList();
             for (int i = 0; i + 1 < pts.Count; i++) m_pieces.Add(new CurvePiece(new Line(pts[i], pts[i + 1]), new Interval(i, i + 1)));
         }
 
-        public int PointCount => m_pieces.Count + 1;
+        public int PointCount => m_pieces.Count == 0 ? 0 : m_pieces.Count + 1;
         public Point3d Point(int index) => index < m_pieces.Count ? m_pieces[index].Start : PointAtEnd;
         public Polyline ToPolyline() { TryGetPolyline(out Polyline pl); return pl; }
     }

@@ -12,6 +12,8 @@ namespace Rhino.Geometry
 
     public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
 
+    public enum Continuity { None, C0_continuous, C1_continuous, C2_continuous, G1_continuous, G2_continuous, Gsmooth_continuous }
+
     /// <summary>An ellipse in a plane; here only circles are ellipses (both radii equal).</summary>
     public struct Ellipse
     {

@@ -37,6 +37,8 @@ namespace Rhino.Geometry
 
         public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
 
+        public NurbsCurve ToNurbsCurve() => new PolylineCurve(ToPolyline()).ToNurbsCurve();
+
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
 
         /// <summary>Moves the plane; the intervals keep their sizes under rigid motion.</summary>

@@ -17,7 +17,15 @@ namespace Rhino.Geometry.Collections
         IEnumerator IEnumerable.GetEnumerator() => m_items.GetEnumerator();
     }
 
-    public class BrepFaceList : BrepPartList<BrepFace> { internal BrepFaceList(List<BrepFace> items) : base(items) { } }
+    public class BrepFaceList : BrepPartList<BrepFace>
+    {
+        internal BrepFaceList(List<BrepFace> items) : base(items) { }
+
+        /// <summary>The face as a Brep of its own; the Brep keeps its faces.</summary>
+        public Brep ExtractFace(int faceIndex) => this[faceIndex].DuplicateFace(false);
+    }
+
+    public class BrepSurfaceList : BrepPartList<Surface> { internal BrepSurfaceList(List<Surface> items) : base(items) { } }
     public class BrepEdgeList : BrepPartList<BrepEdge> { internal BrepEdgeList(List<BrepEdge> items) : base(items) { } }
     public class BrepLoopList : BrepPartList<BrepLoop> { internal BrepLoopList(List<BrepLoop> items) : base(items) { } }
     public class BrepTrimList : BrepPartList<BrepTrim> { internal BrepTrimList(List<BrepTrim> items) : base(items) { } }
