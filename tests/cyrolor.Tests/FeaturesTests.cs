@@ -43,6 +43,40 @@ namespace cyrolor.Tests
             return Brep.JoinBreps(new[] { bottom, top, Walls(outline, 20), HoleWall(0, Math.PI), HoleWall(Math.PI, 2 * Math.PI) }, 0.001)[0];
         }
 
+        public static PolylineCurve Polygon(params double[] xyz) =>
+            new PolylineCurve(Enumerable.Range(0, xyz.Length / 3 + 1).Select(i => new Point3d(xyz[3 * (i % (xyz.Length / 3))], xyz[3 * (i % (xyz.Length / 3)) + 1], xyz[3 * (i % (xyz.Length / 3)) + 2])));
+
+        public static Curve HoleRim(double z)
+        {
+            var halves = new[] { HalfCircle(0, Math.PI), HalfCircle(Math.PI, 2 * Math.PI) };
+            foreach (var h in halves) h.Translate(new Vector3d(0, 0, z));
+            return Curve.JoinCurves(halves)[0];
+        }
+
+        /// <summary>
+        /// The plate with its Ø20 through hole at (50,50), a 40×30 pocket 10 deep at (100,30), and
+        /// a step 10 deep along its right end from x = 170.
+        /// </summary>
+        public static Brep SteppedPlate()
+        {
+            var front = Planar(Polygon(0, 0, 0, 200, 0, 0, 200, 0, 10, 170, 0, 10, 170, 0, 20, 0, 0, 20));
+            var back = front.DuplicateBrep();
+            back.Translate(new Vector3d(0, 100, 0));
+            var faces = new[]
+            {
+                Planar(Rect(0, 0, 200, 100, 0), HoleRim(0)),
+                Planar(Rect(0, 0, 170, 100, 20), HoleRim(20), Rect(100, 30, 140, 60, 20)),
+                Planar(Rect(170, 0, 200, 100, 10)),
+                front, back,
+                Planar(Polygon(0, 0, 0, 0, 100, 0, 0, 100, 20, 0, 0, 20)),
+                Planar(Polygon(200, 0, 0, 200, 100, 0, 200, 100, 10, 200, 0, 10)),
+                Planar(Polygon(170, 0, 10, 170, 100, 10, 170, 100, 20, 170, 0, 20)),
+                HoleWall(0, Math.PI), HoleWall(Math.PI, 2 * Math.PI),
+                Planar(Rect(100, 30, 140, 60, 10)), Walls(Rect(100, 30, 140, 60, 10), 10),
+            };
+            return Brep.JoinBreps(faces, 0.001).Single();
+        }
+
         public static Curve HalfCircle(double a0, double a1) => new ArcCurve(new Arc(new Circle(new Point3d(50, 50, 0), 10), new Interval(a0, a1)));
 
         public static Brep HoleWall(double a0, double a1) => Walls(HalfCircle(a0, a1), 20);
@@ -231,6 +265,117 @@ namespace cyrolor.Tests
             var top = ((GH_Circle)builder.TopCircles.get_Branch(new GH_Path(0)).Single()).Value;
             Assert.Equal((15.0, 20.0), (top.Radius, top.Center.Z));
             Assert.Empty(builder.Warnings);
+        }
+    
+        [Fact]
+        public void ExtractBrepFeaturesFindsHolePocketStepAndFaces()
+        {
+            var box = new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10), new Interval(0, 10)).ToBrep();
+            var c = Solve(new ExtractBFeaturesComponent(), new List<Brep> { Parts.SteppedPlate(), null, box });
+            var features = c.Params.Output[1].VolatileData.get_Branch(new GH_Path(0)).Cast<GH_Feature>().Select(g => g.Value).ToList();
+            var contours = features.OfType<FaceContourFeature>().ToList();
+            Assert.Equal(7, contours.Count);
+            Assert.Equal(contours.Count, contours.Select(f => f.BaseFaceIndex).Distinct().Count());
+            int top = contours.Single(f => f.BaseFace.GetBoundingBox(true).Min.Z == 20).BaseFaceIndex;
+
+            var hole = features.OfType<HoleFeature>().Single();
+            Assert.Equal((HoleShape.Circular, 2, top), (hole.HoleShape, hole.AllFaces.Count, hole.ParentFaceIndices.Single()));
+            Assert.Equal((20.0, 0.0), (hole.HoleStartCurve.PointAtStart.Z, hole.HoleEndCurve.PointAtStart.Z));
+
+            var pocket = features.OfType<PocketFeature>().Single();
+            Assert.Equal((PocketShape.Rectangular, PocketType.straight, PocketBaseShape.Flat, top), (pocket.PocketShape, pocket.PocketType, pocket.PocketBaseShape, pocket.ParentFaceIndex));
+            Assert.Equal((5, 10.0), (pocket.AllFaces.Count, pocket.BaseFaces[0].GetBoundingBox(true).Max.Z));
+            Assert.Equal(140, pocket.PocketEdgeLoopCurve.GetLength(), 9);
+
+            var step = features.OfType<StepFeature>().Single();
+            Assert.Equal(10, step.BaseFace.GetBoundingBox(true).Max.Z, 9);
+            Assert.Contains(step.BaseFaceIndex, contours.Select(f => f.BaseFaceIndex));
+            Assert.Contains(top, step.WallAdjacentFaceIndices);
+            // Geometry per feature: {brep;feature}, the contours' faces one each, the others all theirs.
+            int Faces(int output) => c.Params.Output[output].VolatileData.Paths.Where(p => p[0] == 0).Sum(p => c.Params.Output[output].VolatileData.get_Branch(p).Count);
+            Assert.Equal((7, 2, 5, 2), (Faces(2), Faces(3), Faces(4), Faces(6)));
+
+            // A plain box is six faces, nothing else; the null Brep's branch stays empty.
+            var boxFeatures = c.Params.Output[1].VolatileData.get_Branch(new GH_Path(2)).Cast<GH_Feature>().Select(g => g.Value).ToList();
+            Assert.Equal(6, boxFeatures.OfType<FaceContourFeature>().Count());
+            Assert.Equal(6, boxFeatures.Count);
+            Assert.Null(c.Params.Output[1].VolatileData.get_Branch(new GH_Path(1)));
+        }
+
+        [Fact]
+        public void StepExporterListsAndWritesSheetFiles()
+        {
+            var sheets = new GH_Structure<GH_Rectangle>();
+            var drills = new GH_Structure<GH_Point>();
+            var circles = new GH_Structure<GH_Circle>();
+            var walls = new GH_Structure<GH_Brep>();
+            var pads = new GH_Structure<GH_Point>();
+            for (int s = 0; s < 2; s++)
+            {
+                sheets.Append(new GH_Rectangle(new Rectangle3d(new Plane(new Point3d(1000 * s, 0, 0), Vector3d.ZAxis), 800, 600)), new GH_Path(s));
+                walls.Append(new GH_Brep(new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10), new Interval(0, 10)).ToBrep()), new GH_Path(s));
+            }
+            drills.Append(new GH_Point(new Point3d(10, 20, 18)), new GH_Path(0));
+            circles.Append(new GH_Circle(new Circle(new Point3d(50, 50, 18), 6)), new GH_Path(1));
+            for (int i = 0; i < 5; i++) pads.Append(new GH_Point(new Point3d(i * 100, 5, 0)), new GH_Path(1));
+            var dir = TempDir();
+
+            var dry = Solve(new StepExporterComponent(), dir, sheets, walls, null, null, null, null, drills, null, circles, null, pads);
+            Assert.Equal(new[] { "Sheet1: sheet(800.0x600.0) walls(1) drill(1)", "Sheet2: sheet(800.0x600.0) walls(1) topCir(1) pads(5)" }, Out(dry, 1));
+            Assert.Contains(System.IO.Path.Combine(dir, "Sheet2", "pad_positions.csv"), Out(dry, 0));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(dir, "Sheet1")));
+
+            var console = new System.IO.StringWriter();
+            var previous = Console.Out;
+            Console.SetOut(console);
+            try { Solve(new StepExporterComponent(), dir, sheets, walls, null, null, null, null, drills, null, circles, null, pads, "Sheet", true); }
+            finally { Console.SetOut(previous); }
+            string Read(params string[] parts) => System.IO.File.ReadAllText(System.IO.Path.Combine(new[] { dir }.Concat(parts).ToArray()));
+            Assert.Contains("\"origin\": { \"x\": 1000.000, \"y\": 0.000, \"z\": 0.000 }", Read("Sheet2", "sheet.json"));
+            Assert.Contains("{ \"x\": 10.000, \"y\": 20.000, \"z\": 18.000, \"nx\": 0.0000, \"ny\": 0.0000, \"nz\": -1.0000 }", Read("Sheet1", "drill_points.json"));
+            Assert.Contains("\"r\": 6.000", Read("Sheet2", "top_circles.json"));
+            Assert.Equal(new[] { "Sheet,Rail,Pad,X,Y", "2,1,1,0.00,5.00", "2,1,2,100.00,5.00", "2,1,3,200.00,5.00", "2,1,4,300.00,5.00", "2,2,1,400.00,5.00" },
+                Read("Sheet2", "pad_positions.csv").Trim().Split('\n').Select(l => l.Trim()));
+            Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(dir, "Sheet1", "output")));
+            // STEP export needs Rhino: the .stp files are not written, and the stand-in says so.
+            Assert.False(System.IO.File.Exists(System.IO.Path.Combine(dir, "Sheet1", "walls.stp")));
+            Assert.Contains("walls.stp was not written", console.ToString());
+        }
+    
+        [Fact]
+        public void EngineFindsAnIslandBossAndABlindHole()
+        {
+            // A 100×100×20 block: a 60×60 pocket 10 deep holding a 20×20 boss 5 high, and a Ø8 hole 8 deep.
+            Curve[] Halves(double z) => new[] { 0.0, Math.PI }.Select(a => (Curve)new ArcCurve(new Arc(new Circle(new Point3d(10, 50, z), 4), new Interval(a, a + Math.PI)))).ToArray();
+            var faces = new List<Brep>
+            {
+                Parts.Planar(Parts.Rect(0, 0, 100, 100, 0)),
+                Parts.Planar(Parts.Rect(0, 0, 100, 100, 20), Parts.Rect(20, 20, 80, 80, 20), Curve.JoinCurves(Halves(20))[0]),
+                Parts.Walls(Parts.Rect(0, 0, 100, 100, 0), 20),
+                Parts.Walls(Parts.Rect(20, 20, 80, 80, 10), 10),
+                Parts.Planar(Parts.Rect(20, 20, 80, 80, 10), Parts.Rect(40, 40, 60, 60, 10)),
+                Parts.Walls(Parts.Rect(40, 40, 60, 60, 10), 5),
+                Parts.Planar(Parts.Rect(40, 40, 60, 60, 15)),
+                Parts.Planar(Curve.JoinCurves(Halves(12))[0]),
+            };
+            faces.AddRange(Halves(12).Select(h => Parts.Walls(h, 8)));
+            var block = Brep.JoinBreps(faces, 0.001).Single();
+            Assert.True(block.IsSolid);
+            var engine = new FeatureEngine.FeatureEngine(block, null);
+            engine.ExtractFeatures();
+
+            var pocket = engine.ExtractedFeatures.OfType<PocketFeature>().Single();
+            Assert.True(pocket.HasIsland);
+            var boss = engine.ExtractedFeatures.OfType<BossFeature>().Single();
+            Assert.Equal((pocket.BaseFacesIndices.Single(), BossShape.Polygonal, BossType.straight), (boss.BaseFaceIndex, boss.BossShape, boss.BossType));
+            Assert.Equal((4, 15.0, 80.0), (boss.WallFacesIndices.Count, boss.TopFaces.Single().GetBoundingBox(true).Min.Z, boss.BossBaseCurve.GetLength()));
+
+            var hole = engine.ExtractedFeatures.OfType<HoleFeature>().Single();
+            Assert.NotNull(hole.BaseFace);
+            Assert.Equal((20.0, 12.0, false), (hole.HoleStartCurve.PointAtStart.Z, hole.HoleEndCurve.PointAtStart.Z, hole.FaceAccessVectors.Single().isBidirectional));
+            // The top, the bottom and the four sides; the hole's floor belongs to the hole.
+            Assert.Equal(6, engine.ExtractedFeatures.OfType<FaceContourFeature>().Count());
+            Assert.Empty(engine.ExtractedFeatures.OfType<StepFeature>());
         }
     }
 }

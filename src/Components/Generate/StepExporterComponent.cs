@@ -12,6 +12,8 @@ using Rhino.Geometry;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Writes per-sheet geometry to per-sheet directories using the filename convention
     /// that iso_generator v5/v6 reads (walls.stp, cut_lines.stp, routes.stp, pocket.stp,

@@ -79,10 +79,11 @@ namespace Grasshopper.Kernel
         {
             var tree = m_owner.Params.Input[index].VolatileData;
             if (tree.PathCount == 0) return false;
+            // An empty item stays in the list as a null (default) entry.
             foreach (var item in tree.get_Branch(tree.Paths[0]))
             {
                 T value = default(T);
-                if (Cast((IGH_Goo)item, ref value)) list.Add(value);
+                if (item == null || Cast((IGH_Goo)item, ref value)) list.Add(value);
             }
             return list.Count > 0;
         }

@@ -169,6 +169,8 @@ namespace Rhino.Geometry
 
         internal IEnumerable<BrepTrim> TrimsOf(BrepEdge edge) => m_faces.SelectMany(f => f.m_loops).SelectMany(l => l.m_trims).Where(t => t.Edge == edge);
 
+        public bool IsValid => m_faces.Count > 0;
+
         /// <summary>True when every edge joins two faces.</summary>
         public bool IsSolid => m_edges.Count > 0 && m_edges.All(e => TrimsOf(e).Count() == 2);
 
