@@ -4,7 +4,9 @@ using System.Linq;
 using cyrolor.Components.Generate;
 using cyrolor.Components.Path;
 using cyrolor.Components.Utility;
+using cyrolor.Components.Analyze;
 using cyrolor.DataModels;
+using cyrolor.FeatureEngine;
 using cyrolor.Utilities;
 using cyrolor.ToolDataModels;
 using cyrolor.Types;
@@ -183,6 +185,90 @@ namespace cyrolor.Tests
             Assert.Equal(("em12", 1, 0), (set.ToolList.Single().ToolId, set.CutTools.DataCount, set.DrillTools.DataCount));
             Assert.Equal(2, Messages(c, GH_RuntimeMessageLevel.Remark).Count);
             Assert.Contains("CutTools  (CT): 1 tool(s) over 1 branch(es)", Out<string>(c, 1));
+        }
+
+        /// <summary>What Extract Brep Features finds on the plate with a hole, a pocket and a step.</summary>
+        private static List<IFeatureBase> PlateFeatures() =>
+            Out(Solve(new ExtractBFeaturesComponent(), new List<Brep> { Parts.SteppedPlate() }), 1).Cast<IFeatureBase>().ToList();
+
+        [Fact]
+        public void BiesseToolPathTurnsFeaturesIntoOpsAtTheSheetCorner()
+        {
+            var tools = new List<ToolDefinition> { Saw, Endmill, Drill };
+            var sheet = new Rectangle3d(new Plane(new Point3d(-10, -10, 0), Vector3d.ZAxis), 310, 210);
+            var ops = Ops<FabOperation>(Solve(new FabToolPathComponent(), PlateFeatures(), tools, 20.0, null, sheet));
+            Assert.Equal(new[] { "op_000_pocket_0_0", "op_001_hole_0_0", "op_002_step_2_0" }, ops.Take(3).Select(o => o.OperationId));
+            Assert.All(ops.Skip(3), o => Assert.StartsWith($"op_00{ops.IndexOf(o)}_contour_", o.OperationId));
+            var pocket = (SurfaceOp)ops[0];
+            Assert.Equal(("em12", new Point3d(130, 55, 10)), (pocket.Tool.ToolId, pocket.SourceSurface.GetBoundingBox(true).Center));
+            var hole = (RouteOp)ops[1];
+            Assert.Equal(new Point3d(60, 60, 20), hole.SourceCurve.GetBoundingBox(true).Center);
+            Assert.Equal(0, hole.DepthPasses.Last());
+            var saws = ops.OfType<SawOp>().ToList();
+            Assert.Equal(4, saws.Count);
+            Assert.Contains(saws, s => s.CutLine.From == new Point3d(180, 10, 20) && s.CutLine.To == new Point3d(10, 10, 20) && s.BAngle == 90);
+
+            var c = Solve(new FabToolPathComponent(), PlateFeatures(), new List<ToolDefinition> { Drill }, 20.0);
+            Assert.Empty(Out(c, 0));
+            Assert.Contains("Hole 0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void CreateBiesseOperationsSortsOpsFromTheStockBox()
+        {
+            var drill20 = Tool("d20", ToolType.Drill, 20, 5, "D20");
+            var stock = new Box(Plane.WorldXY, new Interval(0, 200), new Interval(0, 100), new Interval(0, 20)).ToBrep();
+            var c = Solve(new BiesseAutoPathComponent(), PlateFeatures(), new List<ToolDefinition> { Saw, Endmill, drill20 }, stock);
+            var ops = Ops<FabOperation>(c);
+            Assert.Equal("Saw Saw Saw Saw Drill Surface Surface", string.Join(" ", ops.Select(o => o.OperationType)));
+            Assert.Equal(new Point3d(50, 50, 20), ((DrillOp)ops[4]).Position);
+            Assert.Equal("Material(200.0x100.0x20.0mm, PUOS=5)", Out<object>(c, 1).ToString());
+            Assert.Equal("D20 (Drill d=20.0)", Out(c, 2)[4]);
+        }
+
+        [Fact]
+        public void NestingBatchWritesOneProgramPerSheetWithStopsBetweenGroups()
+        {
+            var geo = new GeometrySet { HasGroups = true };
+            geo.Sheets.Append(new GH_Rectangle(Sheet), new GH_Path(0));
+            geo.Sheets.Append(new GH_Rectangle(new Rectangle3d(new Plane(new Point3d(1000, 0, 0), Vector3d.ZAxis), 800, 600)), new GH_Path(1));
+            geo.CutLines.Append(new GH_Curve(new LineCurve(new Point3d(200, 100, 18), new Point3d(600, 100, 18))), new GH_Path(0, 0));
+            geo.TopCircles.Append(new GH_Circle(new Circle(new Point3d(300, 300, 18), 20)), new GH_Path(0, 1));
+            geo.DrillPoints.Append(new GH_Point(new Point3d(400, 300, 18)), new GH_Path(0, 2));
+            geo.RouteCurves.Append(new GH_Curve(Parts.Rect(1100, 100, 1300, 200, 18)), new GH_Path(1));
+            geo.PadPositions.Append(new GH_Point(new Point3d(150, 90, 0)), new GH_Path(0));
+            var config = new NestConfig { Thickness = 18, Directory = TempDir(), Prefix = "nest" };
+            var tools = new ToolSet { ToolList = { Saw, Endmill } };
+
+            var c = Solve(new BiesseBatchWriterComponent(), geo, tools, config, true);
+            var isos = Out(c, 0).Cast<string>().ToList();
+            Assert.Equal(2, isos.Count);
+            var sheet0 = c.Params.Output[2].VolatileData.get_Branch(new GH_Path(0)).Cast<GH_FabOperation>().Select(g => g.Value).ToList();
+            Assert.Equal(2, sheet0.Count(o => o is StopOp));
+            Assert.Contains("M211", isos[0]);
+            Assert.Equal(new[] { Path.Combine(config.Directory, "nest_001.iso"), Path.Combine(config.Directory, "nest_002.iso") }, Out(c, 1));
+            Assert.Equal(isos[1], File.ReadAllText(Path.Combine(config.Directory, "nest_002.iso")));
+            Assert.Contains("1,nest_001.iso,1,1,50.00,40.00", File.ReadAllText(Out<string>(c, 5)));
+            Assert.Equal("No Drill for DrillPoint[0] at {0}", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
+        }
+
+        [Fact]
+        public void LegacyNestingBatchTakesFlatInputs()
+        {
+            var sheets = new GH_Structure<GH_Rectangle>();
+            sheets.Append(new GH_Rectangle(Sheet), new GH_Path(0));
+            var cuts = new GH_Structure<GH_Line>();
+            cuts.Append(new GH_Line(new Line(new Point3d(200, 100, 18), new Point3d(600, 100, 18))), new GH_Path(0));
+            var drills = new GH_Structure<GH_Point>();
+            drills.Append(new GH_Point(new Point3d(400, 300, 18)), new GH_Path(0));
+#pragma warning disable CS0618
+            var c = Solve(new BiesseBatchWriterLegacyComponent(), sheets, cuts, null, null, null, drills, null,
+                new List<ToolDefinition> { Saw, Drill }, new MachineProfile(), null, 18.0);
+#pragma warning restore CS0618
+            var iso = Out<string>(c, 0);
+            Assert.Contains("QX=50.000 QY=100.0 QZ=-209.0", iso);
+            Assert.Contains("X=400.000 Y=300.000 Z=-13.080", iso);
+            Assert.Equal("Sheet {0}: 2 ops (Saw:1, Drill:1)", Out<string>(c, 3));
         }
     }
 }

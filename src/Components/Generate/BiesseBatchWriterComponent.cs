@@ -17,6 +17,8 @@ using cyrolor.Writers;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     public class BiesseBatchWriterComponent : GH_Component
     {
         public BiesseBatchWriterComponent()

@@ -13,6 +13,8 @@ using cyrolor.Utilities;
 
 namespace cyrolor.Components.Generate
 {
+    using Path = System.IO.Path;
+
     /// <summary>
     /// Unified batch ISO writer: accepts per-sheet geometry trees + shared tool definitions.
     /// Uses standard FabOperationSorter + BiesseISOWriter pipeline.

@@ -40,6 +40,8 @@ namespace Rhino.Geometry
         public Point3d ClosestPoint(Point3d testPoint) =>
             ClosestParameter(testPoint, out double t) ? PointAt(t) : Point3d.Unset;
 
+        public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
+
         public bool Transform(Transform xform)
         {
             var p = Plane;
