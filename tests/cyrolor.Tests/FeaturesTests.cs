@@ -80,6 +80,25 @@ namespace cyrolor.Tests
         public static Curve HalfCircle(double a0, double a1) => new ArcCurve(new Arc(new Circle(new Point3d(50, 50, 0), 10), new Interval(a0, a1)));
 
         public static Brep HoleWall(double a0, double a1) => Walls(HalfCircle(a0, a1), 20);
+
+        /// <summary>A 100×100×20 block: a 60×60 pocket 10 deep holding a 20×20 boss 5 high, and a Ø8 hole 8 deep at (10,50).</summary>
+        public static Brep IslandBlock()
+        {
+            Curve[] Halves(double z) => new[] { 0.0, Math.PI }.Select(a => (Curve)new ArcCurve(new Arc(new Circle(new Point3d(10, 50, z), 4), new Interval(a, a + Math.PI)))).ToArray();
+            var faces = new List<Brep>
+            {
+                Planar(Rect(0, 0, 100, 100, 0)),
+                Planar(Rect(0, 0, 100, 100, 20), Rect(20, 20, 80, 80, 20), Curve.JoinCurves(Halves(20))[0]),
+                Walls(Rect(0, 0, 100, 100, 0), 20),
+                Walls(Rect(20, 20, 80, 80, 10), 10),
+                Planar(Rect(20, 20, 80, 80, 10), Rect(40, 40, 60, 60, 10)),
+                Walls(Rect(40, 40, 60, 60, 10), 5),
+                Planar(Rect(40, 40, 60, 60, 15)),
+                Planar(Curve.JoinCurves(Halves(12))[0]),
+            };
+            faces.AddRange(Halves(12).Select(h => Walls(h, 8)));
+            return Brep.JoinBreps(faces, 0.001).Single();
+        }
     }
 
     /// <summary>The feature and geometry-set components, each solved as Grasshopper solves it.</summary>
@@ -345,21 +364,7 @@ namespace cyrolor.Tests
         [Fact]
         public void EngineFindsAnIslandBossAndABlindHole()
         {
-            // A 100×100×20 block: a 60×60 pocket 10 deep holding a 20×20 boss 5 high, and a Ø8 hole 8 deep.
-            Curve[] Halves(double z) => new[] { 0.0, Math.PI }.Select(a => (Curve)new ArcCurve(new Arc(new Circle(new Point3d(10, 50, z), 4), new Interval(a, a + Math.PI)))).ToArray();
-            var faces = new List<Brep>
-            {
-                Parts.Planar(Parts.Rect(0, 0, 100, 100, 0)),
-                Parts.Planar(Parts.Rect(0, 0, 100, 100, 20), Parts.Rect(20, 20, 80, 80, 20), Curve.JoinCurves(Halves(20))[0]),
-                Parts.Walls(Parts.Rect(0, 0, 100, 100, 0), 20),
-                Parts.Walls(Parts.Rect(20, 20, 80, 80, 10), 10),
-                Parts.Planar(Parts.Rect(20, 20, 80, 80, 10), Parts.Rect(40, 40, 60, 60, 10)),
-                Parts.Walls(Parts.Rect(40, 40, 60, 60, 10), 5),
-                Parts.Planar(Parts.Rect(40, 40, 60, 60, 15)),
-                Parts.Planar(Curve.JoinCurves(Halves(12))[0]),
-            };
-            faces.AddRange(Halves(12).Select(h => Parts.Walls(h, 8)));
-            var block = Brep.JoinBreps(faces, 0.001).Single();
+            var block = Parts.IslandBlock();
             Assert.True(block.IsSolid);
             var engine = new FeatureEngine.FeatureEngine(block, null);
             engine.ExtractFeatures();

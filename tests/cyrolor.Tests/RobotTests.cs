@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using cyrolor.AllConfig;
+using cyrolor.Components.Analyze;
 using cyrolor.Components.Generate;
+using cyrolor.Components.Path;
 using cyrolor.Components.Utility;
 using cyrolor.DataModels;
 using cyrolor.ToolDataModels;
@@ -331,6 +334,66 @@ namespace cyrolor.Tests
             Assert.StartsWith("Failed to load robot 'KR6'", Messages(c, GH_RuntimeMessageLevel.Error).Single());
             c = Solve(new PTPRobotComponent(), planes.Take(1).ToList());
             Assert.Equal("At least 2 planes are required.", Messages(c, GH_RuntimeMessageLevel.Error).Single());
+        }
+
+        [Fact]
+        public void PlaneListMakesEachFeaturesToolPathWithApproachAndToolChange()
+        {
+            var part = Parts.SteppedPlate();
+            var features = new GH_Structure<GH_Feature>();
+            foreach (var f in Out(Solve(new ExtractBFeaturesComponent(), new List<Brep> { part }), 1))
+                features.Append(new GH_Feature((FeatureEngine.IFeatureBase)f), new GH_Path(0));
+            var router = Tool("r12", ToolType.Router, 12, 5);
+            var drill = Tool("d20", ToolType.Drill, 20, 5);
+            var change = new List<ToolPathPlaneModel> { new ToolPathPlaneModel(new Plane(new Point3d(-500, 0, 800), Vector3d.ZAxis), ToolPathType.ToolChange, "r12") };
+            var home = new Point3d(100, 50, 500);
+            var c = Solve(new PlaneListComponent(), features, new List<ToolDefinition> { router, drill }, new List<Brep> { part }, home, new PathConfig { PlaneInterval = 20 }, change);
+
+            var ids = c.Params.Output[4].VolatileData;
+            Assert.Equal(new[] { "r12", "r12", "d20", "NONE (Move)" }, ids.AllData(true).Select(g => g.ToString()));
+            var planes = c.Params.Output[1].VolatileData;
+            var pocket = planes.get_Branch(ids.Paths[0]).Cast<GH_ToolPathPlane>().Select(g => g.Value).ToList();
+            Assert.Equal(11, pocket.TakeWhile(m => m.ToolPathType == ToolPathType.ToolChange).Count());
+            Assert.Equal(new Point3d(-500, 0, 800), pocket[5].ToolPathPlane.Origin);
+            Assert.Equal((ToolPathType.PTP, 120.0), (pocket[11].ToolPathType, pocket[11].ToolPathPlane.OriginZ));
+            Assert.Equal(new[] { 15.0, 10.0 }, pocket.Skip(12).Where(m => m.ToolPathPlane.OriginZ < 20).Select(m => m.ToolPathPlane.OriginZ).Distinct());
+            var hole = planes.get_Branch(ids.Paths[2]).Cast<GH_ToolPathPlane>().Select(g => g.Value.ToolPathPlane.Origin).ToList();
+            Assert.Contains(new Point3d(50, 50, -2), hole);
+            Assert.NotEmpty(c.Params.Output[3].VolatileData.get_Branch(ids.Paths[1]));
+
+            c = Solve(new PlaneListComponent(), features, null, new List<Brep> { part }, home);
+            Assert.Contains("Hole 0: no tools", Out(c, 0));
+            Assert.Equal("No tools provided", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
+        }
+
+        [Fact]
+        public void PlaneListSawsFacesAndClearsRoundAnIsland()
+        {
+            var features = new GH_Structure<GH_Feature>();
+            foreach (var f in Out(Solve(new ExtractBFeaturesComponent(), new List<Brep> { Parts.IslandBlock() }), 1))
+                features.Append(new GH_Feature((FeatureEngine.IFeatureBase)f), new GH_Path(0));
+            var saw = Tool("saw", ToolType.Saw, 300, 5);
+            saw.Defaults.Overrun = 50;
+            var tools = new List<ToolDefinition> { Tool("r6", ToolType.Router, 6, 5), saw, Tool("d8", ToolType.Drill, 8, 5) };
+            var stock = new Box(Plane.WorldXY, new Interval(0, 100), new Interval(0, 100), new Interval(0, 20)).ToBrep();
+            var c = Solve(new PlaneListComponent(), features, tools, new List<Brep> { stock }, new Point3d(50, 50, 500));
+
+            var ids = c.Params.Output[4].VolatileData;
+            Assert.Equal(new[] { "saw", "saw", "saw", "saw", "saw", "r6", "r6", "d8", "NONE (Move)" }, ids.AllData(true).Select(g => g.ToString()));
+            List<Point3d> Cuts(int i) => c.Params.Output[1].VolatileData.get_Branch(ids.Paths[i]).Cast<GH_ToolPathPlane>()
+                .Where(g => g.Value.ToolPathType == ToolPathType.LineCut && g.Value.ToolPathPlane.OriginZ <= 20).Select(g => g.Value.ToolPathPlane.Origin).ToList();
+            // The front face is sawn along its top edge and back along its bottom edge, 50 past each end.
+            Assert.Contains(Enumerable.Range(0, 5).Select(Cuts), p => p.Take(6).SequenceEqual(new[] { new Point3d(-50, 0, 20), new Point3d(150, 0, 20), new Point3d(150, 0, 20), new Point3d(150, 0, 0), new Point3d(150, 0, 0), new Point3d(-50, 0, 0) }));
+            // The pocket's loops stay a tool radius off the island and its walls; the boss's begin a radius out.
+            double FromCentre(Point3d p) => Math.Max(Math.Abs(p.X - 50), Math.Abs(p.Y - 50));
+            var pocket = Cuts(5);
+            Assert.Equal((26.99, 14.99), (Math.Round(pocket.Max(FromCentre), 6), Math.Round(pocket.Min(FromCentre), 6)));
+            Assert.Equal(new[] { 15.0, 10.0 }, pocket.Select(p => p.Z).Distinct());
+            var boss = Cuts(6);
+            Assert.Equal(13.01, Math.Round(boss.Min(FromCentre), 6));
+            Assert.Equal(new[] { 15.0, 10.0 }, boss.Select(p => p.Z).Distinct());
+            // The blind hole is drilled to its floor and no further.
+            Assert.Equal(new[] { new Point3d(10, 50, 20), new Point3d(10, 50, 12), new Point3d(10, 50, 12), new Point3d(10, 50, 20) }, Cuts(7));
         }
     }
 }

@@ -212,6 +212,49 @@ namespace Rhino.Geometry
             foreach (var f in m_faces) box.Union(f.GetBoundingBox(accurate));
             return box;
         }
+
+        /// <summary>
+        /// The nearest point on the faces: a face's own nearest point where it lies on the trimmed
+        /// face, else the nearest point of an edge. maximumDistance 0 means no limit.
+        /// </summary>
+        public bool ClosestPoint(Point3d testPoint, out Point3d closestPoint, out ComponentIndex ci, out double s, out double t, double maximumDistance, out Vector3d normal)
+        {
+            closestPoint = Point3d.Unset; ci = new ComponentIndex(); s = t = 0; normal = Vector3d.Unset;
+            double best = double.MaxValue;
+            foreach (var face in m_faces)
+            {
+                face.ClosestPoint(testPoint, out double u, out double v);
+                var p = face.PointAt(u, v);
+                bool onFace = !face.TryGetPlane(out Plane plane) || face.RegionContains(p, plane, m_tolerance);
+                if (onFace && p.DistanceTo(testPoint) < best)
+                {
+                    best = p.DistanceTo(testPoint); closestPoint = p; ci = new ComponentIndex(ComponentIndexType.BrepFace, face.FaceIndex);
+                    s = u; t = v; normal = face.NormalAt(u, v);
+                }
+            }
+            foreach (var edge in m_edges)
+            {
+                edge.ClosestPoint(testPoint, out double te);
+                var p = edge.PointAt(te);
+                if (p.DistanceTo(testPoint) >= best) continue;
+                best = p.DistanceTo(testPoint); closestPoint = p; ci = new ComponentIndex(ComponentIndexType.BrepEdge, edge.EdgeIndex);
+                var face = m_faces[edge.AdjacentFaces()[0]];
+                face.ClosestPoint(p, out s, out t);
+                normal = face.NormalAt(s, t);
+            }
+            return best < double.MaxValue && (maximumDistance <= 0 || best <= maximumDistance);
+        }
+    }
+
+    public enum ComponentIndexType { InvalidType, BrepEdge, BrepFace }
+
+    /// <summary>Which part of a Brep: its type and index.</summary>
+    public struct ComponentIndex
+    {
+        public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
+
+        public ComponentIndexType ComponentIndexType { get; }
+        public int Index { get; }
     }
 
     /// <summary>A face of a Brep: a surface, its orientation in the solid and its boundary loops.</summary>

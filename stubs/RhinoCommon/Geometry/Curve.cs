@@ -298,6 +298,23 @@ namespace Rhino.Geometry
             return pc;
         }
 
+        /// <summary>Moves the start of a closed curve to t; the parameters run on past the old end.</summary>
+        public virtual bool ChangeClosedCurveSeam(double t)
+        {
+            var d = Domain;
+            if (!IsClosed || t < d.T0 || t > d.T1) return false;
+            if (t > d.T0 && t < d.T1) m_pieces = Reseamed(Pieces, t, d);
+            return true;
+        }
+
+        /// <summary>The pieces from t to the end, then those from the start to t, moved past the end.</summary>
+        internal static List<CurvePiece> Reseamed(List<CurvePiece> pieces, double t, Interval d)
+        {
+            var after = pieces.Where(p => p.Domain.T1 > t).Select(p => p.Sub(Math.Max(t, p.Domain.T0), p.Domain.T1));
+            var before = pieces.Where(p => p.Domain.T0 < t).Select(p => p.Sub(p.Domain.T0, Math.Min(t, p.Domain.T1))).ToList();
+            return after.Concat(Remap(before, d, new Interval(d.T1, d.T1 + d.Length))).Where(p => p.Domain.Length > 0).ToList();
+        }
+
         public Curve[] Split(double t) => Split(new[] { t });
 
         /// <summary>The pieces between the (sorted) parameters; a closed curve is cut at them only.</summary>
@@ -474,6 +491,14 @@ namespace Rhino.Geometry
         }
 
         public override bool Transform(Transform xform) => m_segments.All(s => s.Transform(xform));
+
+        public override bool ChangeClosedCurveSeam(double t)
+        {
+            var d = Domain;
+            if (!IsClosed || t < d.T0 || t > d.T1) return false;
+            if (t > d.T0 && t < d.T1) m_segments = Reseamed(Pieces, t, d).Select(p => p.ToCurve()).ToList();
+            return true;
+        }
 
         public override bool Reverse()
         {

@@ -12,6 +12,8 @@ namespace Rhino.Geometry
 
     public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
 
+    public enum RegionContainment { Disjoint, MutualIntersection, AInsideB, BInsideA }
+
     public enum Continuity { None, C0_continuous, C1_continuous, C2_continuous, G1_continuous, G2_continuous, Gsmooth_continuous }
 
     /// <summary>An ellipse in a plane; here only circles are ellipses (both radii equal).</summary>
@@ -131,6 +133,48 @@ namespace Rhino.Geometry
             result.Transform(Geometry.Transform.PlaneToPlane(Plane.WorldXY, plane));
             return new[] { result };
         }
+
+        /// <summary>
+        /// The curve flattened onto the plane. A line stays a line (a point when it stands upright,
+        /// dropped); an arc stays an arc when its plane is parallel, and otherwise would be an
+        /// ellipse, which these curves cannot hold: no result then.
+        /// </summary>
+        public static Curve ProjectToPlane(Curve curve, Plane plane)
+        {
+            var pieces = new List<CurvePiece>();
+            foreach (var p in curve.Pieces)
+            {
+                if (!p.IsArc)
+                {
+                    var line = new Line(plane.ClosestPoint(p.Line.From), plane.ClosestPoint(p.Line.To));
+                    if (line.Length > RhinoMath.ZeroTolerance) pieces.Add(new CurvePiece(line, p.Domain));
+                    continue;
+                }
+                if (Math.Abs(Math.Abs(p.Arc.Normal * plane.ZAxis) - 1) > RhinoMath.ZeroTolerance) return null;
+                var arcPlane = p.Arc.Plane;
+                arcPlane.Origin = plane.ClosestPoint(arcPlane.Origin);
+                pieces.Add(new CurvePiece(new Arc(new Circle(arcPlane, p.Arc.Radius), p.Arc.AngleDomain), p.Domain));
+            }
+            return pieces.Count == 0 ? null : new NurbsCurve(pieces);
+        }
+
+        /// <summary>How two closed curves in a plane lie: crossing, one inside the other, or apart.</summary>
+        public static RegionContainment PlanarClosedCurveRelationship(Curve curveA, Curve curveB, Plane testPlane, double tolerance)
+        {
+            if (Intersect.Intersection.CurveCurve(curveA, curveB, tolerance, tolerance).Count > 0) return RegionContainment.MutualIntersection;
+            if (curveB.Contains(curveA.PointAtStart, testPlane, tolerance) == PointContainment.Inside) return RegionContainment.AInsideB;
+            if (curveA.Contains(curveB.PointAtStart, testPlane, tolerance) == PointContainment.Inside) return RegionContainment.BInsideA;
+            return RegionContainment.Disjoint;
+        }
+
+        /// <summary>Region booleans need a CAD kernel's curve clipping: no result here.</summary>
+        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) => new Curve[0];
+
+        /// <summary>Region booleans need a CAD kernel's curve clipping: no result here.</summary>
+        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance) => new Curve[0];
+
+        /// <summary>Region booleans need a CAD kernel's curve clipping: no result here.</summary>
+        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors, double tolerance) => new Curve[0];
 
         /// <summary>Where the lines or circles carrying two moved pieces cross, in the plane z = 0.</summary>
         private static IEnumerable<Point3d> Meet((bool Arc, Point3d A, Point3d B, Point3d C, double R, bool Ccw) a,

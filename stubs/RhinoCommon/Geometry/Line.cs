@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon's Rhino.Geometry.Line and Polyline: plain value math.
+// Stand-in for RhinoCommon's Rhino.Geometry.Line, Ray3d and Polyline: plain value math.
 using System;
 using System.Collections.Generic;
 
@@ -87,5 +87,14 @@ namespace Rhino.Geometry
             for (int i = 0; i < segments.Length; i++) segments[i] = SegmentAt(i);
             return segments;
         }
+    }
+
+    /// <summary>A half line from Position along Direction.</summary>
+    public struct Ray3d
+    {
+        public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
+
+        public Point3d Position { get; }
+        public Vector3d Direction { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon's Rhino.Geometry.Point3d and Vector3d: plain vector math.
+// Stand-in for RhinoCommon's Rhino.Geometry.Point3d and Vector3d, and Rhino.Collections.Point3dList: plain vector math.
 using System;
 using System.Globalization;
 
@@ -160,4 +160,10 @@ namespace Rhino.Geometry
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
+}
+
+namespace Rhino.Collections
+{
+    /// <summary>A list of points (StepToolPathGenerator imports this namespace).</summary>
+    public class Point3dList : System.Collections.Generic.List<Rhino.Geometry.Point3d> { }
 }

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's Rhino.Geometry.Intersect: intersections of the stand-in's line and
-// arc curves with planar faces. Free-form surfaces need a CAD kernel: they give no result here.
+// arc curves, and of rays, with planar faces. Free-form and curved surfaces need a CAD kernel: they
+// give no result here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -82,6 +83,60 @@ namespace Rhino.Geometry.Intersect
                         if (!events.Any(e => Math.Abs(e.ParameterA - ta) < 1e-9))
                             events.Add(new IntersectionEvent { ParameterA = ta, PointA = a.PointAt(ta) });
             return new CurveIntersections(events.OrderBy(e => e.ParameterA).ToList());
+        }
+
+        /// <summary>A curve against a Brep's planar faces, as CurveSurface; curved faces give no result.</summary>
+        public static bool CurveBrep(Curve curve, Brep brep, double tolerance, out Curve[] overlapCurves, out Point3d[] intersectionPoints)
+        {
+            var overlaps = new List<Curve>();
+            var points = new List<Point3d>();
+            foreach (var face in brep.m_faces)
+            {
+                var events = CurveSurface(curve, face, tolerance, tolerance);
+                if (events == null) continue;
+                foreach (var e in events)
+                {
+                    if (e.IsOverlap) overlaps.Add(curve.Trim(e.OverlapA));
+                    else if (!points.Any(p => p.DistanceTo(e.PointA) <= tolerance)) points.Add(e.PointA);
+                }
+            }
+            overlapCurves = overlaps.Where(c => c != null).ToArray();
+            intersectionPoints = points.ToArray();
+            return true;
+        }
+
+        /// <summary>
+        /// Where a ray meets the Breps' planar faces, reflected at each hit, up to maxReflections
+        /// points. A hit at the ray's start does not count; curved faces need a CAD kernel and are
+        /// passed through.
+        /// </summary>
+        public static Point3d[] RayShoot(Ray3d ray, IEnumerable<GeometryBase> geometry, int maxReflections)
+        {
+            var faces = geometry.OfType<Brep>().SelectMany(b => b.m_faces).ToList();
+            var hits = new List<Point3d>();
+            var from = ray.Position;
+            var dir = ray.Direction;
+            dir.Unitize();
+            for (int k = 0; k < maxReflections; k++)
+            {
+                double nearest = double.MaxValue;
+                var normal = Vector3d.Unset;
+                foreach (var face in faces)
+                {
+                    if (!face.TryGetPlane(out Plane plane)) continue;
+                    double along = dir * plane.ZAxis;
+                    if (Math.Abs(along) < 1e-12) continue;
+                    double t = (plane.Origin - from) * plane.ZAxis / along;
+                    if (t <= 1e-6 || t >= nearest || !face.RegionContains(from + dir * t, plane, 1e-9)) continue;
+                    nearest = t;
+                    normal = plane.ZAxis;
+                }
+                if (nearest == double.MaxValue) break;
+                from += dir * nearest;
+                hits.Add(from);
+                dir -= 2 * (dir * normal) * normal;
+            }
+            return hits.ToArray();
         }
 
         /// <summary>Intersection of two solids' surfaces needs a CAD kernel: no result here.</summary>
