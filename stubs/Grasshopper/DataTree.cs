@@ -20,7 +20,6 @@ namespace Grasshopper
         private readonly SortedList<GH_Path, List<T>> m_data = new SortedList<GH_Path, List<T>>();
 
         public IList<GH_Path> Paths => m_data.Keys.ToList();
-        public int BranchCount => m_data.Count;
         public int DataCount => m_data.Values.Sum(b => b.Count);
 
         public bool PathExists(GH_Path path) => m_data.ContainsKey(path);

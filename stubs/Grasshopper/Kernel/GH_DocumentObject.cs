@@ -103,10 +103,6 @@ namespace Grasshopper.Kernel
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) =>
             m_messages.Where(m => m.Key == level).Select(m => m.Value).ToList();
 
-        /// <summary>The most severe level among the current messages.</summary>
-        public GH_RuntimeMessageLevel RuntimeMessageLevel =>
-            m_messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : m_messages.Max(m => m.Key);
-
         public void ClearRuntimeMessages() => m_messages.Clear();
     }
 

@@ -305,7 +305,7 @@ namespace Rhino.Geometry
 
         public Surface UnderlyingSurface() => m_surface;
 
-        public SurfaceCurvature CurvatureAt(double u, double v) => m_surface.CurvatureAt(u, v);
+        public override SurfaceCurvature CurvatureAt(double u, double v) => m_surface.CurvatureAt(u, v);
 
         public override Brep ToBrep() => DuplicateFace(false);
 

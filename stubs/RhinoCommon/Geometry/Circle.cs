@@ -17,7 +17,6 @@ namespace Rhino.Geometry
         public Point3d Center { get => Plane.Origin; set { var p = Plane; p.Origin = value; Plane = p; } }
         public Vector3d Normal => Plane.ZAxis;
         public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
 
         /// <summary>The point at angle t (radians) from the plane's X axis.</summary>
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
@@ -98,9 +97,7 @@ namespace Rhino.Geometry
         public double Diameter => 2 * Radius;
         public double Angle => AngleDomain.Length;
         public double Length => Radius * Angle;
-        public bool IsCircle => Math.Abs(Angle - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public Point3d StartPoint => new Circle(Plane, Radius).PointAt(AngleDomain.T0);
-        public Point3d MidPoint => new Circle(Plane, Radius).PointAt(AngleDomain.Mid);
         public Point3d EndPoint => new Circle(Plane, Radius).PointAt(AngleDomain.T1);
 
         public bool Transform(Transform xform)

@@ -80,13 +80,6 @@ namespace Rhino.Geometry
         }
 
         public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-
-        public Line[] GetSegments()
-        {
-            var segments = new Line[SegmentCount];
-            for (int i = 0; i < segments.Length; i++) segments[i] = SegmentAt(i);
-            return segments;
-        }
     }
 
     /// <summary>A half line from Position along Direction.</summary>

@@ -76,7 +76,6 @@ namespace Rhino.Geometry
 
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
 
         /// <summary>Scales to length 1; false (and unchanged) for a zero or invalid vector.</summary>

@@ -63,8 +63,6 @@ namespace Grasshopper.Kernel.Data
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
             m_data.Values.SelectMany(b => b).Cast<IGH_Goo>().Where(g => !skipNulls || g != null);
 
-        public List<T> FlattenData() => m_data.Values.SelectMany(b => b).ToList();
-
         public void Clear() => m_data.Clear();
 
         /// <summary>A deep copy: every item is duplicated.</summary>

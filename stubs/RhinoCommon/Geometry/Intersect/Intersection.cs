@@ -12,7 +12,6 @@ namespace Rhino.Geometry.Intersect
     public class IntersectionEvent
     {
         public bool IsOverlap { get; internal set; }
-        public bool IsPoint => !IsOverlap;
         public double ParameterA { get; internal set; }
         public Point3d PointA { get; internal set; }
         public Interval OverlapA { get; internal set; }
