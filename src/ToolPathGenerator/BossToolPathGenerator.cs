@@ -29,8 +29,7 @@ namespace cyrolor.ToolPathGenerator
             originalBrep = _originalBrep;
         }
 
-        public static ToolType MatchTool(BossFeature feature, List<ToolDefinition> tools) =>
-            tools != null && tools.Any(t => t.Physical.Type == ToolType.Router) ? ToolType.Router : ToolType.Endmill;
+        public static ToolType MatchTool(BossFeature feature, List<ToolDefinition> tools) => MillType(tools);
 
         public override void GenerateToolPath()
         {

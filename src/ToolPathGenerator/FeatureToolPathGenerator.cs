@@ -66,6 +66,10 @@ namespace cyrolor.ToolPathGenerator
         protected static ToolDefinition FirstOf(List<ToolDefinition> tools, params ToolType[] types) =>
             types.Select(t => tools?.FirstOrDefault(x => x.Physical.Type == t)).FirstOrDefault(x => x != null);
 
+        /// <summary>A router when the list holds one, as StepToolPathGenerator prefers, else an end mill.</summary>
+        protected static ToolType MillType(List<ToolDefinition> tools) =>
+            tools != null && tools.Any(t => t.Physical.Type == ToolType.Router) ? ToolType.Router : ToolType.Endmill;
+
         /// <summary>The cuts in order, each reached from the one before by a straight move.</summary>
         protected void AddCuts(IEnumerable<Curve> cuts, ToolDefinition tool)
         {

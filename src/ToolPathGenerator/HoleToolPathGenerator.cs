@@ -33,7 +33,7 @@ namespace cyrolor.ToolPathGenerator
                 PocketUtility.ClassifyTools(tools, out var drillTools, out _);
                 if (HoleUtility.FindMatchingDrill(feature.HoleStartCurve, drillTools, out _) != null) return ToolType.Drill;
             }
-            return tools != null && tools.Any(t => t.Physical.Type == ToolType.Router) ? ToolType.Router : ToolType.Endmill;
+            return MillType(tools);
         }
 
         public override void GenerateToolPath()

@@ -35,7 +35,7 @@ namespace cyrolor.ToolPathGenerator
                 if (PocketUtility.FindMatchingDrill(feature.PocketEdgeLoopCurve, feature.BaseFaces[0].Faces[0], drillTools, out _) != null)
                     return ToolType.Drill;
             }
-            return tools != null && tools.Any(t => t.Physical.Type == ToolType.Router) ? ToolType.Router : ToolType.Endmill;
+            return MillType(tools);
         }
 
         public override void GenerateToolPath()

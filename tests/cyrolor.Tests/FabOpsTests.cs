@@ -210,7 +210,7 @@ namespace cyrolor.Tests
 
             var c = Solve(new FabToolPathComponent(), PlateFeatures(), new List<ToolDefinition> { Drill }, 20.0);
             Assert.Empty(Out(c, 0));
-            Assert.Contains("Hole 0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
+            Assert.Contains("hole_0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
         }
 
         [Fact]

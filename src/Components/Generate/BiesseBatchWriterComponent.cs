@@ -584,7 +584,7 @@ namespace cyrolor.Components.Generate
         /// midpoint offset, flipped so it never points upward. Without a bottom line it points
         /// straight down.
         /// </summary>
-        private static Vector3d DeriveNormalFromCutLinePair(Line topLine, Line? bottomLine)
+        internal static Vector3d DeriveNormalFromCutLinePair(Line topLine, Line? bottomLine)
         {
             if (!bottomLine.HasValue)
                 return new Vector3d(0, 0, -1);
@@ -613,7 +613,7 @@ namespace cyrolor.Components.Generate
         /// <summary>
         /// Check if two lines are parallel within a given tolerance (degrees).
         /// </summary>
-        private static bool AreLinesParallel(Line lineA, Line lineB, double toleranceDeg = 1.0)
+        internal static bool AreLinesParallel(Line lineA, Line lineB, double toleranceDeg = 1.0)
         {
             var dirA = lineA.Direction; dirA.Unitize();
             var dirB = lineB.Direction; dirB.Unitize();
@@ -627,7 +627,7 @@ namespace cyrolor.Components.Generate
         /// <summary>
         /// Check if two curves are parallel by sampling tangent directions at multiple points.
         /// </summary>
-        private static bool AreCurvesParallel(Curve curveA, Curve curveB, double toleranceDeg = 1.0)
+        internal static bool AreCurvesParallel(Curve curveA, Curve curveB, double toleranceDeg = 1.0)
         {
             double[] tValues = { 0.0, 0.5, 1.0 };
             // Both domains are reset to 0..1 on the curves passed in, so 0, 0.5 and 1 sample the

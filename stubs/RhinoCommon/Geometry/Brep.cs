@@ -228,7 +228,7 @@ namespace Rhino.Geometry
                 bool onFace = !face.TryGetPlane(out Plane plane) || face.RegionContains(p, plane, m_tolerance);
                 if (onFace && p.DistanceTo(testPoint) < best)
                 {
-                    best = p.DistanceTo(testPoint); closestPoint = p; ci = new ComponentIndex(ComponentIndexType.BrepFace, face.FaceIndex);
+                    best = p.DistanceTo(testPoint); closestPoint = p;
                     s = u; t = v; normal = face.NormalAt(u, v);
                 }
             }
@@ -237,7 +237,7 @@ namespace Rhino.Geometry
                 edge.ClosestPoint(testPoint, out double te);
                 var p = edge.PointAt(te);
                 if (p.DistanceTo(testPoint) >= best) continue;
-                best = p.DistanceTo(testPoint); closestPoint = p; ci = new ComponentIndex(ComponentIndexType.BrepEdge, edge.EdgeIndex);
+                best = p.DistanceTo(testPoint); closestPoint = p;
                 var face = m_faces[edge.AdjacentFaces()[0]];
                 face.ClosestPoint(p, out s, out t);
                 normal = face.NormalAt(s, t);
@@ -246,16 +246,8 @@ namespace Rhino.Geometry
         }
     }
 
-    public enum ComponentIndexType { InvalidType, BrepEdge, BrepFace }
-
-    /// <summary>Which part of a Brep: its type and index.</summary>
-    public struct ComponentIndex
-    {
-        public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
-
-        public ComponentIndexType ComponentIndexType { get; }
-        public int Index { get; }
-    }
+    /// <summary>Which part of a Brep; only ever an out target here, so it holds nothing.</summary>
+    public struct ComponentIndex { }
 
     /// <summary>A face of a Brep: a surface, its orientation in the solid and its boundary loops.</summary>
     [Serializable]

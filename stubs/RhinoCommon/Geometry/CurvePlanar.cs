@@ -16,15 +16,8 @@ namespace Rhino.Geometry
 
     public enum Continuity { None, C0_continuous, C1_continuous, C2_continuous, G1_continuous, G2_continuous, Gsmooth_continuous }
 
-    /// <summary>An ellipse in a plane; here only circles are ellipses (both radii equal).</summary>
-    public struct Ellipse
-    {
-        public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
-
-        public Plane Plane { get; }
-        public double Radius1 { get; }
-        public double Radius2 { get; }
-    }
+    /// <summary>An ellipse in a plane; here only circles are ellipses, and nothing reads its parts.</summary>
+    public struct Ellipse { }
 
     public abstract partial class Curve
     {
@@ -54,9 +47,7 @@ namespace Rhino.Geometry
         public bool TryGetEllipse(out Ellipse ellipse)
         {
             ellipse = new Ellipse();
-            if (!TryGetCircle(out Circle circle)) return false;
-            ellipse = new Ellipse(circle.Plane, circle.Radius, circle.Radius);
-            return true;
+            return TryGetCircle(out _);
         }
 
         /// <summary>
