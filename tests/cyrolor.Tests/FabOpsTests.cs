@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -211,6 +212,17 @@ namespace cyrolor.Tests
             var c = Solve(new FabToolPathComponent(), PlateFeatures(), new List<ToolDefinition> { Drill }, 20.0);
             Assert.Empty(Out(c, 0));
             Assert.Contains("hole_0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void BiesseToolPathTiltsTheSawWithALeaningFace()
+        {
+            // A face leaning 30° from upright: its top edge is sawn with the blade in the face.
+            double y = 20 * Math.Tan(Math.PI / 6);
+            var face = Parts.Planar(Parts.Polygon(0, 0, 0, 100, 0, 0, 100, y, 20, 0, y, 20));
+            var contour = Out(Solve(new CreateFaceContourFeatureComponent(), face), 1).Cast<IFeatureBase>().ToList();
+            var saw = (SawOp)Ops<FabOperation>(Solve(new FabToolPathComponent(), contour, new List<ToolDefinition> { Saw }, 20.0)).Single();
+            Assert.Equal((60.0, new Point3d(100, y, 20)), (Math.Round(saw.BAngle, 9), saw.CutLine.From));
         }
 
         [Fact]
