@@ -65,9 +65,8 @@ namespace Robots
     }
 
     /// <summary>
-    /// Targets in order, each solved to joint values (the first from the robot's rest posture,
-    /// every next one from the previous, so the arm keeps its configuration). A target out of reach
-    /// is an error.
+    /// Targets in order, each solved to joint values from the robot's rest posture, so a target has
+    /// one configuration whatever program or position it stands in. A target out of reach is an error.
     /// </summary>
     public class Program
     {
@@ -80,7 +79,6 @@ namespace Robots
         {
             Name = name;
             m_robot = robot;
-            var seed = Rest;
             int index = 0;
             foreach (var target in toolpaths.SelectMany(t => t.Targets))
             {
@@ -89,22 +87,15 @@ namespace Robots
                 var flange = Plane.WorldXY;
                 flange.Transform(toFlange);
                 flange.Transform(Transform.PlaneToPlane(Plane.WorldXY, target.Plane));
-                var joints = robot.Inverse(Local(flange), seed);
-                if (joints == null) { Errors.Add($"Target {index} is out of reach."); joints = seed; }
+                var joints = robot.Inverse(flange, Rest);
+                if (joints == null) { Errors.Add($"Target {index} is out of reach."); joints = Rest; }
                 for (int i = 0; i < 6; i++)
                     if (joints[i] < RobotSystem.MinLimits[i] || joints[i] > RobotSystem.MaxLimits[i])
                         Warnings.Add($"Target {index}: A{i + 1} = {joints[i]:0.0}° is outside its limits.");
                 m_joints.Add(joints);
                 m_tools.Add(target.Tool);
-                seed = joints;
                 index++;
             }
-        }
-
-        private Plane Local(Plane world)
-        {
-            world.Transform(Transform.PlaneToPlane(m_robot.BasePlane, Plane.WorldXY));
-            return world;
         }
 
         public string Name { get; }

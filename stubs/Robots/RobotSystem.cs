@@ -90,14 +90,14 @@ namespace Robots
             var q = (double[])seed.Clone();
             for (int iteration = 0; iteration < 200; iteration++)
             {
-                var e = Error(flangeTarget, Planes(q).Last());
+                var e = Error(flangeTarget, Planes(q).Last(), Vector3d.Zero);
                 if (e.Take(3).Sum(v => v * v) < 1e-12 && e.Skip(3).Sum(v => v * v) < 1e-12) return q;
                 var j = new double[6, 6];
                 for (int k = 0; k < 6; k++)
                 {
                     var dq = (double[])q.Clone();
                     dq[k] += 1e-4;
-                    var de = Error(flangeTarget, Planes(dq).Last());
+                    var de = Error(flangeTarget, Planes(dq).Last(), 0.001 * new Vector3d(e[3], e[4], e[5]));
                     for (int r = 0; r < 6; r++) j[r, k] = (e[r] - de[r]) / 1e-4;
                 }
                 var step = Solve(j, e, 1e-6);
@@ -108,8 +108,11 @@ namespace Robots
             return null;
         }
 
-        /// <summary>Position error (mm) and rotation error (rotation vector, scaled to mm at 1 m).</summary>
-        private static double[] Error(Plane target, Plane current)
+        /// <summary>
+        /// Position error (mm) and rotation error (rotation vector, scaled to mm at 1 m). Past a
+        /// quarter turn the rotation vector is the one of the two ways round nearest to near (radians).
+        /// </summary>
+        private static double[] Error(Plane target, Plane current, Vector3d near)
         {
             var p = target.Origin - current.Origin;
             // Rotation taking current to target, as a rotation vector.
@@ -117,7 +120,25 @@ namespace Robots
             double cos = Math.Max(-1, Math.Min(1, 0.5 * (current.XAxis * target.XAxis + current.YAxis * target.YAxis + current.ZAxis * target.ZAxis - 1)));
             double angle = Math.Acos(cos);
             double sin = w.Length;
-            if (sin > 1e-12) w = w * (angle / sin);
+            if (cos < 0)
+            {
+                // Towards a half turn w vanishes: the axis n comes from the symmetric part of the
+                // rotation R = sum of target axis times current axis, (R + Rᵀ)/2 - cos I = (1 - cos) n nᵀ,
+                // and w gives its sign.
+                var t = new[] { target.XAxis, target.YAxis, target.ZAxis };
+                var c = new[] { current.XAxis, current.YAxis, current.ZAxis };
+                double S(int i, int j) => Enumerable.Range(0, 3).Sum(k => t[k][i] * c[k][j] + t[k][j] * c[k][i]) / 2 - (i == j ? cos : 0);
+                int m = Enumerable.Range(0, 3).OrderByDescending(i => S(i, i)).First();
+                var axis = new Vector3d(S(0, m), S(1, m), S(2, m));
+                axis.Unitize();
+                if (axis * w < 0) axis = -axis;
+                w = angle * axis;
+                // The same rotation the other way round is taken when it is nearer to near, so that
+                // the errors of neighbouring postures stay continuous across the half turn.
+                var other = (angle - 2 * Math.PI) * axis;
+                if ((other - near).Length < (w - near).Length) w = other;
+            }
+            else if (sin > 1e-12) w = w * (angle / sin);
             return new[] { p.X, p.Y, p.Z, 1000 * w.X, 1000 * w.Y, 1000 * w.Z };
         }
 

@@ -337,6 +337,36 @@ namespace cyrolor.Tests
         }
 
         [Fact]
+        public void PtpRobotOnAMovedBaseReachesWorldTargetsAndWritesBaseLocalNc()
+        {
+            var robotBase = new Plane(new Point3d(300, -100, 0), Vector3d.YAxis, -Vector3d.XAxis);
+            var targets = new[] { new Point3d(700, 1500, 1000), new Point3d(900, 1500, 1100) }.Select(p => new Plane(p, Vector3d.XAxis, -Vector3d.YAxis)).ToList();
+            var c = Solve(new PTPRobotComponent(), targets, 2, null, robotBase);
+            var frames = c.Params.Output[0].VolatileData;
+            SamePlane(targets[0], ((GH_Plane)frames.get_Branch(new GH_Path(0))[7]).Value, 1e-4);
+            SamePlane(targets[1], ((GH_Plane)frames.get_Branch(new GH_Path(2))[7]).Value, 1e-4);
+            Assert.StartsWith("G01 X1600.0000 Y-400.0000 Z1000.0000 ", Out<string>(c, 2).Split('\n')[3]);
+        }
+
+        /// <summary>A target whose flange frame is a half turn from the rest posture's, and a target's
+        /// joints the same whether it ends one segment or starts the next.</summary>
+        [Fact]
+        public void PtpRobotSolvesAToolDownTargetOneWayWhereverItStands()
+        {
+            var down = new Plane(new Point3d(1800, 300, 1200), Vector3d.XAxis, -Vector3d.YAxis);
+            var turned = new Plane(new Point3d(1600, -400, 1000), Vector3d.XAxis, -Vector3d.YAxis);
+            turned.Rotate(Math.PI / 6, turned.ZAxis);
+            var tilted = new Plane(new Point3d(2000, 100, 1400), Vector3d.XAxis, -Vector3d.YAxis);
+            tilted.Rotate(Math.PI / 6, tilted.XAxis);
+            var c = Solve(new PTPRobotComponent(), new List<Plane> { down, turned, tilted }, 4);
+            Assert.Empty(Messages(c, GH_RuntimeMessageLevel.Error));
+            SamePlane(down, ((GH_Plane)c.Params.Output[0].VolatileData.get_Branch(new GH_Path(0))[7]).Value, 1e-4);
+            var ending = c.Params.Output[1].VolatileData.get_Branch(new GH_Path(4)).Cast<GH_Number>().Select(n => n.Value);
+            var starting = Solve(new PTPRobotComponent(), new List<Plane> { turned, tilted }, 4).Params.Output[1].VolatileData.get_Branch(new GH_Path(0)).Cast<GH_Number>().Select(n => n.Value);
+            Assert.Equal(starting, ending);
+        }
+
+        [Fact]
         public void PlaneListMakesEachFeaturesToolPathWithApproachAndToolChange()
         {
             var part = Parts.SteppedPlate();
