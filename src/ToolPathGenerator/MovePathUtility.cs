@@ -242,10 +242,13 @@ namespace cyrolor.ToolPathGenerator
                 xAxis = first.XAxis;
             xAxis.Unitize();
             // Removes the part of xAxis that lies along zAxis, keeping the frame orthogonal. If
-            // xAxis was parallel to zAxis, the summed Y axes give a perpendicular instead.
+            // xAxis was parallel to zAxis, the summed Y axes give a perpendicular instead, or, where
+            // they cancel, the first plane's Y axis, which never lies along the summed normals.
             xAxis -= (xAxis * zAxis) * zAxis;
             if (xAxis.Length < 1e-10)
                 xAxis = Vector3d.CrossProduct(zAxis, first.YAxis + second.YAxis);
+            if (xAxis.Length < 1e-10)
+                xAxis = Vector3d.CrossProduct(zAxis, first.YAxis);
             xAxis.Unitize();
 
             Vector3d yAxis = Vector3d.CrossProduct(zAxis, xAxis);

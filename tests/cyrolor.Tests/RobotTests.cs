@@ -396,6 +396,39 @@ namespace cyrolor.Tests
             Assert.Equal("No tools provided", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
         }
 
+        /// <summary>The plate with its hole, cut with a saw, a router and a drill, robot home above it.</summary>
+        private static PlaneListComponent PlateList(object robotName, object steps)
+        {
+            var part = Parts.PlateWithHole();
+            var features = new GH_Structure<GH_Feature>();
+            foreach (var f in Out(Solve(new ExtractBFeaturesComponent(), new List<Brep> { part }), 1))
+                features.Append(new GH_Feature((FeatureEngine.IFeatureBase)f), new GH_Path(0));
+            var tools = new List<ToolDefinition> { Tool("saw", ToolType.Saw, 300, 5), Tool("r10", ToolType.Router, 10, 5), Tool("d20", ToolType.Drill, 20, 5) };
+            var config = new PathConfig { PlaneInterval = 10, HomePositionOffset = 150 };
+            return Solve(new PlaneListComponent(), features, tools, new List<Brep> { part }, new Point3d(100, 50, 800), config, null, robotName, steps);
+        }
+
+        [Fact]
+        public void PlaneListInterpolatesTransitionsThroughTheNamedRobot()
+        {
+            int Transition(object robotName, object steps)
+            {
+                var c = PlateList(robotName, steps);
+                var models = c.Params.Output[1].VolatileData.get_Branch(new GH_Path(0, 0)).Cast<GH_ToolPathPlane>().Select(g => g.Value).ToList();
+                Assert.Equal(models.Select(m => m.ToolPathPlane), c.Params.Output[2].VolatileData.get_Branch(new GH_Path(0, 0)).Cast<GH_Plane>().Select(g => g.Value));
+                return models.TakeWhile(m => m.ToolPathType == ToolPathType.PTP).Count();
+            }
+            // The approach waypoint and the cut's first target; through the robot, 2 × steps − 1 frames in their place.
+            Assert.Equal((2, 6, 20), (Transition("", 3), Transition(null, 3), Transition(null, null)));
+        }
+
+        [Fact]
+        public void PlaneListTransitBetweenTopAndSideHomesIsAFrame()
+        {
+            var targets = PlateList("", null).Params.Output[1].VolatileData.AllData(true).Cast<GH_ToolPathPlane>().ToList();
+            Assert.All(targets, g => Assert.True(g.Value.ToolPathPlane.IsValid));
+        }
+
         [Fact]
         public void PlaneListSawsFacesAndClearsRoundAnIsland()
         {

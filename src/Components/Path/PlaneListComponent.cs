@@ -337,6 +337,14 @@ namespace cyrolor.Components.Path
                         transitionMovementToolPath = MovePathUtility.FaceHomeToFaceHomeMovementModels(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
                     }
 
+                    // With a robot loaded, the move from the previous home through the waypoints to
+                    // this feature's home is PTP-interpolated; without one the raw waypoints stay.
+                    if (_cachedRobot != null && !string.IsNullOrEmpty(robotSystemName) && TransitionMovements.Count > 0)
+                    {
+                        TransitionMovements = InterpolatePTPTransition(i == 0 ? robotHomePosition : currentHomePosition, TransitionMovements, homeForThisFeature, _cachedRobot, robotBase, transitionSteps);
+                        transitionMovementToolPath = TransitionMovements.Select(p => new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP")).ToList();
+                    }
+
                     logList.Add($"TransitionWaypointsCount: {TransitionMovements.Count()}");
 
                     bool addedOutput = false;
