@@ -354,7 +354,7 @@ namespace cyrolor.Utilities
             {
                 // At sin(q5) ≈ 0, axes 4 and 6 line up and only their sum is fixed, so q6 is set
                 // to 0 and q4 takes the whole rotation.
-                q4a = Math.Atan2(-R[1 * 3 + 0], R[0 * 3 + 0]);
+                q4a = Math.Atan2(R[1 * 3 + 0], R[0 * 3 + 0]);
                 q6a = 0.0;
             }
 
@@ -366,7 +366,7 @@ namespace cyrolor.Utilities
             }
             else
             {
-                q4b = Math.Atan2(-R[1 * 3 + 0], R[0 * 3 + 0]);
+                q4b = Math.Atan2(R[1 * 3 + 0], R[0 * 3 + 0]);
                 q6b = 0.0;
             }
         }

@@ -141,7 +141,7 @@ namespace cyrolor.Tests
             var walls = Parts.Walls(Parts.Rect(60, 30, 100, 60, 10), 10);
             var wallFaces = walls.Faces.Select(f => f.DuplicateFace(false)).ToList();
             var pocket = Feature<PocketFeature>(Solve(new CreatePocketFeatureComponent(), floor, wallFaces));
-            Assert.Equal((PocketShape.Rectangular, PocketBaseShape.None, 4), (pocket.PocketShape, pocket.PocketBaseShape, pocket.OtherFaces.Count));
+            Assert.Equal((PocketShape.Rectangular, PocketType.straight, PocketBaseShape.Flat, 4), (pocket.PocketShape, pocket.PocketType, pocket.PocketBaseShape, pocket.OtherFaces.Count));
             Assert.True(pocket.PocketEdgeLoopCurve.IsClosed);
             Assert.Equal((140.0, 20.0), (pocket.PocketEdgeLoopCurve.GetLength(), pocket.PocketEdgeLoopCurve.PointAtStart.Z));
             Assert.Equal(new Vector3d(0, 0, -1), pocket.PocketAxis);

@@ -49,6 +49,16 @@ namespace cyrolor.Tests
                 SamePlane(fk, KR210Kinematics.ForwardKinematics(sol[0], sol[1], sol[2], sol[3], sol[4], sol[5]));
         }
     
+        /// <summary>With A5 = 0 axes 4 and 6 line up: the answer puts their whole turn on A4.</summary>
+        [Fact]
+        public void Kr210InverseWithTheWristStraightGivesBackTheTarget()
+        {
+            var fk = Out<Plane>(Solve(new KR210KinematicsComponent(), 20.0, -70.0, 100.0, 30.0, 0.0, 0.0), 0);
+            var c = Solve(new KR210KinematicsComponent(), 0.0, -90.0, 90.0, 0.0, 0.0, 0.0, fk);
+            var q = Enumerable.Range(1, 6).Select(i => (object)Out<double>(c, i)).ToArray();
+            SamePlane(fk, Out<Plane>(Solve(new KR210KinematicsComponent(), q), 0));
+        }
+
         private static readonly Plane Down = new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.YAxis);
 
         internal static GH_ToolPathPlane Tpp(double x, double y, ToolPathType type, string tool = "em10")

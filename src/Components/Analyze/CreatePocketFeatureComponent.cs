@@ -49,7 +49,8 @@ namespace cyrolor.Components.Analyze
             if (!DA.GetDataList(1, wallFaces)) return;
             DA.GetData(2, ref parentFace);
 
-            var feature = new PocketFeature();
+            // Left 'other' as the engine leaves them, so that DetermineProperties derives both.
+            var feature = new PocketFeature { PocketType = PocketType.other, PocketBaseShape = PocketBaseShape.Other };
             feature.BaseFaces = new List<Brep> { baseFace };
             feature.OtherFaces = wallFaces;
             // AllFaces is a new list with the base face first, then the walls. Because of this,
