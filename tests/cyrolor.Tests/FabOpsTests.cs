@@ -214,6 +214,21 @@ namespace cyrolor.Tests
             Assert.Contains("hole_0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
         }
 
+        /// <summary>Two plates' features on {0} and {1}, wired into a list input: one solve per branch.</summary>
+        [Fact]
+        public void BiesseToolPathSolvesEachPlateOnItsBranch()
+        {
+            var moved = Parts.PlateWithHole();
+            moved.Translate(new Vector3d(0, 300, 0));
+            var extract = Solve(new ExtractBFeaturesComponent(), new List<Brep> { Parts.PlateWithHole(), moved });
+            var biesse = new FabToolPathComponent();
+            biesse.Params.Input[0].AddSource(extract.Params.Output[1]);
+            var ops = Solve(biesse, null, new List<ToolDefinition> { Saw, Endmill, Drill }, 20.0).Params.Output[0].VolatileData;
+            Assert.Equal(new[] { new GH_Path(0), new GH_Path(1) }, ops.Paths);
+            var holes = ops.Paths.Select(p => ((RouteOp)ops.get_Branch(p).Cast<GH_FabOperation>().First(o => o.Value is RouteOp).Value).SourceCurve.GetBoundingBox(true).Center).ToList();
+            Assert.Equal(new[] { new Point3d(50, 50, 20), new Point3d(50, 350, 20) }, holes);
+        }
+
         [Fact]
         public void BiesseToolPathTiltsTheSawWithALeaningFace()
         {

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Rhino.Geometry;
 
@@ -42,8 +43,10 @@ namespace Grasshopper.Kernel
 
         /// <summary>
         /// One solution. Outputs and messages are cleared and the inputs collect their data; a
-        /// required input without data stops the solve with a warning. Item inputs are iterated
-        /// longest-list (a shorter list repeats its last item); list and tree inputs are whole.
+        /// required input without data stops the solve with a warning. Item and list inputs are
+        /// matched branch by branch (an input with fewer branches repeats its last one), and within
+        /// a branch item inputs are iterated longest-list (a shorter list repeats its last item);
+        /// a list input gets the whole branch, a tree input the whole tree.
         /// </summary>
         public void ComputeData()
         {
@@ -59,23 +62,31 @@ namespace Grasshopper.Kernel
                 }
             }
 
-            int iterations = Params.Input
-                .Where(p => p.Access == GH_ParamAccess.item)
-                .Select(p => p.VolatileDataCount)
-                .DefaultIfEmpty(1)
-                .Max();
-            iterations = Math.Max(1, iterations);
+            // Outputs go on the branch paths of the matched input with the most branches.
+            var master = Params.Input.Where(p => p.Access != GH_ParamAccess.tree).OrderByDescending(p => p.VolatileData.PathCount).FirstOrDefault();
+            int branches = Math.Max(1, master?.VolatileData.PathCount ?? 0);
+            int solved = 0;
 
             BeforeSolveInstance();
-            for (int i = 0; i < iterations; i++)
+            for (int b = 0; b < branches; b++)
             {
-                try
+                var path = master != null && master.VolatileData.PathCount > 0 ? master.VolatileData.Paths[b] : new GH_Path(0);
+                int iterations = Params.Input
+                    .Where(p => p.Access == GH_ParamAccess.item)
+                    .Select(p => GH_DataAccess.Branch(p, b).Count)
+                    .DefaultIfEmpty(1)
+                    .Max();
+                iterations = Math.Max(1, iterations);
+                for (int i = 0; i < iterations; i++)
                 {
-                    SolveInstance(new GH_DataAccess(this, i, iterations));
-                }
-                catch (Exception ex)
-                {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + ex.Message);
+                    try
+                    {
+                        SolveInstance(new GH_DataAccess(this, solved++, b, i, iterations, path));
+                    }
+                    catch (Exception ex)
+                    {
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + ex.Message);
+                    }
                 }
             }
             AfterSolveInstance();

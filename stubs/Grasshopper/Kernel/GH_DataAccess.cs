@@ -28,16 +28,28 @@ namespace Grasshopper.Kernel
     internal class GH_DataAccess : IGH_DataAccess
     {
         private readonly GH_Component m_owner;
-        private readonly int m_iterations;
+        private readonly int m_branch, m_item, m_iterations;
+        private readonly GH_Path m_path;
 
-        internal GH_DataAccess(GH_Component owner, int iteration, int iterations)
+        /// <summary>Solve number iteration: item number item of iterations in branch number branch, whose outputs go on path.</summary>
+        internal GH_DataAccess(GH_Component owner, int iteration, int branch, int item, int iterations, GH_Path path)
         {
             m_owner = owner;
             Iteration = iteration;
+            m_branch = branch;
+            m_item = item;
             m_iterations = iterations;
+            m_path = path;
         }
 
         public int Iteration { get; }
+
+        /// <summary>The input's branch matched to branch number branch: its last one when it has fewer.</summary>
+        internal static IList Branch(IGH_Param input, int branch)
+        {
+            var data = input.VolatileData;
+            return data.PathCount == 0 ? new object[0] : data.get_Branch(data.Paths[Math.Min(branch, data.PathCount - 1)]);
+        }
 
         private int IndexOf(string name) => IndexOf(m_owner.Params.Input, name);
 
@@ -68,19 +80,18 @@ namespace Grasshopper.Kernel
 
         public bool GetData<T>(int index, ref T destination)
         {
-            var items = m_owner.Params.Input[index].VolatileData.AllData(false).ToList();
+            var items = Branch(m_owner.Params.Input[index], m_branch);
             if (items.Count == 0) return false;
-            return Cast(items[Math.Min(Iteration, items.Count - 1)], ref destination);
+            return Cast((IGH_Goo)items[Math.Min(m_item, items.Count - 1)], ref destination);
         }
 
         public bool GetData<T>(string name, ref T destination) => GetData(IndexOf(name), ref destination);
 
         public bool GetDataList<T>(int index, List<T> list)
         {
-            var tree = m_owner.Params.Input[index].VolatileData;
-            if (tree.PathCount == 0) return false;
+            if (m_owner.Params.Input[index].VolatileData.PathCount == 0) return false;
             // An empty item stays in the list as a null (default) entry.
-            foreach (var item in tree.get_Branch(tree.Paths[0]))
+            foreach (var item in Branch(m_owner.Params.Input[index], m_branch))
             {
                 T value = default(T);
                 if (item == null || Cast((IGH_Goo)item, ref value)) list.Add(value);
@@ -107,9 +118,9 @@ namespace Grasshopper.Kernel
 
         public bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo => GetDataTree(IndexOf(name), out tree);
 
-        /// <summary>Item outputs fill branch {0}; list outputs get a branch per iteration when there are several.</summary>
+        /// <summary>Item outputs fill the branch's path; list outputs get a branch per iteration when there are several.</summary>
         private GH_Path OutputPath(IGH_Param param) =>
-            param.Access != GH_ParamAccess.item && m_iterations > 1 ? new GH_Path(0, Iteration) : new GH_Path(0);
+            param.Access != GH_ParamAccess.item && m_iterations > 1 ? m_path.AppendElement(m_item) : m_path;
 
         public bool SetData(int paramIndex, object data)
         {
