@@ -493,7 +493,8 @@ namespace cyrolor.ToolDataModels
             SkipWhitespace();
             int start = _pos;
             if (_pos < _json.Length && _json[_pos] == '-') _pos++;
-            while (_pos < _json.Length && (char.IsDigit(_json[_pos]) || _json[_pos] == '.')) _pos++;
+            // The exponent is part of the number too, as in 1.5e-3.
+            while (_pos < _json.Length && (char.IsDigit(_json[_pos]) || ".eE+-".IndexOf(_json[_pos]) >= 0)) _pos++;
             string num = _json.Substring(start, _pos - start);
             // Invariant culture keeps "." as the decimal separator whatever the machine locale. An
             // empty or bare "-" token yields the default.

@@ -117,6 +117,9 @@ namespace cyrolor.Utilities
                 // the full thickness. For thickness 18 and 3 passes the offsets are 6, 12 and 18.
                 // A numPasses of zero yields no passes.
                 double passOffset = (double)(passIdx + 1) / numPasses * thickness;
+                // Where the lines touch, the tool keeps the last direction they gave, straight
+                // down before any.
+                Vector3d toolAxis = -Vector3d.ZAxis;
 
                 // The loop runs to divisions inclusive, giving divisions + 1 points that include
                 // both ends. A divisions of zero would divide by zero and give NaN parameters.
@@ -132,11 +135,10 @@ namespace cyrolor.Utilities
                         (pTop.Z + pBottom.Z) / 2.0 - passOffset
                     );
 
-                    // The tool axis runs from the top point to the bottom point. If the two
-                    // coincide, Unitize fails and the vector stays zero.
+                    // The tool axis runs from the top point to the bottom point.
                     Vector3d toolAxisVector = pBottom - pTop;
-                    toolAxisVector.Unitize();
-                    var angles = CoordinateTransform.DirectionToCB(toolAxisVector);
+                    if (toolAxisVector.Unitize()) toolAxis = toolAxisVector;
+                    var angles = CoordinateTransform.DirectionToCB(toolAxis);
                     double roundCC = angles.CAngle;
                     double roundCB = angles.BAngle;
 
@@ -225,6 +227,7 @@ namespace cyrolor.Utilities
             {
                 var pass = new FiveAxisPass();
                 double passOffset = (double)(passIdx + 1) / numPasses * thickness;
+                Vector3d toolAxis = -Vector3d.ZAxis;
 
                 for (int i = 0; i < topSamples.Count; i++)
                 {
@@ -241,8 +244,8 @@ namespace cyrolor.Utilities
                     );
 
                     Vector3d toolAxisVector = pBottom - pTop;
-                    toolAxisVector.Unitize();
-                    var angles = CoordinateTransform.DirectionToCB(toolAxisVector);
+                    if (toolAxisVector.Unitize()) toolAxis = toolAxisVector;
+                    var angles = CoordinateTransform.DirectionToCB(toolAxis);
                     double roundCC = angles.CAngle;
                     double roundCB = angles.BAngle;
 
@@ -273,6 +276,9 @@ namespace cyrolor.Utilities
                         null);
                 }
 
+                // As for line pairs, the angles are unwrapped so the head does not spin a full
+                // turn where C crosses 0/360.
+                CoordinateTransform.UnwrapToolpathAngles(pass.Points);
                 passes.Add(pass);
             }
 
@@ -471,6 +477,8 @@ namespace cyrolor.Utilities
 
             // Calculate actual step-over distance
             double stepOver = tool.Physical.Diameter * stepOverRatio;
+            // Without one the passes below would never grow.
+            if (stepOver <= 0) throw new ArgumentException($"Tool {tool.ToolId} has no diameter to step over");
 
             // Tool radius
             double toolRadius = tool.Physical.Diameter / 2.0;

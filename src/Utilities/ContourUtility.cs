@@ -143,11 +143,11 @@ namespace cyrolor.Utilities
                 }
             }
 
-            // Chord from start to end, so for a closed or nearly closed longest curve this vector
-            // can be near zero and the frame degenerate.
+            // Chord from start to end: a closed longest curve, such as a round face's rim, has
+            // none, so it gives no direction and no saw lines.
             Vector3d primaryDir = longestCurve.PointAtEnd - longestCurve.PointAtStart;
             primaryDir -= primaryDir * faceNormal * faceNormal; // Project onto face plane
-            primaryDir.Unitize();
+            if (longestCurve.IsClosed || !primaryDir.Unitize()) return new List<Line>();
 
             // Get secondary direction
             Vector3d secondaryDir;

@@ -719,8 +719,12 @@ namespace cyrolor.Writers
             if (isAngled)
             {
                 double bTan = Math.Tan(op.BAngle * Math.PI / 180.0);
+                // A blade lying flat (B near 0 or 180) cannot enter along its tilt: every Z step
+                // would take an endless Y travel.
+                if (Math.Abs(bTan) < 1e-4)
+                    throw new InvalidOperationException($"Saw {op.OperationId}: B={F1(op.BAngle)} lays the blade flat, it cannot enter along its tilt");
                 // Cotangent of B gives Y travel per unit of Z. At B=60°, cTan is 0.577, so the 34
-                // mm approach gives YI=19.630. At B=0, tan is 0 and the division gives infinity.
+                // mm approach gives YI=19.630.
                 double cTan = 1.0 / bTan;
                 double zOffset = 34.0;
                 double yOffset = zOffset * cTan;
@@ -828,9 +832,10 @@ namespace cyrolor.Writers
                 // exit line below negates the whole expression.
                 string depthOperator = depthZ >= 0 ? $"(PLPZ-{F3(depthZ)})" : $"(PLPZ+{F3(-depthZ)})";
 
-                // G41 is written only for left compensation. G40 on the lead-out is written for
-                // any compensation other than None.
-                string activeCorr = (op.ToolCompensation == ToolCompensation.Left) ? " G41" : "";
+                // G41 is written for left compensation and G42 for right. G40 on the lead-out is
+                // written for any compensation other than None.
+                string activeCorr = op.ToolCompensation == ToolCompensation.Left ? " G41"
+                    : op.ToolCompensation == ToolCompensation.Right ? " G42" : "";
 
                 // Entry
                 sb.AppendLine($"N{_lineNum} G1 XI={F3(-approachDX)} YI={F3(-approachDY)} F={F3(plungeRate)}{activeCorr}");
@@ -918,12 +923,12 @@ namespace cyrolor.Writers
 
             double extraMaterial = 10.0; // ZOFFS1 equivalent
             var zPasses = new List<double>();
-            // Depths up to two step-downs get a single pass at -2. Otherwise the passes come down
-            // in step-down increments. With thickness 18, depth 20 and step 6.5 the Z values are
-            // 11.5, 5, -1.5, then -2.
+            // Depths up to two step-downs get a single pass at the requested depth. Otherwise the
+            // passes come down in step-down increments. With thickness 18, depth 20 and step 6.5
+            // the Z values are 11.5, 5, -1.5, then -2; with depth 10, one pass at 8.
             if (totalDepth <= maxDepthPerPass * 2.0)
             {
-                zPasses.Add(-2.0);
+                zPasses.Add(_mat.Thickness - totalDepth);
             }
             else
             {
@@ -933,7 +938,7 @@ namespace cyrolor.Writers
                     zPasses.Add(_mat.Thickness - (totalDepth - remainingDepth));
                     remainingDepth -= maxDepthPerPass;
                 }
-                zPasses.Add(-2.0);
+                zPasses.Add(_mat.Thickness - totalDepth);
             }
 
             // 1. Group comment & positioning

@@ -70,7 +70,9 @@ namespace cyrolor.Tests
             Assert.Equal(2, Regex.Matches(route, "G41").Count);
             Assert.Equal(2, Regex.Matches(route, "G40").Count);
             Assert.Single(Regex.Matches(route, "G82\r?\n").Cast<Match>());
-            Assert.DoesNotContain("G41", Contour(Iso(Route(square, ToolCompensation.Right))));
+            var right = Contour(Iso(Route(square, ToolCompensation.Right)));
+            Assert.DoesNotContain("G41", right);
+            Assert.Equal(2, Regex.Matches(right, "G42").Count);
 
             // Counter-clockwise arcs are G5 with a negative radius, clockwise ones G4 with a positive one.
             var ccw = new ArcCurve(new Arc(new Point3d(10, 0, 0), new Point3d(0, 10, 0), new Point3d(-10, 0, 0)));
@@ -109,6 +111,9 @@ namespace cyrolor.Tests
             var tilted = Contour(Iso(new SawOp { Tool = Saw, BAngle = 45, DepthPerPass = 10, DDX = 500 }));
             Assert.Contains("G1 YI=34.000 ZI=34.000 F=4.0", tilted);
             Assert.Contains("G1 YI=-20.000 ZI=-20.000", tilted);
+
+            // A blade lying flat has no way in along its tilt: the program is refused.
+            Assert.Throws<InvalidOperationException>(() => Iso(new SawOp { Tool = Saw, BAngle = 0, DepthPerPass = 10, DDX = 500 }));
         }
 
         [Fact]
@@ -120,6 +125,9 @@ namespace cyrolor.Tests
             Assert.Equal(new[] { "10.000", "2.000", "-2.000" }, Regex.Matches(surface, "; DEPTH PASS ./3 Z=(.*)").Cast<Match>().Select(m => m.Groups[1].Value.Trim()));
             Assert.Contains("XI=-20.005 FX=116.324 YI=-32.604", surface);
             Assert.Contains("G1 YI=2.500 F=4.800", surface);
+            // A shallow pocket stops at its depth: 10 into the 18 board.
+            var shallow = Contour(Iso(new SurfaceOp { Tool = Endmill, StartPosition = new Point3d(100, 150, 0), Spirals = { spiral }, Depth = 10 }));
+            Assert.Equal("8.000", Regex.Match(shallow, "; DEPTH PASS 1/1 Z=(.*)").Groups[1].Value.Trim());
 
             var pass = new FiveAxisPass { Points = { new ToolpathPoint(new Point3d(0, 600, -5), 10, 20, 4), new ToolpathPoint(new Point3d(50, 600, -5), 10, 20, null), new ToolpathPoint(new Point3d(100, 600, -5), 30, 20, 8) } };
             var five = Contour(Iso(new FiveAxisOp { Tool = Endmill, Passes = { pass, pass.Clone() }, InitialC = 10, InitialB = 20 }));

@@ -122,6 +122,17 @@ namespace cyrolor.Tests
             list.ListItems[0].Selected = false;
             doc.NewSolution(false);
             Assert.Equal("1 of 2 tools: EM10", Out<string>(c, 1));
+
+            // A tool dropped upstream leaves the list once the solution ends, and the filter
+            // solves again without it; a new one joins unchecked.
+            list.ListItems[0].Selected = true;
+            var upstream = c.Params.Input[0].Sources[0];
+            upstream.ClearData();
+            upstream.AddVolatileDataList(new GH_Path(0), new[] { Tool("saw1", ToolType.Saw), Tool("drill5", ToolType.Drill) });
+            doc.NewSolution(false);
+            Assert.Equal(new[] { ("saw1", true), ("drill5", false) }, list.ListItems.Select(i => (i.Name, i.Selected)));
+            Assert.Equal("1 of 2 tools: saw1", Out<string>(c, 1));
+            Assert.Empty(Messages(c, GH_RuntimeMessageLevel.Warning));
         }
 
         [Fact]
@@ -136,7 +147,7 @@ namespace cyrolor.Tests
   ""machines"": { ""biesse_rover"": { ""tool_name"": ""SAW200"", ""subroutine"": null, ""tool_number"": 7 } },
   ""notes"": ""ignored""
 }");
-            File.WriteAllText(Path.Combine(dir, "drill.json"), @"{""tool_id"":""d5"",""physical"":{""type"":""drill"",""diameter"":5}}");
+            File.WriteAllText(Path.Combine(dir, "drill.json"), @"{""tool_id"":""d5"",""physical"":{""type"":""drill"",""diameter"":5E0},""defaults"":{""step_over"":2.5e-1}}");
 
             var c = Solve(new ToolLoaderComponent(), Path.Combine(dir, "saw.json"));
             var saw = Out<ToolDefinition>(c, 0);
@@ -148,6 +159,8 @@ namespace cyrolor.Tests
 
             c = Solve(new ToolLoaderComponent(), dir);
             Assert.Equal(new[] { "d5", "saw_200" }, Out(c, 0).Cast<ToolDefinition>().Select(t => t.ToolId).OrderBy(s => s));
+            var drill = Out(c, 0).Cast<ToolDefinition>().Single(t => t.ToolId == "d5");
+            Assert.Equal((5.0, 0.25), (drill.Physical.Diameter, drill.Defaults.StepOver));
 
             c = Solve(new ToolLoaderComponent(), Path.Combine(dir, "none"));
             Assert.Empty(Out(c, 0));

@@ -79,6 +79,12 @@ namespace cyrolor.Tests
             Assert.Equal((new Point3d(50, 30, 0), 0.0, 20.0), (op.StartPosition, op.BAngle, op.StepOver));
             Assert.Equal(new[] { 10.0, 30.0, 50.0 }, op.Spirals.Select(s => s.Segments[1].DeltaX));
             Assert.All(op.Spirals, s => Assert.Equal(5, s.Segments.Count));
+
+            // Without a step-over, half the cutter's width; a tool with no width has none to give.
+            Assert.Equal(6, Ops<SurfaceOp>(Solve(new FabSurfaceComponent(), floor, Endmill)).Single().StepOver);
+            var c = Solve(new FabSurfaceComponent(), floor, Tool("em0", ToolType.Endmill, 0));
+            Assert.Empty(Out(c, 0));
+            Assert.Single(Messages(c, GH_RuntimeMessageLevel.Error));
         }
 
         [Fact]
@@ -86,14 +92,26 @@ namespace cyrolor.Tests
         {
             var railA = new LineCurve(new Point3d(0, 0, 0), new Point3d(100, 0, 0));
             var railB = new LineCurve(new Point3d(0, 0, -20), new Point3d(100, 0, -20));
-            var op = Ops<FiveAxisOp>(Solve(new Fab5AxisComponent(), railA, railB, Endmill, 4, 2)).Single();
-            Assert.Equal(2, op.Passes.Count);
+            var op = Ops<FiveAxisOp>(Solve(new Fab5AxisComponent(), railA, railB, Endmill, 4, 2, 20.0)).Single();
+            // Each pass sinks by its share of the thickness.
+            Assert.Equal(new[] { -20.0, -30.0 }, op.Passes.Select(p => p.Points[0].Position.Z));
             var pass = op.Passes[0];
             Assert.Equal(new[] { 0.0, 25, 50, 75, 100 }, pass.Points.Select(p => p.Position.X));
-            Assert.All(pass.Points, p => Assert.Equal((-10.0, 0.0), (p.Position.Z, p.BAngle)));
+            Assert.All(pass.Points, p => Assert.Equal((-20.0, 0.0), (p.Position.Z, p.BAngle)));
             Assert.Equal(new double?[] { 4, null, null, 8, null }, pass.Points.Select(p => p.FeedRate));
-            Assert.Equal((0.0, -5.0), (pass.ApproachStart.Position.Z, pass.ApproachMid.Position.Z));
+            Assert.Equal((-10.0, -15.0), (pass.ApproachStart.Position.Z, pass.ApproachMid.Position.Z));
             Assert.Equal(new Point3d(0, 0, 0), op.StartPosition);
+
+            // Where the rails meet, the tool keeps the direction they last gave.
+            var meeting = new LineCurve(new Point3d(0, 0, -20), new Point3d(100, 0, 0));
+            Assert.Equal(0, Ops<FiveAxisOp>(Solve(new Fab5AxisComponent(), railA, meeting, Endmill, 4, 1)).Single().Passes[0].Points.Last().BAngle);
+
+            // A curve pair whose tool axis turns across C = 0/360 keeps C continuous.
+            var across = BatchFabOpFactory.CreateFiveAxisOp(new LineCurve(new Point3d(-50, 0, 20), new Point3d(50, 0, 20)),
+                new LineCurve(new Point3d(-50, 10, 10), new Point3d(50, 10, -10)), Endmill, 18, 0, 10, 1);
+            var cs = across.Passes[0].Points.Select(p => p.CAngle).ToList();
+            Assert.Contains(cs, c => c < 0);
+            Assert.All(cs.Skip(1).Zip(cs, (b, a) => Math.Abs(b - a)), d => Assert.True(d < 180));
         }
 
         [Fact]
@@ -214,6 +232,27 @@ namespace cyrolor.Tests
             Assert.Contains("hole_0: no drill of Ø20 and no endmill", Messages(c, GH_RuntimeMessageLevel.Warning));
         }
 
+        [Fact]
+        public void BiesseToolPathMachinesEachOrphanAndTakesTheBoardTopWithoutASheet()
+        {
+            var kinds = FeaturesTests.SeveralKinds();
+            var hole = (HoleFeature)kinds[2];
+            var pocket = (PocketFeature)kinds[3];
+            HoleFeature Hole(int index, params int[] parents) { var h = (HoleFeature)hole.Clone(); h.Index = index; h.ParentFaceIndices = parents.ToList(); return h; }
+            PocketFeature Pocket(int index) { var p = (PocketFeature)pocket.Clone(); p.Index = index; return p; }
+            var features = new List<IFeatureBase> { kinds[0], Hole(12, 0), Hole(1), Pocket(12), Pocket(1) };
+            var ids = Ops<FabOperation>(Solve(new FabToolPathComponent(), features, new List<ToolDefinition> { Endmill }, 20.0)).Select(o => o.OperationId).ToList();
+            Assert.Equal(1, ids.Count(id => id.EndsWith("_hole_1_0")));
+            Assert.Equal(1, ids.Count(id => id.EndsWith("_pocket_1_0")));
+
+            // A hole from a pocket floor 8 below the top is cut to it, with or without a sheet on Z = 0.
+            var low = Hole(5);
+            low.HoleStartCurve = new ArcCurve(new Circle(new Point3d(50, 50, 12), 10));
+            var onSheet = (RouteOp)Ops<FabOperation>(Solve(new FabToolPathComponent(), new List<IFeatureBase> { low }, new List<ToolDefinition> { Endmill }, 20.0, null, new Rectangle3d(Plane.WorldXY, 200, 100))).Single();
+            var noSheet = (RouteOp)Ops<FabOperation>(Solve(new FabToolPathComponent(), new List<IFeatureBase> { low }, new List<ToolDefinition> { Endmill }, 20.0)).Single();
+            Assert.Equal(onSheet.DepthPasses, noSheet.DepthPasses);
+        }
+
         /// <summary>Two plates' features on {0} and {1}, wired into a list input: one solve per branch.</summary>
         [Fact]
         public void BiesseToolPathSolvesEachPlateOnItsBranch()
@@ -251,6 +290,14 @@ namespace cyrolor.Tests
             Assert.Equal(new Point3d(50, 50, 20), ((DrillOp)ops[4]).Position);
             Assert.Equal("Material(200.0x100.0x20.0mm, PUOS=5)", Out<object>(c, 1).ToString());
             Assert.Equal("D20 (Drill d=20.0)", Out(c, 2)[4]);
+
+            // A boss reached from two contours is cut once.
+            var features = FeaturesTests.SeveralKinds();
+            var boss = features.OfType<BossFeature>().Single();
+            boss.ParentFaceIndices.Add(0);
+            boss.BossBaseCurve = Parts.Rect(60, 30, 100, 60, 10);
+            ops = Ops<FabOperation>(Solve(new BiesseAutoPathComponent(), features, new List<ToolDefinition> { Saw, Endmill, drill20 }, stock));
+            Assert.Single(ops, o => o.OperationId.EndsWith("_boss_3_0"));
         }
 
         [Fact]
@@ -277,6 +324,12 @@ namespace cyrolor.Tests
             Assert.Equal(isos[1], File.ReadAllText(Path.Combine(config.Directory, "nest_002.iso")));
             Assert.Contains("1,nest_001.iso,1,1,50.00,40.00", File.ReadAllText(Out<string>(c, 5)));
             Assert.Equal("No Drill for DrillPoint[0] at {0}", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
+
+            // Sheets follow their path numbers: {2} before {10}.
+            var two = new GeometrySet();
+            two.Sheets.Append(new GH_Rectangle(Sheet), new GH_Path(2));
+            two.Sheets.Append(new GH_Rectangle(Sheet), new GH_Path(10));
+            Assert.Equal(new[] { "Sheet {2}", "Sheet {10}" }, Out(Solve(new BiesseBatchWriterComponent(), two, tools, config), 4).Cast<string>().Select(s => s.Split(':')[0]));
         }
 
         [Fact]

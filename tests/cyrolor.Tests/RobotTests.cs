@@ -467,6 +467,10 @@ namespace cyrolor.Tests
             Assert.Equal(new[] { 15.0, 10.0 }, boss.Select(p => p.Z).Distinct());
             // The blind hole is drilled to its floor and no further.
             Assert.Equal(new[] { new Point3d(10, 50, 20), new Point3d(10, 50, 12), new Point3d(10, 50, 12), new Point3d(10, 50, 20) }, Cuts(7));
+
+            // A round face has no straight side to saw along.
+            var disk = Parts.Planar(new ArcCurve(new Circle(new Point3d(0, 0, 20), 30)));
+            Assert.Empty(ContourUtility.SelectSawCutLinesBoundingBox(disk.Faces[0], disk, disk));
         }
     }
 }

@@ -179,22 +179,25 @@ namespace cyrolor.Components.Config
                     var cachedIds = new HashSet<string>(_cachedToolIds);
 
                     // Rebuilt only when the ID set differs, which avoids expiring the list every
-                    // solve and looping.
+                    // solve and looping. The rebuild waits for the end of this solution, as
+                    // nothing may expire during one; the scheduled solution then applies it.
                     if (!currentIds.SetEquals(cachedIds))
                     {
-                        // Checked state is kept by ID, so existing selections survive the rebuild
-                        // and new IDs start unchecked.
-                        var selectedNames = new HashSet<string>(vl.SelectedItems.Select(i => i.Name));
-
-                        vl.ListItems.Clear();
-                        foreach (var id in _cachedToolIds)
+                        OnPingDocument()?.ScheduleSolution(1, d =>
                         {
-                            var item = new GH_ValueListItem(id, $"\"{id}\"");
-                            item.Selected = selectedNames.Contains(id);
-                            vl.ListItems.Add(item);
-                        }
-                        // Expiring the list triggers another solve with the updated selection.
-                        vl.ExpireSolution(false);
+                            // Checked state is kept by ID, so existing selections survive the
+                            // rebuild and new IDs start unchecked.
+                            var selectedNames = new HashSet<string>(vl.SelectedItems.Select(i => i.Name));
+
+                            vl.ListItems.Clear();
+                            foreach (var id in _cachedToolIds)
+                            {
+                                var item = new GH_ValueListItem(id, $"\"{id}\"");
+                                item.Selected = selectedNames.Contains(id);
+                                vl.ListItems.Add(item);
+                            }
+                            vl.ExpireSolution(false);
+                        });
                     }
                 }
             }

@@ -102,11 +102,9 @@ namespace cyrolor.Components.Generate
             var materials = new List<MaterialDef>();
             var opsTree = new GH_Structure<GH_FabOperation>();
 
-            // Sheets are processed in the string order of their paths, not the tree's insertion
-            // order, so the file number a sheet gets depends on that text sort. With single-index
-            // paths "{10}" sorts before "{2}", so sheet {10} gets file 002 and sheet {2} gets file
-            // 003.
-            var sheetPaths = sheets.Paths.OrderBy(p => p.ToString()).ToList();
+            // Sheets are processed in path order, index by index, not the tree's insertion order,
+            // so sheet {2} gets its file number before sheet {10}.
+            var sheetPaths = sheets.Paths.OrderBy(p => p).ToList();
             int fileIndex = 0;
 
             foreach (GH_Path sheetPath in sheetPaths)

@@ -161,7 +161,7 @@ namespace cyrolor.Components.Generate
             var allOps = new GH_Structure<GH_FabOperation>();
 
             // Sort paths for deterministic sheet numbering
-            var sheetPaths = sheetTree.Paths.OrderBy(p => p.ToString()).ToList();
+            var sheetPaths = sheetTree.Paths.OrderBy(p => p).ToList();
             int fileCounter = 0;
 
             // fileCounter is bumped before the empty-branch skip, so file numbers follow the

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Grasshopper.Kernel;
 using cyrolor.DataModels;
 using cyrolor.License;
@@ -82,10 +83,9 @@ namespace cyrolor.Components.Generate
             // then only placed between real groups, never at the end.
             for (int i = branchCount - 1; i >= 0; i--)
             {
-                // A branch holding only null items still counts as non-empty here. If it is the
-                // last such branch, the branch before it still gets a stop, so the list can end in
-                // a stop.
-                if (tree.Branches[i] != null && tree.Branches[i].Count > 0)
+                // A branch counts only when it holds an operation, as in the loop below, so a last
+                // branch of null items gets no stop before it.
+                if (tree.Branches[i] != null && tree.Branches[i].Any(goo => goo?.Value != null))
                 {
                     lastNonEmpty = i;
                     break;

@@ -129,6 +129,7 @@ namespace cyrolor.Components.Path
             var allOps = new List<FabOperation>();
             var processedHoles = new HashSet<int>();
             var processedPockets = new HashSet<int>();
+            var processedBosses = new HashSet<int>();
 
             foreach (var contour in faceContours)
             {
@@ -144,7 +145,7 @@ namespace cyrolor.Components.Path
                 // 2. Recursive child processing: find features whose ParentFaceIndex matches
                 //    this contour's BaseFaceIndex
                 ProcessChildFeatures(contour.BaseFaceIndex, pockets, holes, bosses, steps,
-                    tools, thickness, jigThickness, boardTopZ, overcut, allOps, logs, processedHoles, processedPockets);
+                    tools, thickness, jigThickness, boardTopZ, overcut, allOps, logs, processedHoles, processedPockets, processedBosses);
             }
 
             // 3. Process remaining orphan features (not attached to any contour)
@@ -237,7 +238,7 @@ namespace cyrolor.Components.Path
             List<BossFeature> bossFeatures, List<StepFeature> stepFeatures,
             List<ToolDefinition> tools, double thickness, double jigThickness, double boardTopZ, double overcut,
             List<FabOperation> allOps,
-            List<string> logs, HashSet<int> processedHoles, HashSet<int> processedPockets)
+            List<string> logs, HashSet<int> processedHoles, HashSet<int> processedPockets, HashSet<int> processedBosses)
         {
             // Pockets whose ParentFaceIndex == parentFaceIndex
             foreach (var pocket in pocketFeatures)
@@ -260,7 +261,7 @@ namespace cyrolor.Components.Path
                 foreach (int baseFace in pocket.BaseFacesIndices)
                 {
                     ProcessChildFeatures(baseFace, pocketFeatures, holeFeatures, bossFeatures, stepFeatures,
-                        tools, thickness, jigThickness, boardTopZ, overcut, allOps, logs, processedHoles, processedPockets);
+                        tools, thickness, jigThickness, boardTopZ, overcut, allOps, logs, processedHoles, processedPockets, processedBosses);
                 }
             }
 
@@ -284,15 +285,16 @@ namespace cyrolor.Components.Path
             // Bosses whose ParentFaceIndices contains this face
             foreach (var boss in bossFeatures)
             {
-                // Bosses and steps are not tracked as processed, so one reached from more than one
-                // face is generated each time.
-                if (!boss.ParentFaceIndices.Contains(parentFaceIndex))
+                // Like a hole, a boss that lists several parent faces is generated only for the
+                // first one visited.
+                if (!boss.ParentFaceIndices.Contains(parentFaceIndex) || processedBosses.Contains(boss.Index))
                     continue;
 
                 var gen = new FabBossGenerator(boss, tools, thickness);
                 var ops = gen.GenerateOperations();
                 CollectMessages(gen.errorMessages, gen.warningMessages, logs);
                 allOps.AddRange(ops);
+                processedBosses.Add(boss.Index);
             }
 
             // Steps (profile trim operations)

@@ -63,6 +63,11 @@ namespace cyrolor.Components.Path
             DA.GetData(4, ref numPasses);
             DA.GetData(5, ref thickness);
             DA.GetData(6, ref sheet);   // optional Rectangle3d; rect at BOARD BOTTOM face
+            if (divisions < 1)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Divisions must be at least 1");
+                return;
+            }
 
             // Corner(0) of the sheet becomes the machine zero in XY; its Z is not used here.
             Point3d boardOrigin = sheet.IsValid ? sheet.Corner(0) : Point3d.Origin;
@@ -78,27 +83,28 @@ namespace cyrolor.Components.Path
             double plungeRate = tool.Defaults.PlungeRate > 0 ? tool.Defaults.PlungeRate : 5.0;
 
             var fiveAxisPasses = new List<FiveAxisPass>();
-            // Every pass samples exactly the same points, so numPasses only repeats identical
-            // passes; nothing here changes depth between them.
+            // Every pass samples the same points and sinks by an equal share of the thickness, as
+            // the batch writer's 5-axis cuts do: the last pass reaches the full thickness.
             for (int pass = 0; pass < numPasses; pass++)
             {
                 var p = new FiveAxisPass();
+                double passOffset = (double)(pass + 1) / numPasses * thickness;
+                // Where the rails touch, the tool keeps the last direction they gave, straight
+                // down before any.
+                Vector3d axis = -Vector3d.ZAxis;
 
                 // Samples run from 0 to divisions inclusive, giving divisions + 1 points. With
-                // divisions = 100, param steps 0.00, 0.01 ... 1.00. A divisions of 0 gives 0/0,
-                // which is NaN.
+                // divisions = 100, param steps 0.00, 0.01 ... 1.00.
                 for (int i = 0; i <= divisions; i++)
                 {
                     double param = (double)i / divisions;
                     Point3d ptA = railA.PointAt(param);
                     Point3d ptB = railB.PointAt(param);
-                    Point3d mid = new Point3d((ptA.X + ptB.X) / 2, (ptA.Y + ptB.Y) / 2, (ptA.Z + ptB.Z) / 2);
+                    Point3d mid = new Point3d((ptA.X + ptB.X) / 2, (ptA.Y + ptB.Y) / 2, (ptA.Z + ptB.Z) / 2 - passOffset);
 
-                    // If the rails touch at a sample, this vector is zero and cannot be unitized,
-                    // so the angles for that point come from a zero direction.
                     Vector3d tangent = ptB - ptA;
-                    tangent.Unitize();
-                    var (c, b) = CoordinateTransform.DirectionToCB(tangent);
+                    if (tangent.Unitize()) axis = tangent;
+                    var (c, b) = CoordinateTransform.DirectionToCB(axis);
 
                     double? speed = null;
                     // Only two points carry a speed: index 0 plunges and index 3 switches to feed;

@@ -69,11 +69,17 @@ namespace cyrolor.Components.Path
 
             Point3d boardOrigin = sheet.IsValid ? sheet.Corner(0) : Point3d.Origin;
 
-            // An explicit step-over of zero or less means use the tool default; if that is also
-            // zero or less, twice the tool diameter is used.
-            if (stepOver <= 0) stepOver = toolInput.Defaults.StepOver > 0
+            // An explicit step-over of zero or less means use the tool default, a share of the
+            // diameter as everywhere else; if that is also zero or less, half the diameter.
+            if (stepOver <= 0) stepOver = toolInput.Physical.Diameter * (toolInput.Defaults.StepOver > 0
                 ? toolInput.Defaults.StepOver
-                : toolInput.Physical.Diameter * 2;
+                : 0.5);
+            // A step-over that is still zero or less would never grow the passes below.
+            if (stepOver <= 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "No step-over: give one, or a tool with a diameter");
+                return;
+            }
 
             // Surface center normal → CAngle/BAngle. Tilted surfaces (non-axis-aligned normal)
             // produce B ≠ 0.
@@ -107,8 +113,7 @@ namespace cyrolor.Components.Path
                 (bbox.Min.Z + bbox.Max.Z) / 2.0
             );
 
-            // Stops once the radius passes 60% of the larger XY extent. A step-over that is still
-            // zero or less never grows the radius, so the loop would not end.
+            // Stops once the radius passes 60% of the larger XY extent.
             while (radius <= maxDim * 0.6)
             {
                 var pass = new SpiralPass(radius);

@@ -80,9 +80,8 @@ namespace cyrolor.Components.Path
             // Board origin from Sheet rect → XY translation so all coords become board-local (X=0..length, Y=0..width).
             // boardTopZ = Sheet.Corner(0).Z + thickness — Contours and Holes use this as the board top level.
             Rhino.Geometry.Point3d boardOrigin = sheet.IsValid ? sheet.Corner(0) : Rhino.Geometry.Point3d.Origin;
-            // Without a sheet the board top is taken as Z = 0 rather than the thickness, so
-            // Contours and Holes are cut relative to world zero.
-            double boardTopZ = sheet.IsValid ? boardOrigin.Z + thickness : 0.0;
+            // Without a sheet the board lies on world zero, so its top is at the thickness.
+            double boardTopZ = boardOrigin.Z + thickness;
 
             // Partition features
             var contourFeatures = featuresInput.OfType<FaceContourFeature>().ToList();
@@ -111,10 +110,9 @@ namespace cyrolor.Components.Path
             // Process orphan features (not attached to any contour)
             foreach (var hole in holeFeatures)
             {
-                // Orphan detection matches by ID substring. An op containing "hole_" and
-                // "_<index>" from any earlier generator counts, so e.g. index 1 also matches
-                // "_12".
-                if (!allOps.Any(op => op.OperationId.Contains("hole_") && op.OperationId.Contains($"_{hole.Index}")))
+                // Orphan detection matches by ID prefix: the hole generator names its ops
+                // "hole_<index>_<k>", so index 1 does not match "hole_12_0".
+                if (!allOps.Any(op => op.OperationId.StartsWith($"hole_{hole.Index}_")))
                 {
                     var gen = new FabHoleGenerator(hole, userTools, thickness, jigThickness, boardTopZ, overcut);
                     var ops = gen.GenerateOperations();
@@ -126,9 +124,9 @@ namespace cyrolor.Components.Path
 
             foreach (var pocket in pocketFeatures)
             {
-                // Pockets use the same substring test. Child pockets are recursed by face index,
+                // Pockets use the same prefix test. Child pockets are recursed by face index,
                 // and any pocket whose parent is no contour's face is generated here.
-                if (!allOps.Any(op => op.OperationId.Contains("pocket_") && op.OperationId.Contains($"_{pocket.Index}")))
+                if (!allOps.Any(op => op.OperationId.StartsWith($"pocket_{pocket.Index}_")))
                 {
                     // Unlike holes, pocket, boss and step generators get no jig thickness, board
                     // top or overcut.
@@ -193,8 +191,8 @@ namespace cyrolor.Components.Path
             foreach (var pocket in pocketFeatures)
             {
                 // Pockets match a single parent face, whereas holes and bosses match if any of
-                // their parent faces is this one. A hole listing several parent faces is therefore
-                // generated once for each matching parent.
+                // their parent faces is this one; one listing several parent faces is generated
+                // only for the first one visited.
                 if (pocket.ParentFaceIndex == parentFaceIndex)
                 {
                     var gen = new FabPocketGenerator(pocket, tools, thickness);
@@ -215,7 +213,7 @@ namespace cyrolor.Components.Path
             // Process holes with this parent
             foreach (var hole in holeFeatures)
             {
-                if (hole.ParentFaceIndices.Contains(parentFaceIndex))
+                if (hole.ParentFaceIndices.Contains(parentFaceIndex) && !allOps.Any(op => op.OperationId.StartsWith($"hole_{hole.Index}_")))
                 {
                     var gen = new FabHoleGenerator(hole, tools, thickness, jigThickness, boardTopZ, overcut);
                     var ops = gen.GenerateOperations();
@@ -228,7 +226,7 @@ namespace cyrolor.Components.Path
             // Process bosses with this parent
             foreach (var boss in bossFeatures)
             {
-                if (boss.ParentFaceIndices.Contains(parentFaceIndex))
+                if (boss.ParentFaceIndices.Contains(parentFaceIndex) && !allOps.Any(op => op.OperationId.StartsWith($"boss_{boss.Index}_")))
                 {
                     var gen = new FabBossGenerator(boss, tools, thickness);
                     var ops = gen.GenerateOperations();
