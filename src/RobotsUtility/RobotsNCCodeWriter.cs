@@ -86,6 +86,6 @@ namespace cyrolor.RobotsUtility
 
         /// <summary>単発の G01 行を整形して返す。</summary>
         static string G01Line(Plane p, double w, double u, double r, double f) =>
-            $"G01 X{p.OriginX:F4} Y{p.OriginY:F4} Z{p.OriginZ:F4} A{w:F4} B{u:F4} C{r:F4} F{f}";
+            System.FormattableString.Invariant($"G01 X{p.OriginX:F4} Y{p.OriginY:F4} Z{p.OriginZ:F4} A{w:F4} B{u:F4} C{r:F4} F{f}");
     }
 }

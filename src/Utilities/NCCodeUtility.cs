@@ -341,15 +341,18 @@ namespace cyrolor.Utilities
                         if (!wasInPtpZone)
                         {
                             wasInPtpZone = true;
-                            // Runs of 4 or more planes become a new segment.
-                            if (currentCutting.Count >= 4)
+                            // Runs of 4 or more planes become a new segment. A shorter run joins
+                            // the previous segment only when no PTP move lies between them, so
+                            // that no motion changes its order; otherwise it is a segment too.
+                            bool joins = currentCutting.Count < 4 && segments.Count > 0 && segments[segments.Count - 1].PtpPlanes.Count == 0;
+                            if (currentCutting.Count > 0 && !joins)
                             {
                                 var seg = new PtpSegment();
                                 seg.CuttingPlanes.AddRange(currentCutting);
                                 segments.Add(seg);
                                 currentCutting.Clear();
                             }
-                            else if (currentCutting.Count > 0 && segments.Count > 0)
+                            else if (currentCutting.Count > 0 && joins)
                             {
                                 segments[segments.Count - 1].CuttingPlanes.AddRange(currentCutting);
                                 currentCutting.Clear();
@@ -373,11 +376,11 @@ namespace cyrolor.Utilities
             }
 
             // Trailing cutting with no PTP after it still forms a segment, unless it is short and
-            // can join the previous one. A short run with no earlier segment still becomes a
-            // segment.
+            // can join the previous one with no PTP move between them. A short run with no
+            // earlier segment still becomes a segment.
             if (currentCutting.Count > 0)
             {
-                if (currentCutting.Count < 4 && segments.Count > 0)
+                if (currentCutting.Count < 4 && segments.Count > 0 && segments[segments.Count - 1].PtpPlanes.Count == 0)
                 {
                     segments[segments.Count - 1].CuttingPlanes.AddRange(currentCutting);
                 }
@@ -446,7 +449,7 @@ namespace cyrolor.Utilities
                 GCodeModel m = modelList[i];
                 // The position comes from the plane origin, and the angles come from the
                 // post-processed model.
-                sb.Append(string.Format(
+                sb.Append(string.Format(CultureInfo.InvariantCulture,
                     "G01 X{0:F4} Y{1:F4} Z{2:F4} A{3:F4} B{4:F4} C{5:F4} F{6:F0}\r\n",
                     p.OriginX, p.OriginY, p.OriginZ, m.A, m.B, m.C, moveSpeed));
             }
@@ -490,7 +493,7 @@ namespace cyrolor.Utilities
         /// </summary>
         public static string FormatSptpLine(GCodeModel m)
         {
-            return string.Format(
+            return string.Format(CultureInfo.InvariantCulture,
                 "  SPTP {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}",
                 m.X, m.Y, m.Z, m.A, m.B, m.C) + "}";
         }

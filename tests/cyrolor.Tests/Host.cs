@@ -71,6 +71,15 @@ namespace cyrolor.Tests
             return tool;
         }
 
+        /// <summary>Runs a step as on a machine whose regional settings write a decimal comma.</summary>
+        public static T WithDecimalComma<T>(System.Func<T> run)
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { return run(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         /// <summary>A new empty folder under the temp folder.</summary>
         public static string TempDir()
         {

@@ -100,7 +100,7 @@ namespace cyrolor.Tests
             tree.AppendRange(new[] { new GH_Plane(p0), new GH_Plane(p1) }, new GH_Path(0));
             tree.AppendRange(new[] { new GH_Plane(p0), new GH_Plane(new Plane(new Point3d(100, 250, 50), Vector3d.XAxis, Vector3d.YAxis)) }, new GH_Path(1));
             var dir = TempDir();
-            var c = Solve(new PlaneToKukaCNCComponent(), tree, null, dir, "cut", 3, true, null, null, null, new List<int> { 2 });
+            var c = WithDecimalComma(() => Solve(new PlaneToKukaCNCComponent(), tree, null, dir, "cut", 3, true, null, null, null, new List<int> { 2 }));
 
             var nc = Out(c, 0).Cast<string>().ToList();
             Assert.Equal(2, nc.Count);
@@ -119,7 +119,7 @@ namespace cyrolor.Tests
             var end = new Plane(new Point3d(1500, 500, 1200), Vector3d.ZAxis, Vector3d.YAxis);
             var robotBase = new Plane(new Point3d(100, 0, 0), Vector3d.XAxis, Vector3d.YAxis);
             var moved = new[] { start, end }.Select(p => { p.Transform(Transform.Translation(new Vector3d(100, 0, 0))); return p; }).ToArray();
-            var c = Solve(new PTPInterpolateToKukaCNCComponent(), moved[0], moved[1], null, 4, null, null, "PTP", robotBase);
+            var c = WithDecimalComma(() => Solve(new PTPInterpolateToKukaCNCComponent(), moved[0], moved[1], null, 4, null, null, "PTP", robotBase));
             var planes = Out(c, 0).Cast<Plane>().ToList();
             Assert.Equal(6, planes.Count);
             SamePlane(moved[0], planes[0]);
@@ -139,7 +139,7 @@ namespace cyrolor.Tests
             var front = box.Faces.First(f => f.NormalAt(0, 0).Y < -0.5).DuplicateFace(false);
             var path = new PolylineCurve(new[] { new Point3d(-50, 0, 30), new Point3d(0, 0, 30), new Point3d(100, 0, 30), new Point3d(150, 0, 30) });
 
-            var c = Solve(new PathToKukaCNCComponent(), new List<Curve> { path }, new List<Brep> { front }, 25.0);
+            var c = WithDecimalComma(() => Solve(new PathToKukaCNCComponent(), new List<Curve> { path }, new List<Brep> { front }, 25.0));
             Assert.Equal(new[] { "PTP", "LIN", "LIN", "LIN", "LIN", "LIN", "PTP" }, Out(c, 3));
             var nc = Out<string>(c, 0);
             Assert.Contains("G01 X25.0000 Y0.0000 Z30.0000 A90.0000 B0.0000 C180.0000 F1500", nc);
@@ -150,13 +150,17 @@ namespace cyrolor.Tests
             c = Solve(new PathToKukaCNCComponent(), new List<Curve> { path });
             Assert.Equal(4, Out(c, 3).Count(t => (string)t == "PTP"));
             Assert.DoesNotContain("G01", Out<string>(c, 0));
+
+            // An arc off the cut surfaces is followed every 10 mm, not cut as its chord.
+            var arc = new ArcCurve(new Arc(new Point3d(0, 0, 30), new Point3d(50, 50, 30), new Point3d(100, 0, 30)));
+            Assert.Equal(17, Out(Solve(new PathToKukaCNCComponent(), new List<Curve> { arc }), 3).Count);
         }
 
         [Fact]
         public void NcGeneratorWritesCutFilesAndKrl()
         {
             var dir = TempDir();
-            var c = Solve(new NCGeneratorComponent(), TwoCuts(), null, new List<ToolDefinition> { KukaTool() }, null, dir, true);
+            var c = WithDecimalComma(() => Solve(new NCGeneratorComponent(), TwoCuts(), null, new List<ToolDefinition> { KukaTool() }, null, dir, true));
             var nc = Out<string>(c, 0);
             Assert.StartsWith("  SPTP {X 0.0000, Y 0.0000, Z 20.0000, A -180.0000, B -90.0000, C 0.0000}", nc);
             Assert.Contains("%cut1\r\nG90 G94\r\nT5 M6\r\nG01 X10.0000 Y0.0000 Z20.0000 A0.0000 B-90.0000 C0.0000 F12000", nc);
@@ -170,6 +174,12 @@ namespace cyrolor.Tests
                 using (var src = new StreamReader(zip.GetEntry("test.src").Open()))
                     Assert.Contains("gCodeExecute(\"Cut/cut1.nc\")", src.ReadToEnd());
             }
+
+            // The archive takes the FileName, and each solid its own.
+            var two = TwoCuts();
+            foreach (var p in TwoCuts().Paths) two.AppendRange(TwoCuts().get_Branch(p).Cast<GH_ToolPathPlane>(), new GH_Path(1, p[1]));
+            Solve(new NCGeneratorComponent(), two, "part", new List<ToolDefinition> { KukaTool() }, null, dir, true);
+            Assert.True(File.Exists(Path.Combine(dir, "part_0.zip")) && File.Exists(Path.Combine(dir, "part_1.zip")));
         }
 
         [Fact]
@@ -180,6 +190,7 @@ namespace cyrolor.Tests
             {
                 "%a\nG90 G94\nT2 M6\nG01 X100 Y200 Z50 A0 B90 C0 F1500\nG01 X110 Y200 Z50 A0 B90 C0\nM30",
                 "G01 X1 Y2 Z3 A0 B90 C0\n  SPTP {X 1, Y 2, Z 3, A 0, B 90, C 0}",
+                "N10 G1X5 Y6 Z7 A0 B90 C0\nN20 X8",
             };
             var c = Solve(new MergeNCCodeComponent(), inputs, dir, "job", true);
             var cuts = Out(c, 0).Cast<string>().ToList();
@@ -188,6 +199,10 @@ namespace cyrolor.Tests
             Assert.Contains("DEF job( )", src);
             Assert.Contains("  SPTP {X 100, Y 200, Z 700, A 0, B 90, C 0}\r\n  SLIN {X 100, Y 200, Z 600, A 0, B 90, C 0}", src);
             Assert.Contains("gCodeExecute(\"Cut/job2.nc\")", src);
+            // Each cut is left straight up from its last point; block numbers and coordinate lines move too.
+            Assert.Contains("gCodeExecute(\"Cut/a.nc\")\r\n  SLIN {X 110, Y 200, Z 700, A 0, B 90, C 0}", src);
+            Assert.Contains("  SPTP {X 5, Y 6, Z 700, A 0, B 90, C 0}", src);
+            Assert.Contains("gCodeExecute(\"Cut/job3.nc\")\r\n  SLIN {X 8, Y 6, Z 700, A 0, B 90, C 0}", src);
             Assert.Contains("DEFDAT job", Out<string>(c, 3));
             Assert.Equal(src, File.ReadAllText(Path.Combine(dir, "job", "job.src")));
             Assert.Equal(cuts[0], File.ReadAllText(Path.Combine(dir, "job", "Cut", "a.nc")));
@@ -213,6 +228,12 @@ namespace cyrolor.Tests
             Assert.Equal(new Point3d(-500, -200, 20), ((ToolPathPlaneModel)Out(c, 0)[0]).ToolPathPlane.Origin);
             Assert.Equal(new Point3d(10, 0, 0), Out<Plane>(c, 1).Origin);
             Assert.Contains("G01 X-490.0000 Y-200.0000 Z20.0000", Out<string>(c, 2));
+
+            // Block numbers, a trailing point and a coordinate line after G01; the turned base
+            // moves Y on the line that gives only X.
+            var modal = "N10 G01 X510. Y200 Z30\nX520\n";
+            Assert.Equal("N10 G01 X0.0000 Y-10.0000 Z30.0000\nX0.0000 Y-20.0000\n\n", Out<string>(Solve(new OrientBasePlaneComponent(), basePlane, null, null, modal), 2));
+            Assert.Equal("N10 G01 X10.0000 Y0.0000 Z30.0000\nX20.0000\n\n", Out<string>(Solve(new OrientBasePointComponent(), new Point3d(500, 200, 0), null, null, modal), 2));
         }
     
         [Fact]
@@ -256,6 +277,14 @@ namespace cyrolor.Tests
             Assert.Equal(new[] { 1, 0 }, segments.Select(s => s.PtpPlanes.Count).ToArray());
             Assert.Equal(new[] { 4, 4 }, segments.Select(s => s.CuttingPlanes.Count).ToArray());
 
+            // Short cutting runs keep their place between the PTP moves.
+            var mixed = new GH_Structure<GH_ToolPathPlane>();
+            foreach (var (n, type) in new[] { (2, ToolPathType.LineCut), (1, ToolPathType.PTP), (4, ToolPathType.LineCut), (1, ToolPathType.PTP), (1, ToolPathType.LineCut), (1, ToolPathType.PTP), (4, ToolPathType.LineCut) })
+                for (int i = 0; i < n; i++) mixed.Append(Tpp(mixed.DataCount, 0, type), new GH_Path(0));
+            var (noLeading, parts) = NCCodeUtility.SplitByPtp(mixed);
+            Assert.Empty(noLeading);
+            Assert.Equal(new[] { (2, 1), (4, 1), (1, 1), (4, 0) }, parts.Select(s => (s.CuttingPlanes.Count, s.PtpPlanes.Count)));
+
             var header = NCCodeUtility.GenerateCutFileContent(segments[1], new List<ToolDefinition> { KukaTool() }, "cut2", false, 15000);
             Assert.StartsWith("%cut2\r\nG90 G94\r\nT5 M6\r\nG01 X60.0000 Y50.0000", header);
             var shopbotOnly = Tool("em10", ToolType.Endmill, 10);
@@ -271,7 +300,7 @@ namespace cyrolor.Tests
             var commands = Out(Solve(new GCodeToPRCComponent(), nc), 0).Cast<PRC_CommandData>().ToList();
             Assert.Equal(new[] { PRC_CommandType.PTPmove, PRC_CommandType.LINmove }, commands.Select(c => c.Type).ToArray());
             Assert.Equal((110.5, 90.0, "C_DIS"), (commands[1].Move.CartVals.X, commands[1].Move.CartVals.B, commands[1].Move.NameAppendix));
-            Assert.Equal(("010", "C_PTP"), (commands[0].Move.BaseFrame, commands[0].Move.NameAppendix));
+            Assert.Equal(("010", "C_PTP", true, false), (commands[0].Move.BaseFrame, commands[0].Move.NameAppendix, commands[0].Move.PTPmove, commands[1].Move.PTPmove));
             // B=90 turns the frame's X axis (the tool) from world Z to world X.
             Assert.Equal(1, commands[1].Move.Pos.XAxis.X, 9);
             var c0 = Solve(new GCodeToPRCComponent(), "M30");
@@ -285,13 +314,16 @@ namespace cyrolor.Tests
             var dir = TempDir();
             Directory.CreateDirectory(Path.Combine(dir, "Cut"));
             File.WriteAllText(Path.Combine(dir, "job.src"), "DEF job( )\n  SPTP $H_POS\n  SPTP {X 100, Y 200, Z 700, A 0, B 90, C 0} ; above\n  SLIN {X 100, Y 200, Z 600}\n  gCodeExecute(\"Cut/a.nc\")\n  gCodeExecute(\"Cut/none.nc\")\nEND");
-            File.WriteAllText(Path.Combine(dir, "Cut", "a.nc"), "%a\nG90 G94\nT2 M6\nG01 X100 Y200 Z50 A0 B90 C0 F1500\nG1 X110\nM30");
+            File.WriteAllText(Path.Combine(dir, "Cut", "a.nc"), "%a\nG90 G94\nT2 M6\nG01 X100 Y200 Z50 A0 B90 C0 F1500\nG1 X110\nN30 G1X120\nY210\nM30");
             var c = Solve(new KrlProjectToPRCComponent(), dir);
             var commands = Out(c, 0).Cast<PRC_CommandData>().ToList();
-            Assert.Equal(new[] { PRC_CommandType.PTPmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove }, commands.Select(m => m.Type).ToArray());
-            Assert.Equal(new[] { 700.0, 600, 50, 50 }, commands.Select(m => m.Move.CartVals.Z));
+            Assert.Equal(new[] { PRC_CommandType.PTPmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove, PRC_CommandType.LINmove }, commands.Select(m => m.Type).ToArray());
+            Assert.Equal(new[] { true, false }, commands.Take(2).Select(m => m.Move.PTPmove));
+            Assert.Equal(new[] { 700.0, 600, 50, 50, 50, 50 }, commands.Select(m => m.Move.CartVals.Z));
             Assert.Equal((110.0, 200.0, 90.0), (commands[3].Move.CartVals.X, commands[3].Move.CartVals.Y, commands[3].Move.CartVals.B));
-            Assert.Contains("Cut/a.nc: 2 LIN", Out<string>(c, 1));
+            // A block-numbered line without spaces, then a line of coordinates alone.
+            Assert.Equal((120.0, 210.0), (commands[5].Move.CartVals.X, commands[5].Move.CartVals.Y));
+            Assert.Contains("Cut/a.nc: 4 LIN", Out<string>(c, 1));
             Assert.Contains(Messages(c, GH_RuntimeMessageLevel.Warning), m => m.EndsWith("Cut/none.nc"));
             Assert.Single(Messages(c, GH_RuntimeMessageLevel.Remark));
 
@@ -351,7 +383,7 @@ namespace cyrolor.Tests
         {
             var robotBase = new Plane(new Point3d(300, -100, 0), Vector3d.YAxis, -Vector3d.XAxis);
             var targets = new[] { new Point3d(700, 1500, 1000), new Point3d(900, 1500, 1100) }.Select(p => new Plane(p, Vector3d.XAxis, -Vector3d.YAxis)).ToList();
-            var c = Solve(new PTPRobotComponent(), targets, 2, null, robotBase);
+            var c = WithDecimalComma(() => Solve(new PTPRobotComponent(), targets, 2, null, robotBase));
             var frames = c.Params.Output[0].VolatileData;
             SamePlane(targets[0], ((GH_Plane)frames.get_Branch(new GH_Path(0))[7]).Value, 1e-4);
             SamePlane(targets[1], ((GH_Plane)frames.get_Branch(new GH_Path(2))[7]).Value, 1e-4);

@@ -82,7 +82,7 @@ namespace cyrolor.Components.Generate
                     var pos    = KukaAbcToPlane(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C);
                     var target = new PRC_CartesianVals(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C, configuration: 0);
                     var ptp = new PRC_LINPTPmove(
-                        PTPmove: false,
+                        PTPmove: true,
                         pos: pos,
                         BaseFrame: "010",
                         ToolFrame: "",
@@ -98,7 +98,7 @@ namespace cyrolor.Components.Generate
                     var pos    = KukaAbcToPlane(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C);
                     var target = new PRC_CartesianVals(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C, configuration: 0);
                     var lin = new PRC_LINPTPmove(
-                        PTPmove: true,
+                        PTPmove: false,
                         pos: pos,
                         NameAppendix: "C_DIS",
                         MotionSpeed: -1.0,

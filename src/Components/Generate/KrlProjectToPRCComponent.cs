@@ -78,11 +78,15 @@ namespace cyrolor.Components.Generate
         static readonly Regex GCodeExecuteRegex = new Regex(
             @"gCodeExecute\s*\(\s*""(?<path>[^""]+)""\s*\)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         /// <summary>
-        /// Matches G0, G1, G00 and G01 only. \b stops it at G10 or G100, so other G words and M or
-        /// T lines are not motion.
+        /// A motion word G0 to G3 (G00 to G03), after a block number if there is one and with or
+        /// without a space before the axes. (?!\d) stops it at G10 or G100, so other G words and
+        /// M or T lines are not motion.
         /// </summary>
         static readonly Regex NcMotionRegex = new Regex(
-            @"^G0?[01]\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            @"^(?:N\d+\s*)?G0?(?<g>[0-3])(?!\d)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // A line of coordinates alone, which moves in the motion mode in force.
+        static readonly Regex NcCoordinatesRegex = new Regex(
+            @"^(?:N\d+\s*)?[XYZABC]\s*[+-]?\.?\d", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         // One axis word at a time — NC lines are loose about commas and spacing.
         static readonly Regex AxisRegex = new Regex(
             @"(?<k>[XYZABC])\s*(?<v>[+-]?(?:\d+\.?\d*|\.\d+))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -286,6 +290,8 @@ namespace cyrolor.Components.Generate
             // Each .nc file starts from a zero pose and does not carry on from the previous file
             // or the .src. Axes the file has not yet named are 0 in its first moves.
             var pose = default(Pose);
+            // G0 and G1 stay in force for the coordinate lines after them, until G2 or G3.
+            bool linear = false;
             foreach (string raw in File.ReadAllLines(ncPath))
             {
                 string line = raw.Trim();
@@ -294,7 +300,10 @@ namespace cyrolor.Components.Generate
                 // before the motion test.
                 if (line.StartsWith("%") || line.StartsWith("#")) continue;
                 if (line.StartsWith("(")) continue;
-                if (!NcMotionRegex.IsMatch(line)) continue;
+                Match motion = NcMotionRegex.Match(line);
+                if (motion.Success) linear = motion.Groups["g"].Value == "0" || motion.Groups["g"].Value == "1";
+                else if (!NcCoordinatesRegex.IsMatch(line)) continue;
+                if (!linear) continue;
 
                 // The whole line is scanned, so an axis letter inside a trailing "(...)" comment
                 // would also be applied.
@@ -344,7 +353,7 @@ namespace cyrolor.Components.Generate
             if (isPtp)
             {
                 move = new PRC_LINPTPmove(
-                    false,
+                    true,
                     frame,
                     "010",
                     "",
@@ -357,7 +366,7 @@ namespace cyrolor.Components.Generate
             else
             {
                 move = new PRC_LINPTPmove(
-                    true,
+                    false,
                     frame,
                     "C_DIS",
                     -1,

@@ -30,8 +30,12 @@ namespace cyrolor.Components.Generate
         private static readonly Regex ProgramNameRegex = new Regex(
             @"^%\s*(?<name>\S+)\s*$", RegexOptions.Compiled);
 
+        // A motion word after a block number if there is one, with or without a space before the
+        // axes; a line of coordinates alone moves in the motion mode in force.
         private static readonly Regex MotionRegex = new Regex(
-            @"^G0?[0123]\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            @"^(?:N\d+\s*)?G0?[0123](?!\d)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex CoordinatesRegex = new Regex(
+            @"^(?:N\d+\s*)?[XYZABC]\s*[+-]?\.?\d", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex AxisRegex = new Regex(
             @"(?<k>[XYZABC])\s*(?<v>[+-]?(?:\d+\.?\d*|\.\d+))",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
@@ -367,10 +371,10 @@ namespace cyrolor.Components.Generate
 
                 prog.Body.Add(line);
 
-                // Only lines starting with G0, G1, G2 or G3 (G00 to G03) move the pose. Axis words
-                // on any other line are ignored. Arc end points count as motion, so First or Last
-                // can be an arc end.
-                if (MotionRegex.IsMatch(trimmedStart))
+                // Lines starting with G0, G1, G2 or G3 (G00 to G03), or with coordinates after one
+                // of them, move the pose. Axis words on any other line are ignored. Arc end points
+                // count as motion, so First or Last can be an arc end.
+                if (MotionRegex.IsMatch(trimmedStart) || (prog.HasMotion && CoordinatesRegex.IsMatch(trimmedStart)))
                 {
                     // The pose is modal: each motion line overwrites only the axes it names, and
                     // the rest keep their earlier values.
@@ -439,11 +443,11 @@ namespace cyrolor.Components.Generate
 
         /// <summary>
         /// Build the KRL .src wrapper: INI fold, HOME move, spindle start, cutting
-        /// tool and base, then an approach, a plunge and a gCodeExecute() per cut.
+        /// tool and base, then an approach, a plunge, a gCodeExecute() and a retract per cut.
         /// </summary>
         /// <remarks>
-        /// The program ends with <c>SPINDLE_STOP()</c> and nothing else: no retract
-        /// and no HOME move, so the last cut must end at a safe height.
+        /// The program ends with <c>SPINDLE_STOP()</c> and nothing else: no HOME move, so
+        /// the robot stays above the last cut at ApproachZ.
         /// </remarks>
         private static string BuildProgramSrc(
             List<CutProgram> programs,
@@ -523,11 +527,14 @@ namespace cyrolor.Components.Generate
                 // The path uses a forward slash and the trimmed CutFolder, so it always has
                 // exactly one separator, for example "Cut/merged1.nc".
                 sb.Append("  gCodeExecute(\"" + cutFolder + "/" + prog.Name + ".nc\")\r\n");
+                // Straight up from the cut's last point to ApproachZ, clear of the work before
+                // the next approach.
+                AppendMove(sb, "SLIN", prog.Last, approachZ);
                 sb.Append("\r\n");
             }
 
             // ----- Program end ---------------------------------------------------
-            // SPINDLE_STOP() and nothing else: no retract and no HOME move.
+            // SPINDLE_STOP() and nothing else: no HOME move.
             if (spindleRpm > 0)
             {
                 sb.Append("  SPINDLE_STOP()\r\n");

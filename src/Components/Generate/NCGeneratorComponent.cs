@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Grasshopper;
@@ -25,8 +26,8 @@ namespace cyrolor.Components.Generate {
             pManager.AddTextParameter("FileName", "FN", "File name", GH_ParamAccess.item, "test");
             pManager.AddParameter(new cyrolor.Params.Param_ToolDefinition(), "Tools", "T", "List of Tools\nツール", GH_ParamAccess.list);
             pManager.AddBooleanParameter("FixSingularities", "Fix", "Fix singularities", GH_ParamAccess.item, false);
-            pManager.AddTextParameter("FolderPath", "FP", "Folder path to save test.zip", GH_ParamAccess.item);
-            pManager.AddBooleanParameter("Save", "S", "Press button to save test.zip", GH_ParamAccess.item, false);
+            pManager.AddTextParameter("FolderPath", "FP", "Folder path to save <FileName>.zip (<FileName>_<i>.zip per solid when there are several)", GH_ParamAccess.item);
+            pManager.AddBooleanParameter("Save", "S", "Press button to save the zip", GH_ParamAccess.item, false);
 
             (pManager[1]).Optional = true;
             (pManager[3]).Optional = true;
@@ -117,8 +118,8 @@ namespace cyrolor.Components.Generate {
                 List<string> krlString = WriteKRLStringFromToolPathPlaneModel(ppm, fixSingularities, modelTree);
                 krlTree.AddRange(krlString, path);
 
-                // Saving runs once per solid with the same archive name, so with several solids
-                // each pass writes test.zip into the same folder again.
+                // Saving runs once per solid; with several solids each archive takes the solid's
+                // index, so none overwrites another.
                 if (save && !string.IsNullOrEmpty(folderPath)) {
                     var segmentsForZip = new List<(string fileName, string content)>();
                     for (int s = 0; s < cutFileNames.Count; s++) {
@@ -128,7 +129,7 @@ namespace cyrolor.Components.Generate {
                     try {
                         string cellSrc = NCCodeUtility.GenerateTestSrc(cutSubTrees, cutFileNames, ptpSegments);
                         string cellDat = NCCodeUtility.GetTestDatContent();
-                        string zipName = $"test.zip";
+                        string zipName = planeModelBranches.Count > 1 ? $"{fileName}_{brepIdx}.zip" : $"{fileName}.zip";
                         NCCodeUtility.SaveAsSrcZip(folderPath, zipName, cellSrc, cellDat, segmentsForZip, "test.src", "test.dat");
                     } catch (System.Exception saveEx) {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, saveEx.Message);
@@ -162,7 +163,7 @@ namespace cyrolor.Components.Generate {
                     var m = models[j++];
                     // Position comes from the plane origin and rotation from the model, so the
                     // post-processed angles, not the raw plane orientation, reach the KRL line.
-                    krlStrings.Add(string.Format("LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}",
+                    krlStrings.Add(string.Format(CultureInfo.InvariantCulture, "LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}",
                         p.OriginX, p.OriginY, p.OriginZ, m.A, m.B, m.C) + "}");
                 }
             }
@@ -210,7 +211,7 @@ namespace cyrolor.Components.Generate {
                     var gh = (GH_Plane)item;
                     Plane plane = gh.Value;
                     NCCodeUtility.PlaneToKukaABC(plane, out var a, out var b, out var c);
-                    result.AppendLine($"G1 X{plane.OriginX:F4} Y{plane.OriginY:F4} Z{plane.OriginZ:F4} A{a:F4} B{b:F4} C{c:F4}");
+                    result.AppendLine(FormattableString.Invariant($"G1 X{plane.OriginX:F4} Y{plane.OriginY:F4} Z{plane.OriginZ:F4} A{a:F4} B{b:F4} C{c:F4}"));
                 }
             }
 
@@ -230,7 +231,7 @@ namespace cyrolor.Components.Generate {
                     NCCodeUtility.PlaneToKukaABC(plane, out var a, out var b, out var c);
                     // Unlike the model-based writer, this one takes angles straight from each
                     // plane and appends zeroed E1 to E4.
-                    string str = string.Format("LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}, E1 0, E2 0, E3 0, E4 0}}", plane.OriginX, plane.OriginY, plane.OriginZ, a, b, c);
+                    string str = string.Format(CultureInfo.InvariantCulture, "LIN {{X {0:F4}, Y {1:F4}, Z {2:F4}, A {3:F4}, B {4:F4}, C {5:F4}, E1 0, E2 0, E3 0, E4 0}}", plane.OriginX, plane.OriginY, plane.OriginZ, a, b, c);
                     krlStrings.Add(str);
                 }
             }

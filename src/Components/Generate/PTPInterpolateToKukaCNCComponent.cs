@@ -2,6 +2,7 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using cyrolor.License;
 using cyrolor.Utilities;
@@ -350,9 +351,9 @@ namespace cyrolor.Components.Generate
                 B = PlaneUtility.ClosestAngle(prevB, B);
                 C = PlaneUtility.ClosestAngle(prevC, C);
                 prevA = A; prevB = B; prevC = C;
-                // The format has no culture set, so the decimal separator follows the current
-                // culture.
-                sb.AppendLine(string.Format("G01 X{0:F4} Y{1:F4} Z{2:F4} A{3:F4} B{4:F4} C{5:F4} F{6}",
+                // Invariant culture keeps '.' as the decimal separator the controller reads,
+                // whatever the machine's regional settings.
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "G01 X{0:F4} Y{1:F4} Z{2:F4} A{3:F4} B{4:F4} C{5:F4} F{6}",
                     p.OriginX, p.OriginY, p.OriginZ, A, B, C, feedRate));
             }
 

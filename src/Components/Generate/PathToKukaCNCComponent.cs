@@ -829,6 +829,11 @@ namespace cyrolor.Components.Generate
                     if (info.IsPathStart || points.Count == 0 || points[points.Count - 1].Point.DistanceTo(ptA) > 0.01)
                         points.Add(new PointInfo { Point = ptA, IsLIN = info.IsLIN, LineDir = tangent });
 
+                    // A curved segment is followed at the division distance, not cut as a chord.
+                    if (!info.Segment.IsLinear() && divDist > 0)
+                        foreach (double t in info.Segment.DivideByCount(Math.Max(1, (int)Math.Ceiling(info.Segment.GetLength() / divDist)), false))
+                            points.Add(new PointInfo { Point = info.Segment.PointAt(t), IsLIN = info.IsLIN, LineDir = info.Segment.TangentAt(t) });
+
                     // If next segment is cut-surface, it provides its own unique pts (no ptB needed)
                     if (!nextSegIsCutSurface &&
                         (points.Count == 0 || points[points.Count - 1].Point.DistanceTo(ptB) > 0.01))
@@ -1030,11 +1035,11 @@ namespace cyrolor.Components.Generate
 
                 if (ptp)
                 {
-                    sb.AppendLine($"  SPTP {{X {pl.OriginX:F4}, Y {pl.OriginY:F4}, Z {pl.OriginZ:F4}, A {abcA:F4}, B {abcB:F4}, C {abcC.ToString("F4")}}}");
+                    sb.AppendLine(FormattableString.Invariant($"  SPTP {{X {pl.OriginX:F4}, Y {pl.OriginY:F4}, Z {pl.OriginZ:F4}, A {abcA:F4}, B {abcB:F4}, C {abcC.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)}}}"));
                 }
                 else
                 {
-                    sb.AppendLine($"G01 X{pl.OriginX:F4} Y{pl.OriginY:F4} Z{pl.OriginZ:F4} A{abcA:F4} B{abcB:F4} C{abcC:F4} F{feedRate}");
+                    sb.AppendLine(FormattableString.Invariant($"G01 X{pl.OriginX:F4} Y{pl.OriginY:F4} Z{pl.OriginZ:F4} A{abcA:F4} B{abcB:F4} C{abcC:F4} F{feedRate}"));
                 }
             }
             sb.AppendLine("M30");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -532,7 +533,7 @@ namespace cyrolor.Components.Generate
             if (hscActive) sb.AppendLine($"#HSC ON [{NormaliseHscOptions(hscOptions)}]");
 
             foreach (var m in models)
-                sb.AppendLine(string.Format(
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture,
                     "G01 X{0:F4} Y{1:F4} Z{2:F4} A{3:F4} B{4:F4} C{5:F4} F{6}",
                     m.X, m.Y, m.Z, m.A, m.B, m.C, feedRate));
 

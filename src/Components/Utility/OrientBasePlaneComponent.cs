@@ -206,12 +206,16 @@ namespace cyrolor.Components.Utility
 
         /// <summary>
         /// Group 1 keeps an optional single space after the letter so the rewrite keeps the
-        /// original "X 12.5" versus "X12.5" spacing. Numbers in exponent form or without a leading
-        /// digit, such as ".5", are not matched.
+        /// original "X 12.5" versus "X12.5" spacing. A trailing point, as in "X12.", is part of
+        /// the number; numbers in exponent form or without a leading digit, such as ".5", are not
+        /// matched. Either case of letter is read.
         /// </summary>
-        private static readonly Regex _xRe = new Regex(@"X( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
-        private static readonly Regex _yRe = new Regex(@"Y( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
-        private static readonly Regex _zRe = new Regex(@"Z( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
+        private static readonly Regex _xRe = new Regex(@"X( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _yRe = new Regex(@"Y( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _zRe = new Regex(@"Z( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        // A block number before the motion word; G2/G3, which end the linear motion mode.
+        private static readonly Regex _blockRe = new Regex(@"^N\d+\s*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _arcRe = new Regex(@"^G0?[23](?!\d)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         private static string TransformNCCode(string ncCode, Transform xform)
         {
@@ -219,33 +223,39 @@ namespace cyrolor.Components.Utility
 
             string[]      lines = ncCode.Split('\n');
             StringBuilder sb    = new StringBuilder(ncCode.Length);
+            // The last position read and the last one written: an axis a line leaves out keeps
+            // its value, starting from 0. G0/G1 stay in force for coordinate lines until G2/G3.
+            Point3d last = Point3d.Origin, lastOut = Point3d.Origin;
+            lastOut.Transform(xform);
+            bool linear = false;
 
             foreach (string raw in lines)
             {
                 string line = raw.TrimEnd('\r');
-                string trimmed = line.TrimStart();
+                string trimmed = _blockRe.Replace(line.TrimStart(), "");
 
-                // Only lines beginning with G0, G1 or SPTP are rewritten. The prefix test also
-                // admits G00, G01, G10 and similar codes, because they start with the same
-                // characters.
-                if (trimmed.StartsWith("G0",  StringComparison.OrdinalIgnoreCase) ||
+                // Lines beginning with G0, G1 or SPTP, after any block number, are rewritten, and
+                // coordinate lines after them. The prefix test also admits G00, G01, G10 and
+                // similar codes, because they start with the same characters.
+                bool motion = trimmed.StartsWith("G0",  StringComparison.OrdinalIgnoreCase) ||
                     trimmed.StartsWith("G1",  StringComparison.OrdinalIgnoreCase) ||
-                    trimmed.StartsWith("SPTP",StringComparison.OrdinalIgnoreCase))
+                    trimmed.StartsWith("SPTP",StringComparison.OrdinalIgnoreCase);
+                if (motion) linear = true;
+                else if (_arcRe.IsMatch(trimmed)) linear = false;
+                if (motion || (linear && trimmed.Length > 0 && "XYZxyz".IndexOf(trimmed[0]) >= 0))
                 {
                     Match mx = _xRe.Match(line);
                     Match my = _yRe.Match(line);
                     Match mz = _zRe.Match(line);
 
-                    // An axis missing from the line is taken as 0 before transforming. Under a
-                    // rotated base, the rewritten values on such a line therefore depend on that
-                    // assumed 0.
                     if (mx.Success || my.Success || mz.Success)
                     {
-                        double x = mx.Success ? double.Parse(mx.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
-                        double y = my.Success ? double.Parse(my.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
-                        double z = mz.Success ? double.Parse(mz.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
+                        double x = mx.Success ? double.Parse(mx.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : last.X;
+                        double y = my.Success ? double.Parse(my.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : last.Y;
+                        double z = mz.Success ? double.Parse(mz.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : last.Z;
+                        last = new Point3d(x, y, z);
 
-                        Point3d pt = new Point3d(x, y, z);
+                        Point3d pt = last;
                         pt.Transform(xform);
 
                         // Replace rewrites every match on the line, not just the first one. Values
@@ -254,6 +264,15 @@ namespace cyrolor.Components.Utility
                         if (mx.Success) line = _xRe.Replace(line, FormattableString.Invariant($"X{mx.Groups[1].Value}{pt.X:F4}"));
                         if (my.Success) line = _yRe.Replace(line, FormattableString.Invariant($"Y{my.Groups[1].Value}{pt.Y:F4}"));
                         if (mz.Success) line = _zRe.Replace(line, FormattableString.Invariant($"Z{mz.Groups[1].Value}{pt.Z:F4}"));
+                        // A rotated base can move an axis the G-code line leaves out: its new
+                        // value is written after the others.
+                        if (!trimmed.StartsWith("SPTP", StringComparison.OrdinalIgnoreCase))
+                        {
+                            if (!mx.Success && Math.Abs(pt.X - lastOut.X) > 1e-4) line += FormattableString.Invariant($" X{pt.X:F4}");
+                            if (!my.Success && Math.Abs(pt.Y - lastOut.Y) > 1e-4) line += FormattableString.Invariant($" Y{pt.Y:F4}");
+                            if (!mz.Success && Math.Abs(pt.Z - lastOut.Z) > 1e-4) line += FormattableString.Invariant($" Z{pt.Z:F4}");
+                        }
+                        lastOut = pt;
                     }
                 }
 

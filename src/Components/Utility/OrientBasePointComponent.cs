@@ -264,11 +264,15 @@ namespace cyrolor.Components.Utility
 
         /// <summary>
         /// Group 1 keeps the optional space after the axis letter so the rewritten numbers keep the
-        /// original spacing.
+        /// original spacing. A trailing point, as in "X12.", is part of the number; either case
+        /// of letter is read.
         /// </summary>
-        private static readonly Regex _xRe = new Regex(@"X( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
-        private static readonly Regex _yRe = new Regex(@"Y( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
-        private static readonly Regex _zRe = new Regex(@"Z( ?)(-?\d+(?:\.\d+)?)", RegexOptions.Compiled);
+        private static readonly Regex _xRe = new Regex(@"X( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _yRe = new Regex(@"Y( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _zRe = new Regex(@"Z( ?)(-?\d+(?:\.\d*)?)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        // A block number before the motion word; G2/G3, which end the linear motion mode.
+        private static readonly Regex _blockRe = new Regex(@"^N\d+\s*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _arcRe = new Regex(@"^G0?[23](?!\d)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         private static string TransformNCCode(string ncCode, Transform xform)
         {
@@ -276,17 +280,23 @@ namespace cyrolor.Components.Utility
 
             string[]      lines = ncCode.Split('\n');
             StringBuilder sb    = new StringBuilder(ncCode.Length);
+            // G0/G1 stay in force for the coordinate lines after them, until G2/G3.
+            bool linear = false;
 
             foreach (string raw in lines)
             {
                 string line    = raw.TrimEnd('\r');
-                string trimmed = line.TrimStart();
+                string trimmed = _blockRe.Replace(line.TrimStart(), "");
 
-                // The prefix match also covers G00, G01 and G10, and does not match case. Only
-                // these motion lines are rewritten.
-                if (trimmed.StartsWith("G0",  StringComparison.OrdinalIgnoreCase) ||
+                // The prefix match, after any block number, also covers G00, G01 and G10, and
+                // does not match case. Only these motion lines, and coordinate lines after them,
+                // are rewritten.
+                bool motion = trimmed.StartsWith("G0",  StringComparison.OrdinalIgnoreCase) ||
                     trimmed.StartsWith("G1",  StringComparison.OrdinalIgnoreCase) ||
-                    trimmed.StartsWith("SPTP", StringComparison.OrdinalIgnoreCase))
+                    trimmed.StartsWith("SPTP", StringComparison.OrdinalIgnoreCase);
+                if (motion) linear = true;
+                else if (_arcRe.IsMatch(trimmed)) linear = false;
+                if (motion || (linear && trimmed.Length > 0 && "XYZxyz".IndexOf(trimmed[0]) >= 0))
                 {
                     Match mx = _xRe.Match(line);
                     Match my = _yRe.Match(line);
