@@ -311,9 +311,9 @@ namespace cyrolor.ToolPathGenerator
                 {
                     List<Plane> alt = new List<Plane>();
                     alt.AddRange(SmoothSegmentDirect(lastCardinal, candidatePlane, false));
-                    // Passing true drops the candidate plane at the start of the second segment,
-                    // so it is not listed twice.
-                    alt.AddRange(SmoothSegmentDirect(candidatePlane, thisCardinal, true));
+                    // The second segment starts where the first ends, at candidatePos. Passing
+                    // true drops that start plane, so it is not listed twice.
+                    alt.AddRange(SmoothSegmentDirect(new Plane(candidatePos, candidatePlane.XAxis, candidatePlane.YAxis), thisCardinal, true));
                     return alt;
                 }
             }
@@ -409,8 +409,9 @@ namespace cyrolor.ToolPathGenerator
 
         private static List<Plane> SmoothSegmentDirect(Plane lastPlane, Plane thisPlane, bool removeStartPoint)
         {
-            // Despite its name, this is the projection of thisPlane's origin onto lastPlane.
-            Point3d closestOnThis = lastPlane.ClosestPoint(thisPlane.Origin);
+            // The projection of lastPlane's origin onto thisPlane: the corner whose two legs the
+            // callers check against the part, so the move goes where it was checked.
+            Point3d closestOnThis = thisPlane.ClosestPoint(lastPlane.Origin);
             Plane midPlane = new Plane(closestOnThis, lastPlane.XAxis, lastPlane.YAxis);
             if (removeStartPoint)
                 return new List<Plane> { midPlane };

@@ -179,8 +179,9 @@ namespace cyrolor.ToolPathGenerator
             var amp = AreaMassProperties.Compute(baseFace);
             Vector3d scanDir = (amp != null ? amp.Centroid : baseFace.PointAt(baseFace.Domain(0).Mid, baseFace.Domain(1).Mid)) - edgeMidpoint;
 
-            // The in-plane part of the centroid direction sets the scan direction. A centroid
-            // lying on the edge's normal line gives a near-zero length, and nothing is produced.
+            // The in-plane part of the centroid direction picks the side to scan toward. A
+            // centroid lying on the edge's normal line gives a near-zero length, and nothing is
+            // produced.
             scanDir -= Vector3d.Multiply(scanDir, faceNormal) * faceNormal;
 
             if (scanDir.Length < EPSILON) return;
@@ -188,6 +189,10 @@ namespace cyrolor.ToolPathGenerator
 
             Vector3d boundaryDir = sharedEdge.TangentAtStart;
             boundaryDir.Unitize();
+            // The passes run along the edge, so they step off it square to it: each offset is
+            // then the distance from the wall, one tool radius for the first pass.
+            scanDir -= Vector3d.Multiply(scanDir, boundaryDir) * boundaryDir;
+            if (!scanDir.Unitize()) return;
 
             // Lines are made twice the loop length each way, so they always span the face before
             // trimming.

@@ -318,8 +318,8 @@ namespace cyrolor.ToolPathGenerator
         /// <summary>
         /// Projects targetX onto the plane and builds a right-handed frame that keeps the original
         /// Z. If targetX is parallel to Z, the projection vanishes and Z × targetX is used instead.
-        /// When the two are exactly parallel, that cross product is zero too and the resulting axes
-        /// are invalid.
+        /// When the two are exactly parallel, that cross product is zero too and the plane keeps
+        /// its own X.
         /// </summary>
         private static Plane ReorientPlane(Plane p, Vector3d targetX)
         {
@@ -327,6 +327,8 @@ namespace cyrolor.ToolPathGenerator
             var xAxis = targetX - Vector3d.Multiply(targetX, zAxis) * zAxis;
             if (xAxis.Length < 1e-6)
                 xAxis = Vector3d.CrossProduct(zAxis, targetX);
+            if (xAxis.Length < 1e-6)
+                xAxis = p.XAxis;
             xAxis.Unitize();
             var yAxis = Vector3d.CrossProduct(zAxis, xAxis);
             yAxis.Unitize();

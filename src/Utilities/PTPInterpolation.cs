@@ -376,24 +376,25 @@ namespace cyrolor.Utilities
         }
 
         /// <summary>
-        /// 관절값과 wrist center로부터 3자리 Status 문자열 생성.
-        /// [0]: A3가 a03offset/a03length 기준각보다 작으면 1
-        /// [1]: A4/A5 조건에 따른 bit
-        /// [2]: wrist center X &lt; 0 이면 1
+        /// 관절값과 wrist center로부터 3자리 Status 문자열 생성, IkByStatus가 읽는 순서로.
+        /// [0]: A4/A5 조건에 따른 bit (A5 &gt;= 0 이면 1)
+        /// [1]: wrist center가 A1 방향 앞에 있으면 1
+        /// [2]: elbow 분기: A3가 a03offset/a03length 기준각보다 작으면 앞에서는 1, 뒤에서는 0
         /// </summary>
         public static string GetStatusFromAxis(double[] joints, Point3d wristCenter, double a03offset = DefaultA03Offset, double a03length = DefaultA03Length)
         {
-            // The output order is sh, elb, sen. IkByStatus reads these positions back with its own
-            // mapping.
-            int sen = wristCenter.X < 0 ? 1 : 0;           // 0=+, 1=-
+            // The output order is elb, sen, sh: the wrist, shoulder and elbow bits at the places
+            // where IkByStatus reads them back, so the same branch is solved again.
+            double a1 = -joints[0] * Math.PI / 180.0;
+            int sen = wristCenter.X * Math.Cos(a1) + wristCenter.Y * Math.Sin(a1) >= 0 ? 1 : 0;  // 1=front of A1
             double wA = joints[3];
-            int elb = !(joints[4] >= 0 && wA < 180 || wA < -180) ? 1 : 0;
+            int elb = (joints[4] >= 0 && wA < 180 || wA < -180) ? 1 : 0;
             // The threshold comes from the forearm offset. It is the A3 angle at which the offset
-            // link lines up.
+            // link lines up; behind A1 the elbow branches swap sides of it.
             double a3 = System.Math.Atan(a03offset / a03length) * 180.0 / Math.PI;  // singularity threshold
-            int sh = joints[2] < a3 ? 1 : 0;  // Sh=1 (Up)
+            int sh = (joints[2] < a3) == (sen == 1) ? 1 : 0;
 
-            return sh.ToString() + elb.ToString() + sen.ToString();
+            return elb.ToString() + sen.ToString() + sh.ToString();
         }
 
         // ═══════════════════════════════════════════════════

@@ -181,9 +181,9 @@ namespace cyrolor.Utilities
         /// </summary>
         public static double AdjustAngle(double current, double prev)
         {
-            // When the magnitudes differ by exactly 180, current is returned without change and no
-            // branch search is done.
-            if (Math.Abs(Math.Abs(current) - Math.Abs(prev)) == 180.0)
+            // When current lies exactly opposite prev, both ways round are equally near, so current
+            // is returned without change and no branch search is done.
+            if (Math.Abs(Math.IEEERemainder(current - prev, 360.0)) == 180.0)
                 return current;
 
             // Move current into prev's 360° band, then also try one band up and one band down.

@@ -130,6 +130,28 @@ namespace cyrolor.Tests
             Assert.Equal("%PTP", lines[0]);
             Assert.Equal("G01 X1500.0000 Y0.0000 Z1500.0000 A0.0000 B0.0000 C0.0000 F1500", lines[3]);
             Assert.Equal("G01 X1500.0000 Y500.0000 Z1200.0000 A0.0000 B0.0000 C0.0000 F1500", lines[8]);
+
+            // Behind the robot the end keeps the start's arm configuration, so the path stays by the line.
+            var behind = new[] { new Point3d(-1500, 0, 1500), new Point3d(-1500, 300, 1500) }.Select(p => new Plane(p, -Vector3d.ZAxis, Vector3d.YAxis)).ToArray();
+            var back = Out(Solve(new PTPInterpolateToKukaCNCComponent(), behind[0], behind[1], null, 4), 0).Cast<Plane>();
+            Assert.All(back, p => Assert.True(new Line(behind[0].Origin, behind[1].Origin).DistanceTo(p.Origin, true) < 20));
+        }
+
+        [Fact]
+        public void StepPassesKeepAToolRadiusOffTheWallAndPlanesKeepAFrame()
+        {
+            // A trapezoid floor: its centroid lies off the square from the wall's middle.
+            var floor = Parts.Planar(Parts.Polygon(0, 0, 10, 20, 0, 10, 100, 100, 10, 0, 100, 10));
+            var wall = Parts.Planar(Parts.Polygon(0, 0, 10, 0, 100, 10, 0, 100, 20, 0, 0, 20));
+            var step = new FeatureEngine.StepFeature { BaseFace = floor, AllFaces = { floor, wall }, WallFaces = { wall } };
+            var router = Tool("r10", ToolType.Router, 10);
+            router.Defaults.StepOver = 0.5;
+            var gen = new StepToolPathGenerator(step, new List<ToolDefinition> { router }, new List<int>(), new Plane(new Point3d(50, 50, 200), -Vector3d.ZAxis), floor);
+            gen.GenerateToolPath();
+            Assert.Equal(5, gen.toolPathCurve.First(c => c.PointAtStart.Z == 10).PointAtStart.X, 9);
+
+            // A flat plane oriented for a home facing X keeps its own X rather than none.
+            Assert.Equal(1, ToolPathUtility.OrientPlaneForRobot(new Plane(Point3d.Origin, Vector3d.XAxis), Plane.WorldXY).XAxis.Length, 9);
         }
 
         [Fact]
@@ -427,8 +449,12 @@ namespace cyrolor.Tests
             var pocket = planes.get_Branch(ids.Paths[0]).Cast<GH_ToolPathPlane>().Select(g => g.Value).ToList();
             Assert.Equal(11, pocket.TakeWhile(m => m.ToolPathType == ToolPathType.ToolChange).Count());
             Assert.Equal(new Point3d(-500, 0, 800), pocket[5].ToolPathPlane.Origin);
-            Assert.Equal((ToolPathType.PTP, 120.0), (pocket[11].ToolPathType, pocket[11].ToolPathPlane.OriginZ));
-            Assert.Equal(new[] { 15.0, 10.0 }, pocket.Skip(12).Where(m => m.ToolPathPlane.OriginZ < 20).Select(m => m.ToolPathPlane.OriginZ).Distinct());
+            // The first feature to make planes comes in from robot home, PTP through the robot,
+            // though the contours sorted before it (no saw) made none; then its own approach.
+            int own = pocket.FindIndex(m => m.ToolPathPlane.OriginZ == 120);
+            Assert.Equal(19, own - 11);
+            Assert.All(pocket.Skip(11).Take(own - 10), m => Assert.Equal(ToolPathType.PTP, m.ToolPathType));
+            Assert.Equal(new[] { 15.0, 10.0 }, pocket.Skip(own + 1).Where(m => m.ToolPathPlane.OriginZ < 20).Select(m => m.ToolPathPlane.OriginZ).Distinct());
             var hole = planes.get_Branch(ids.Paths[2]).Cast<GH_ToolPathPlane>().Select(g => g.Value.ToolPathPlane.Origin).ToList();
             Assert.Contains(new Point3d(50, 50, -2), hole);
             Assert.NotEmpty(c.Params.Output[3].VolatileData.get_Branch(ids.Paths[1]));

@@ -314,9 +314,9 @@ namespace cyrolor.Components.Path
 
                     List<Plane> TransitionMovements = new List<Plane>();
                     var transitionMovementToolPath = new List<ToolPathPlaneModel>();
-                    // The very first sorted feature always gets an approach move from robot home,
-                    // even if it later produces no planes.
-                    if (i == 0)
+                    // Until a feature has produced planes, each feature gets an approach move from
+                    // robot home, so the first one that produces them starts with it.
+                    if (firstFeature)
                     {
                         logList.Add("Case0: first feature, approach from robotHome");
                         TransitionMovements = new List<Plane> {
@@ -330,9 +330,9 @@ namespace cyrolor.Components.Path
                     else if (faceContourFeatures.Count > 0 && !firstFeature)
                     {
                         logList.Add("Case1: face-contour routing");
-                        // The loop index is clamped into the contour list; with 2 contour features
-                        // and i = 5, index 1 is used.
-                        int idx = Math.Min(i, faceContourFeatures.Count - 1);
+                        // The index of this feature in the contour list, the face the routing
+                        // leaves out of its detours; -1 for other features, which try every face.
+                        int idx = faceContourFeatures.IndexOf(feature as FaceContourFeature);
                         TransitionMovements = MovePathUtility.FaceHomeToFaceHomeMovement(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
                         transitionMovementToolPath = MovePathUtility.FaceHomeToFaceHomeMovementModels(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
                     }
