@@ -51,9 +51,7 @@ namespace cyrolor.FeatureEngine
             PocketType = other.PocketType;
             PocketBaseShape = other.PocketBaseShape;
             PocketShape = other.PocketShape;
-            // Shares the same list with the source rather than copying it, so changes to one
-            // copy's loop indices show in the other.
-            PocketEdgeLoopIndices = other.PocketEdgeLoopIndices;
+            PocketEdgeLoopIndices = new List<int>(other.PocketEdgeLoopIndices);
             PocketAxis = other.PocketAxis;
             // Assigned by reference, unlike OffsetedBaseFaceCurve below, so both copies point at
             // the same curve object.
@@ -79,6 +77,7 @@ namespace cyrolor.FeatureEngine
             }
             BoundingBox = other.BoundingBox;
             ConnectedGeometryIndices = new List<int>(other.ConnectedGeometryIndices);
+            HasIsland = other.HasIsland;
             maxDepth = other.maxDepth;
             ParentFaceIndex = other.ParentFaceIndex;
             ParentFace = other.ParentFace?.DuplicateBrep();

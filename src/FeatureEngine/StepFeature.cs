@@ -62,18 +62,23 @@ namespace cyrolor.FeatureEngine
 
         public StepFeature(StepFeature other)
         {
+            // Each face is copied once, so a face the source holds in several places (AllFaces,
+            // the base, the walls, the pair keys) is one object in the copy too.
+            var copies = new Dictionary<Brep, Brep>();
+            Brep Copy(Brep brep) => brep == null ? null : copies.TryGetValue(brep, out var copy) ? copy : copies[brep] = brep.DuplicateBrep();
+
             Index = other.Index;
             FaceIndices = new List<int>(other.FaceIndices);
             FeatureType = other.FeatureType;
             StepType = other.StepType;
 
-            BaseFace = other.BaseFace?.DuplicateBrep();
+            BaseFace = Copy(other.BaseFace);
             BaseFaceIndex = other.BaseFaceIndex;
 
             WallFaces = new List<Brep>();
             foreach (var brep in other.WallFaces)
             {
-                WallFaces.Add(brep?.DuplicateBrep());
+                WallFaces.Add(Copy(brep));
             }
             WallFacesIndices = new List<int>(other.WallFacesIndices);
 
@@ -83,11 +88,11 @@ namespace cyrolor.FeatureEngine
                 var clonedWalls = new List<Brep>();
                 foreach (var brep in kvp.Value)
                 {
-                    clonedWalls.Add(brep?.DuplicateBrep());
+                    clonedWalls.Add(Copy(brep));
                 }
-                // Keys are fresh copies, so looking up a face from AllFaces in the clone's
-                // dictionary will not match; a null key throws.
-                BaseAndWallFacesPair[kvp.Key?.DuplicateBrep()] = clonedWalls;
+                // Keys are the copy's own faces, so a face from the clone's AllFaces finds its
+                // walls; a null key throws.
+                BaseAndWallFacesPair[Copy(kvp.Key)] = clonedWalls;
             }
 
             BaseAndWallFacesPairIndices = new Dictionary<int, List<int>>();
@@ -109,7 +114,7 @@ namespace cyrolor.FeatureEngine
             AllFaces = new List<Brep>();
             foreach (var brep in other.AllFaces)
             {
-                AllFaces.Add(brep?.DuplicateBrep());
+                AllFaces.Add(Copy(brep));
             }
 
             FullBrep = other.FullBrep?.DuplicateBrep();
@@ -239,8 +244,7 @@ namespace cyrolor.FeatureEngine
             List<int> finalBaseFacesIndices = new List<int>();
 
             // Keeps only the candidates with the highest connection count. Candidates missing from
-            // FaceConnectionCounts are dropped, unless the maximum is 0 and none of them are
-            // counted.
+            // FaceConnectionCounts count as 0, so they are kept only when the maximum is 0.
             if (candidateIndices.Count > 0 && FaceConnectionCounts.Count > 0)
             {
                 // Paso A: Encontrar el número máximo de conexiones entre TODAS las candidatas
@@ -258,7 +262,7 @@ namespace cyrolor.FeatureEngine
                 foreach (int localIndex in candidateIndices)
                 {
                     int componentIndex = FaceIndices[localIndex];
-                    if (FaceConnectionCounts.TryGetValue(componentIndex, out int conn) && conn == maxConnections)
+                    if ((FaceConnectionCounts.TryGetValue(componentIndex, out int conn) ? conn : 0) == maxConnections)
                     {
                         finalBaseFacesIndices.Add(localIndex);
                     }

@@ -308,6 +308,10 @@ namespace cyrolor.Tests
 
             var step = features.OfType<StepFeature>().Single();
             Assert.Equal(10, step.BaseFace.GetBoundingBox(true).Max.Z, 9);
+            // A copy keys its walls by its own faces.
+            var copy = (StepFeature)step.Clone();
+            Assert.Contains(copy.BaseAndWallFacesPair.Keys.Single(), copy.AllFaces);
+            Assert.Same(copy.BaseFace, copy.BaseAndWallFacesPair.Keys.Single());
             Assert.Contains(step.BaseFaceIndex, contours.Select(f => f.BaseFaceIndex));
             Assert.Contains(top, step.WallAdjacentFaceIndices);
             // Geometry per feature: {brep;feature}, the contours' faces one each, the others all theirs.
@@ -344,6 +348,12 @@ namespace cyrolor.Tests
             Assert.Contains(System.IO.Path.Combine(dir, "Sheet2", "pad_positions.csv"), Out(dry, 0));
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(dir, "Sheet1")));
 
+            // Sheets follow their path numbers, {2} before {10}.
+            var numbered = new GH_Structure<GH_Rectangle>();
+            numbered.Append(new GH_Rectangle(new Rectangle3d(Plane.WorldXY, 800, 600)), new GH_Path(2));
+            numbered.Append(new GH_Rectangle(new Rectangle3d(Plane.WorldXY, 100, 100)), new GH_Path(10));
+            Assert.Equal(new[] { "Sheet1: sheet(800.0x600.0)", "Sheet2: sheet(100.0x100.0)" }, Out(Solve(new StepExporterComponent(), dir, numbered), 1));
+
             var console = new System.IO.StringWriter();
             var previous = Console.Out;
             Console.SetOut(console);
@@ -371,6 +381,7 @@ namespace cyrolor.Tests
 
             var pocket = engine.ExtractedFeatures.OfType<PocketFeature>().Single();
             Assert.True(pocket.HasIsland);
+            Assert.True(((PocketFeature)pocket.Clone()).HasIsland);
             var boss = engine.ExtractedFeatures.OfType<BossFeature>().Single();
             Assert.Equal((pocket.BaseFacesIndices.Single(), BossShape.Polygonal, BossType.straight), (boss.BaseFaceIndex, boss.BossShape, boss.BossType));
             Assert.Equal((4, 15.0, 80.0), (boss.WallFacesIndices.Count, boss.TopFaces.Single().GetBoundingBox(true).Min.Z, boss.BossBaseCurve.GetLength()));
@@ -381,6 +392,12 @@ namespace cyrolor.Tests
             // The top, the bottom and the four sides; the hole's floor belongs to the hole.
             Assert.Equal(6, engine.ExtractedFeatures.OfType<FaceContourFeature>().Count());
             Assert.Empty(engine.ExtractedFeatures.OfType<StepFeature>());
+
+            // Three faces, none on the Z axis: the largest is the base, counted or not.
+            var floor = Parts.Planar(Parts.Rect(0, 0, 100, 100, 10));
+            var three = new StepFeature { AllFaces = { floor, Parts.Planar(Parts.Polygon(0, 0, 10, 0, 100, 10, 0, 100, 20)), Parts.Planar(Parts.Polygon(0, 0, 10, 100, 0, 10, 100, 0, 20)) }, FaceIndices = { 0, 1, 2 }, FaceConnectionCounts = { [1] = 1, [2] = 1 } };
+            three.DetermineProperties();
+            Assert.Same(floor, three.BaseFace);
         }
     }
 }

@@ -167,8 +167,8 @@ namespace cyrolor.Components.Generate
             GH_Structure<Grasshopper.Kernel.Types.GH_Rectangle> b)
         {
             // Only path sets and item counts are compared. Rectangles that differ in size or
-            // position still count as a match.
-            if (a.PathCount != b.PathCount) return false;
+            // position still count as a match; a set without sheets matches none that has some.
+            if ((a?.PathCount ?? 0) != b.PathCount) return false;
             foreach (var p in a.Paths)
             {
                 if (!b.PathExists(p)) return false;

@@ -117,6 +117,7 @@ namespace cyrolor.Components.Generate
 
                 var status = new StringBuilder($"{prefix}{sheetIdx}: ");
                 int countedFiles = 0;
+                int filesBefore = written.Count;
 
                 // With Write false nothing touches disk, but every path is still listed in
                 // WrittenFiles as a dry-run preview.
@@ -207,9 +208,8 @@ namespace cyrolor.Components.Generate
                 }
 
                 // The curve files go through WriteStepCurvesIfAny, which does not bump
-                // countedFiles, so a sheet with only curves still reads "(no inputs)" after its
-                // curve labels.
-                if (countedFiles == 0)
+                // countedFiles, so the files listed for this sheet are counted too.
+                if (countedFiles == 0 && written.Count == filesBefore)
                     status.Append("(no inputs)");
 
                 statusLines.Add(status.ToString().TrimEnd());
@@ -235,14 +235,14 @@ namespace cyrolor.Components.Generate
 
         private static List<GH_Path> CollectPaths(params IGH_Structure[] trees)
         {
-            // Keying by the path string sorts and deduplicates paths across trees, so sheet order
-            // is string order: {10} sorts before {2}.
-            var seen = new SortedDictionary<string, GH_Path>();
+            // Keying by the path sorts and deduplicates paths across trees, so sheet order is path
+            // order, index by index: {2} sorts before {10}.
+            var seen = new SortedDictionary<GH_Path, GH_Path>();
             foreach (var t in trees)
             {
                 if (t == null) continue;
                 foreach (var p in t.Paths)
-                    seen[p.ToString()] = p;
+                    seen[p] = p;
             }
             return new List<GH_Path>(seen.Values);
         }

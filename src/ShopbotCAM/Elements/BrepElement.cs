@@ -274,7 +274,8 @@ namespace cyrolor.ShopbotCAM.Elements
                 // The normal is sampled at the middle of the surface's parameter range. A dot
                 // product with Z above 0.5 in size means the face is tilted less than 60 degrees
                 // from horizontal.
-                bool z2 = Math.Abs(Vector3d.Multiply(faceBrep.Surfaces[0].NormalAt(0.5, 0.5), Vector3d.ZAxis)) > 0.5;
+                var surface = faceBrep.Surfaces[0];
+                bool z2 = Math.Abs(Vector3d.Multiply(surface.NormalAt(surface.Domain(0).Mid, surface.Domain(1).Mid), Vector3d.ZAxis)) > 0.5;
 
                 // Skips faces lying on the part's top, so only faces between top and bottom become
                 // pockets.
@@ -380,7 +381,9 @@ namespace cyrolor.ShopbotCAM.Elements
 
                 foreach (var crv in joinedCrvs)
                 {
-                    polylines.Add(crv as PolylineCurve);
+                    // A join that comes back as another kind of curve is made a polyline again,
+                    // so the list holds no null entry.
+                    polylines.Add(crv as PolylineCurve ?? ConvertToPolyline(crv));
                 }
             }
             catch (Exception e)
