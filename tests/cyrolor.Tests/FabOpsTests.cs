@@ -314,7 +314,7 @@ namespace cyrolor.Tests
             var config = new NestConfig { Thickness = 18, Directory = TempDir(), Prefix = "nest" };
             var tools = new ToolSet { ToolList = { Saw, Endmill } };
 
-            var c = Solve(new BiesseBatchWriterComponent(), geo, tools, config, true);
+            var c = WithDecimalComma(() => Solve(new BiesseBatchWriterComponent(), geo, tools, config, true));
             var isos = Out(c, 0).Cast<string>().ToList();
             Assert.Equal(2, isos.Count);
             var sheet0 = c.Params.Output[2].VolatileData.get_Branch(new GH_Path(0)).Cast<GH_FabOperation>().Select(g => g.Value).ToList();

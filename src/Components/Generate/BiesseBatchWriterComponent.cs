@@ -459,7 +459,8 @@ namespace cyrolor.Components.Generate
                         // Coordinates are made relative to the sheet's first rectangle corner, the
                         // same origin used for the operations. When the sheet branch is empty they
                         // stay in world coordinates.
-                        csv.AppendLine($"{fIdx},{isoFileName},{rail},{pad},{p.X - localOrg.X:F2},{p.Y - localOrg.Y:F2}");
+                        // Invariant culture keeps '.' in the numbers, so the commas stay separators.
+                        csv.AppendLine(FormattableString.Invariant($"{fIdx},{isoFileName},{rail},{pad},{p.X - localOrg.X:F2},{p.Y - localOrg.Y:F2}"));
                     }
                 }
 
