@@ -116,7 +116,7 @@ namespace cyrolor.Components.Generate
                 var rectBranch = sheets.get_Branch(sheetPath);
                 if (rectBranch == null || rectBranch.Count == 0) continue;
 
-                Rectangle3d rect = ((GH_Rectangle)rectBranch[0]).Value;
+                Rectangle3d rect = rectBranch[0].Value;
 
                 // MaterialDef from Sheet rect + Config
                 // (Width/Length match the rect footprint, Thickness from NestConfig, Origin from NestConfig)
@@ -240,7 +240,7 @@ namespace cyrolor.Components.Generate
                             var tool = ResolveToolFromTree(cutTools, sheetPath, ci) ?? BatchFabOpFactory.FindToolByType(toolList, DataModels.ToolType.Endmill);
                             if (tool == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"No Endmill for 5-axis CutCurve[{ci}] at {sheetPath}"); continue; }
 
-                            // Unlike the line case at 210, this call passes no overrun argument.
+                            // Unlike the line case above, this call passes no overrun argument.
                             ops.Add(BatchFabOpFactory.CreateFiveAxisOp(topCurve, btmCurve, tool, thickness, opIdx++, 0, 3));
                             fiveAxisCount++;
                         }
@@ -447,7 +447,7 @@ namespace cyrolor.Components.Generate
                     var sheetBranch = sheets.get_Branch(sp);
                     Point3d localOrg = Point3d.Origin;
                     if (sheetBranch != null && sheetBranch.Count > 0)
-                        localOrg = ((GH_Rectangle)sheetBranch[0]).Value.Corner(0);
+                        localOrg = sheetBranch[0].Value.Corner(0);
 
                     for (int pi = 0; pi < pts.Count; pi++)
                     {

@@ -53,16 +53,16 @@ namespace cyrolor.Components.Generate
             pManager.AddBooleanParameter("Write", "W", "Trigger write to disk", GH_ParamAccess.item, false);
             pManager.AddTextParameter("Attrezzaggio", "Attr", "Path to ATTREZZAGGIO template file (optional, machine-specific)", GH_ParamAccess.item);
 
-            // === Z-strategy extensions (Phase S1) ===
+            // === Z-strategy extensions ===
             pManager.AddVectorParameter("SawNormals", "SN", "Saw cut normals per line (tree, default vertical)", GH_ParamAccess.tree);
             pManager.AddBrepParameter("Surfaces", "Srf", "Pocket surfaces per sheet (tree)", GH_ParamAccess.tree);
             pManager.AddParameter(new Params.Param_ToolDefinition(), "SurfaceTools", "ST", "Tool per surface (tree)", GH_ParamAccess.tree);
 
-            // === Circle z-strategy (Phase S2.1) ===
+            // === Circle z-strategy ===
             pManager.AddCircleParameter("TopCircles", "TC", "Top-face circles per sheet (tree, auto diameter match)", GH_ParamAccess.tree);
             pManager.AddCircleParameter("BottomCircles", "BC", "Bottom-face circles per sheet (tree, depth+normal from top-bottom pair)", GH_ParamAccess.tree);
 
-            // === DrillPoint normal (Phase S2.3) ===
+            // === DrillPoint normal ===
             pManager.AddVectorParameter("DrillNormals", "DN", "Drill normals per DrillPoint (tree, default vertical)", GH_ParamAccess.tree);
 
             // Make geometry and tool inputs optional
@@ -142,7 +142,7 @@ namespace cyrolor.Components.Generate
             var sawNormTree = GetInputTree<GH_Vector>(16);
             var surfaceTree = GetInputTree<GH_Brep>(17);
             var surfaceToolTree = GetInputTree<GH_ToolDefinition>(18);
-            // === Phase S2.1/S2.3: Circle z-strategy + DrillPoint normal ===
+            // === Circle z-strategy + DrillPoint normal ===
             var topCircleTree = GetInputTree<GH_Circle>(19);
             var bottomCircleTree = GetInputTree<GH_Circle>(20);
             var drillNormTree = GetInputTree<GH_Vector>(21);
@@ -177,14 +177,12 @@ namespace cyrolor.Components.Generate
 
                 // Only the first rectangle in a sheet branch sets the material size; Width maps to
                 // material Width and Height to Length.
-                var rect = ((GH_Rectangle)sheetBranch[0]).Value;
-                double sheetW = rect.Width;
-                double sheetH = rect.Height;
+                var rect = sheetBranch[0].Value;
 
                 var matDef = new MaterialDef
                 {
-                    Width = sheetW,
-                    Length = sheetH,
+                    Width = rect.Width,
+                    Length = rect.Height,
                     Thickness = thickness,
                     OriginNumber = originInt
                 };
@@ -274,7 +272,7 @@ namespace cyrolor.Components.Generate
                     if (drillCount > 0) opsCounts.Add($"Drill:{drillCount}");
                 }
 
-                // --- Surface ops (Phase S1) ---
+                // --- Surface ops ---
                 var surfaces = GetBranchValues(surfaceTree, sheetPath, g => g.Value);
                 if (surfaces.Count > 0)
                 {
@@ -295,7 +293,7 @@ namespace cyrolor.Components.Generate
                     if (surfCount > 0) opsCounts.Add($"Surface:{surfCount}");
                 }
 
-                // --- Phase S2.1: Circle ops ---
+                // --- Circle ops ---
                 var topCircles = GetBranchValues(topCircleTree, sheetPath, g => g.Value);
                 if (topCircles.Count > 0)
                 {
@@ -305,8 +303,7 @@ namespace cyrolor.Components.Generate
                     {
                         // Top and bottom circles pair only by index within the sheet; with no
                         // bottom circle at j the factory receives null.
-                        System.Nullable<Rhino.Geometry.Circle> bottomCircle =
-                            j < bottomCircles.Count ? (System.Nullable<Rhino.Geometry.Circle>)bottomCircles[j] : null;
+                        Rhino.Geometry.Circle? bottomCircle = j < bottomCircles.Count ? bottomCircles[j] : null;
                         var circleOp = BatchFabOpFactory.CreateCircleDrillOrRouteOp(
                             topCircles[j],
                             bottomCircle,

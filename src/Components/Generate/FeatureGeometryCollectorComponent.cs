@@ -52,9 +52,9 @@ namespace cyrolor.Components.Generate
                 return;
             }
 
-            GH_Structure<GH_Rectangle> sheets = new GH_Structure<GH_Rectangle>();
-            GH_Structure<GH_Feature> features = new GH_Structure<GH_Feature>();
-            GH_Structure<GH_Point> padPositions = new GH_Structure<GH_Point>();
+            GH_Structure<GH_Rectangle> sheets;
+            GH_Structure<GH_Feature> features;
+            GH_Structure<GH_Point> padPositions;
 
             // Sheets are required. An empty tree stops the solve before any feature is processed.
             if (!DA.GetDataTree(0, out sheets) || sheets.PathCount == 0)
@@ -71,24 +71,23 @@ namespace cyrolor.Components.Generate
             var sheetPaths = sheets.Paths;
             // Features are optional, so a missing tree gives zero iterations instead of an
             // exception.
-            var featPaths = features?.Paths ?? new List<Grasshopper.Kernel.Data.GH_Path>();
+            var featPaths = features?.Paths ?? new List<GH_Path>();
 
             for (int i = 0; i < featPaths.Count; i++)
             {
-                var bi = featPaths[i];
+                var featPath = featPaths[i];
                 if (features == null) continue;
-                var branch = features.get_Branch(bi);
+                var branch = features.get_Branch(featPath);
                 if (branch == null) continue;
                 // Feature branch i pairs with sheet branch i by index, not by path value. For
                 // example, feature paths {0;1},{0;2} with sheet paths {0},{1} go to sheets {0} and
                 // {1}. Extra feature branches use their own path as the sheet path.
-                var sheetPath = i < sheetPaths.Count ? sheetPaths[i] : featPaths[i];
+                var sheetPath = i < sheetPaths.Count ? sheetPaths[i] : featPath;
                 // fi counts every item, nulls included, so the inner index always equals the
                 // item's position in its branch.
                 int fi = 0;
-                foreach (var obj in branch)
+                foreach (var featWrap in branch)
                 {
-                    var featWrap = obj as cyrolor.Types.GH_Feature;
                     if (featWrap == null || featWrap.Value == null)
                     {
                         fi++;
@@ -96,7 +95,7 @@ namespace cyrolor.Components.Generate
                     }
                     // Debug geometry is keyed by the feature path plus the item index. For
                     // example, branch {2}, item 3 gives {2;3}.
-                    var innerPath = featPaths[i].AppendElement(fi);
+                    var innerPath = featPath.AppendElement(fi);
                     builder.Process(featWrap.Value, sheetPath, innerPath);
                     fi++;
                 }

@@ -60,7 +60,7 @@ namespace cyrolor.Components.Generate
                 return;
             }
 
-            var tree = new Grasshopper.Kernel.Data.GH_Structure<Types.GH_FabOperation>();
+            Grasshopper.Kernel.Data.GH_Structure<GH_FabOperation> tree;
             // An empty tree, or one that never arrived, ends the solve with a warning and sets no
             // outputs.
             if (!DA.GetDataTree(0, out tree) || tree == null || tree.IsEmpty)
@@ -72,7 +72,7 @@ namespace cyrolor.Components.Generate
             bool insertStops = false;
             DA.GetData(1, ref insertStops);
 
-            var merged = new List<Types.GH_FabOperation>();
+            var merged = new List<GH_FabOperation>();
             int totalOps = 0;
             int totalStops = 0;
             int branchCount = tree.Branches.Count;
@@ -106,7 +106,7 @@ namespace cyrolor.Components.Generate
                     if (goo == null || goo.Value == null) continue;
                     // Each operation is cloned, so later changes to the merged list do not touch
                     // the inputs shared with upstream components.
-                    merged.Add(new Types.GH_FabOperation((FabOperation)goo.Value.Clone()));
+                    merged.Add(new GH_FabOperation((FabOperation)goo.Value.Clone()));
                     totalOps++;
                     emitted = true;
                 }
@@ -117,7 +117,7 @@ namespace cyrolor.Components.Generate
                     {
                         OperationId = $"stop_merge_{stopIdx}"
                     };
-                    merged.Add(new Types.GH_FabOperation(stop));
+                    merged.Add(new GH_FabOperation(stop));
                     stopIdx++;
                     totalStops++;
                 }

@@ -29,10 +29,10 @@ namespace cyrolor.Components.Generate {
             pManager.AddTextParameter("FolderPath", "FP", "Folder path to save <FileName>.zip (<FileName>_<i>.zip per solid when there are several)", GH_ParamAccess.item);
             pManager.AddBooleanParameter("Save", "S", "Press button to save the zip", GH_ParamAccess.item, false);
 
-            (pManager[1]).Optional = true;
-            (pManager[3]).Optional = true;
-            (pManager[4]).Optional = true;
-            (pManager[5]).Optional = true;
+            pManager[1].Optional = true;
+            pManager[3].Optional = true;
+            pManager[4].Optional = true;
+            pManager[5].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager) {
@@ -51,7 +51,7 @@ namespace cyrolor.Components.Generate {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No tools provided");
             }
 
-            GH_Structure<GH_ToolPathPlane> planeModelTree = new GH_Structure<GH_ToolPathPlane>();
+            GH_Structure<GH_ToolPathPlane> planeModelTree;
             string fileName = string.Empty;
             string folderPath = string.Empty;
             bool save = false;
@@ -77,7 +77,7 @@ namespace cyrolor.Components.Generate {
                     planeModelBranches[brepIndex] = new GH_Structure<GH_ToolPathPlane>();
                 }
                 foreach (var item in planeModelTree.get_Branch(path)) {
-                    planeModelBranches[brepIndex].Append((GH_ToolPathPlane)item, path);
+                    planeModelBranches[brepIndex].Append(item, path);
                 }
             }
 
@@ -87,17 +87,17 @@ namespace cyrolor.Components.Generate {
             // no matter how the input tree's paths were ordered.
             foreach (var pair in planeModelBranches.OrderBy(k => k.Key)) {
                 int brepIdx = pair.Key;
-                var ppm = pair.Value;
+                var solidPlanes = pair.Value;
                 var path = new GH_Path(brepIdx);
 
                 // The model tree is built from the same grouped tree that the KRL writer walks
                 // later, so its branch and item counts must line up with that tree.
-                var modelTree = NCCodeUtility.BuildAndPostProcessModelTree(ppm, fixSingularities);
+                var modelTree = NCCodeUtility.BuildAndPostProcessModelTree(solidPlanes, fixSingularities);
                 CheckSuddenRotationChanges(modelTree, this);
 
                 // Splitting uses the raw grouped planes, not the post-processed models, so the cut
                 // code does not depend on the rotation check.
-                var (cutSubTrees, ptpSegments) = NCCodeUtility.SplitByPtp(ppm);
+                var (cutSubTrees, ptpSegments) = NCCodeUtility.SplitByPtp(solidPlanes);
                 // An empty segment is added when there are no transitions, so at least one cut
                 // file is always produced.
                 if (ptpSegments.Count == 0)
@@ -115,7 +115,7 @@ namespace cyrolor.Components.Generate {
 
                 ncOut.Add(NCCodeUtility.BuildCombinedNCCode(cutSubTrees, ptpSegments, cutContents), path);
 
-                List<string> krlString = WriteKRLStringFromToolPathPlaneModel(ppm, fixSingularities, modelTree);
+                List<string> krlString = WriteKRLStringFromToolPathPlaneModel(solidPlanes, fixSingularities, modelTree);
                 krlTree.AddRange(krlString, path);
 
                 // Saving runs once per solid; with several solids each archive takes the solid's
@@ -154,8 +154,7 @@ namespace cyrolor.Components.Generate {
                 var branch = planeModelTree.get_Branch(path);
                 var models = modelTree[branchIndex++];
                 int j = 0;
-                foreach (var item in branch) {
-                    var gh = (GH_ToolPathPlane)item;
+                foreach (var gh in branch) {
                     // Null items and tool changes are skipped without moving j, so they must not
                     // have a model entry either.
                     if (gh?.Value == null || gh.Value.ToolPathType == ToolPathType.ToolChange) continue;
@@ -207,8 +206,7 @@ namespace cyrolor.Components.Generate {
 
             foreach (var path in planeTree.Paths) {
                 var branch = planeTree.get_Branch(path);
-                foreach (var item in branch) {
-                    var gh = (GH_Plane)item;
+                foreach (var gh in branch) {
                     Plane plane = gh.Value;
                     NCCodeUtility.PlaneToKukaABC(plane, out var a, out var b, out var c);
                     result.AppendLine(FormattableString.Invariant($"G1 X{plane.OriginX:F4} Y{plane.OriginY:F4} Z{plane.OriginZ:F4} A{a:F4} B{b:F4} C{c:F4}"));
@@ -225,8 +223,7 @@ namespace cyrolor.Components.Generate {
 
             foreach (var path in planeTree.Paths) {
                 var branch = planeTree.get_Branch(path);
-                foreach (var item in branch) {
-                    var gh = (GH_Plane)item;
+                foreach (var gh in branch) {
                     Plane plane = gh.Value;
                     NCCodeUtility.PlaneToKukaABC(plane, out var a, out var b, out var c);
                     // Unlike the model-based writer, this one takes angles straight from each

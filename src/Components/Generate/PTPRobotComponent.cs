@@ -152,11 +152,9 @@ namespace cyrolor.Components.Generate
                 {
                     // The first out list is discarded. The debug list is shown as warnings
                     // prefixed with the segment index.
-                    var (f, a) = RobotsPTPSimulator.Simulate(
+                    (segFrames, segAngles) = RobotsPTPSimulator.Simulate(
                         planes[seg], planes[seg + 1], _cachedRobot, steps,
                         out List<string> _, out List<string> dbg, tool);
-                    segFrames = f;
-                    segAngles = a;
                     foreach (string msg in dbg)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, string.Format("Segment {0}: {1}", seg, msg));
                 }
