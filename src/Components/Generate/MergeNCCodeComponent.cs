@@ -143,7 +143,7 @@ namespace cyrolor.Components.Generate
                     $"FileName '{fileName}' is not a valid KRL identifier (letter/underscore start, alnum or underscore, max 24 chars). Falling back to 'test'.");
                 // The fallback name is used everywhere the file name would be: the folder, the
                 // file stems and the DEF/DEFDAT identifier.
-                defName = "test";
+                defName = NCCodeUtility.DefaultDefName;
             }
             // "Cut/" and "Cut" name the same sub-folder; the wire format carries no
             // trailing slash, so strip it before it lands inside the gCodeExecute() path.

@@ -34,7 +34,7 @@ namespace cyrolor.Components.Generate
                 GH_ParamAccess.item);
             pManager.AddNumberParameter("Resolution", "Res",
                 "mm per step (kuka|prc lininterpolationres). Default 10.0.",
-                GH_ParamAccess.item, 10.0);
+                GH_ParamAccess.item, PTPInterpolation.DefaultLinInterpolationRes);
             pManager.AddIntegerParameter("FixedSteps", "N",
                 "If > 0, overrides Resolution and uses this many interior samples.",
                 GH_ParamAccess.item, 0);
@@ -85,7 +85,7 @@ namespace cyrolor.Components.Generate
 
             Plane start = Plane.Unset;
             Plane end = Plane.Unset;
-            double resolution = 10.0;
+            double resolution = PTPInterpolation.DefaultLinInterpolationRes;
             int fixedSteps = 0;
             double feedRate = 1500.0;
             int toolNumber = 1;
@@ -132,9 +132,9 @@ namespace cyrolor.Components.Generate
             {
                 var sb = new StringBuilder();
                 // PTPInterpolation.IkByStatus signature: (target, status, a1, a2, a3, a4, d1, d2)
-                double a1 = 645,  a2 = 330;
-                double a3 = 1350, a4 = 1420;
-                double d1 = 115,  d2 = 240;
+                double a1 = PTPInterpolation.DefaultA01Length, a2 = PTPInterpolation.DefaultA01Offset;
+                double a3 = PTPInterpolation.DefaultA02Length, a4 = PTPInterpolation.DefaultA03Length;
+                double d1 = PTPInterpolation.DefaultA03Offset, d2 = PTPInterpolation.DefaultA04Length;
                 // Convert local start/end to the kuka|prc plane representation before
                 // handing them to PTPInterpolation.IkByStatus.
                 var localStartKp = PTPInterpolation.TalvidorToKp(localStart);
@@ -230,7 +230,7 @@ namespace cyrolor.Components.Generate
                         // The step length is hard-coded to 10 mm here rather than taken from
                         // Resolution, and at least one step is always used. For example, a
                         // distance of 250 mm gives 25 steps, so t = 1/26 ≈ 0.0385.
-                        int midStepCount = Math.Max(1, (int)Math.Round(startToEndDist / 10.0));
+                        int midStepCount = Math.Max(1, (int)Math.Round(startToEndDist / PTPInterpolation.DefaultLinInterpolationRes));
                         double t = 1.0 / (midStepCount + 1.0);
                         var qMid = new double[6];
                         for (int i = 0; i < 6; i++)
@@ -259,7 +259,8 @@ namespace cyrolor.Components.Generate
             // failed and is handled as a fallback case.
             planesLocal = PTPInterpolation.Interpolate(
                 localStart, localEnd, resolution, fixedSteps, null, "010",
-                645.0, 330.0, 1350.0, 1420.0, 115.0, 240.0);
+                PTPInterpolation.DefaultA01Length, PTPInterpolation.DefaultA01Offset, PTPInterpolation.DefaultA02Length,
+                PTPInterpolation.DefaultA03Length, PTPInterpolation.DefaultA03Offset, PTPInterpolation.DefaultA04Length);
 
             if (planesLocal == null)
             {
