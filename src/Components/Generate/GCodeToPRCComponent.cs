@@ -61,26 +61,26 @@ namespace cyrolor.Components.Generate
             string ncCode = string.Empty;
             if (!DA.GetData(0, ref ncCode)) return;
 
-            var model = ParseNCLines(ncCode);
+            var motions = ParseNCLines(ncCode);
             // With no recognised motion lines, the component warns and leaves the output empty.
-            if (model.Count == 0)
+            if (motions.Count == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No G01 or SPTP motion lines found in NC code.");
                 return;
             }
 
             var cmdList = new List<GH_PRC_CommandData>();
-            foreach (var motion in model)
+            foreach (var motion in motions)
             {
                 PRC_CommandData cmd;
-                var mtion = motion.Model;
+                var coords = motion.Model;
 
                 if (motion.IsPTP)
                 {
                     // The plane and the Cartesian values are built from the same six numbers, so
                     // both describe one pose.
-                    var pos    = KukaAbcToPlane(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C);
-                    var target = new PRC_CartesianVals(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C, configuration: 0);
+                    var pos    = KukaAbcToPlane(coords.X, coords.Y, coords.Z, coords.A, coords.B, coords.C);
+                    var target = new PRC_CartesianVals(coords.X, coords.Y, coords.Z, coords.A, coords.B, coords.C, configuration: 0);
                     var ptp = new PRC_LINPTPmove(
                         PTPmove: true,
                         pos: pos,
@@ -95,8 +95,8 @@ namespace cyrolor.Components.Generate
                 }
                 else
                 {
-                    var pos    = KukaAbcToPlane(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C);
-                    var target = new PRC_CartesianVals(mtion.X, mtion.Y, mtion.Z, mtion.A, mtion.B, mtion.C, configuration: 0);
+                    var pos    = KukaAbcToPlane(coords.X, coords.Y, coords.Z, coords.A, coords.B, coords.C);
+                    var target = new PRC_CartesianVals(coords.X, coords.Y, coords.Z, coords.A, coords.B, coords.C, configuration: 0);
                     var lin = new PRC_LINPTPmove(
                         PTPmove: false,
                         pos: pos,

@@ -21,7 +21,7 @@ namespace cyrolor.Components.Generate
     {
         private const double OverlapTolerance = 1.0;
         // Default division distance (mm) for CurveDivisionDistance.
-        private const double EdgeCrossTolerance = 10.0;
+        private const double DefaultCurveDivisionDistance = 10.0;
 
         // Robot HOME in the robot base frame
         private const double HomeX = 1431.2448;
@@ -41,7 +41,7 @@ namespace cyrolor.Components.Generate
         {
             pManager.AddCurveParameter("Paths", "P", "Polylines or lines defining the toolpath", GH_ParamAccess.list);
             pManager.AddBrepParameter("CutSurfaces", "CS", "Brep faces the tool travels along. Segments lying on these surfaces get planes from the face normal (Z) and the cross-edge direction sideEdge1→sideEdge2 (X or Y). Assumes four-edge faces.", GH_ParamAccess.list);
-            pManager.AddNumberParameter("CurveDivisionDistance", "CD", "Division distance (mm) used to discretise non-linear, non-polyline curves into segments", GH_ParamAccess.item, EdgeCrossTolerance);
+            pManager.AddNumberParameter("CurveDivisionDistance", "CD", "Division distance (mm) used to discretise non-linear, non-polyline curves into segments", GH_ParamAccess.item, DefaultCurveDivisionDistance);
             pManager.AddNumberParameter("FeedRate", "F", "Feed rate in mm/min (LIN moves only)", GH_ParamAccess.item, 1500.0);
             pManager.AddTextParameter("FileName", "FN", "File name (without extension)", GH_ParamAccess.item, "output");
             pManager.AddIntegerParameter("ToolNumber", "T", "Tool number matching KRC TOOL_DATA index", GH_ParamAccess.item, 1);
@@ -49,14 +49,14 @@ namespace cyrolor.Components.Generate
             pManager.AddBooleanParameter("FlipToolRoll", "FlipC", "If true, adds 180° to all output C values. Last-resort override for cases where InitialRobotPlane is unavailable or insufficient.", GH_ParamAccess.item, false);
             pManager.AddIntegerParameter("ParallelMode", "Para", "CutSurface tool axis orientation. 0 = perpendicular (Z = surface normal, default). +1 = parallel +90° about path tangent (tool axis lies in surface plane, side-milling pose). -1 = parallel -90° about path tangent (opposite side). Recommended UI: a Value List component with options Off=0 / +90=1 / -90=-1.", GH_ParamAccess.item, 0);
 
-            ((GH_ParamManager)pManager)[1].Optional = true;
-            ((GH_ParamManager)pManager)[2].Optional = true;
-            ((GH_ParamManager)pManager)[3].Optional = true;
-            ((GH_ParamManager)pManager)[4].Optional = true;
-            ((GH_ParamManager)pManager)[5].Optional = true;
-            ((GH_ParamManager)pManager)[6].Optional = true;
-            ((GH_ParamManager)pManager)[7].Optional = true;
-            ((GH_ParamManager)pManager)[8].Optional = true;
+            pManager[1].Optional = true;
+            pManager[2].Optional = true;
+            pManager[3].Optional = true;
+            pManager[4].Optional = true;
+            pManager[5].Optional = true;
+            pManager[6].Optional = true;
+            pManager[7].Optional = true;
+            pManager[8].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_Component.GH_OutputParamManager pManager)
@@ -81,7 +81,7 @@ namespace cyrolor.Components.Generate
 
             var inputPaths = new List<Curve>();
             var cutSurfaces = new List<Brep>();
-            double curveDivisionDistance = EdgeCrossTolerance;
+            double curveDivisionDistance = DefaultCurveDivisionDistance;
             double feedRate = 1500.0;
             string programName = "output";
             int toolNumber = 1;
@@ -508,7 +508,7 @@ namespace cyrolor.Components.Generate
                 if (brep == null || brep.Faces.Count == 0) continue;
                 // Only the first face of each Brep is tested, with 1.0 tolerances. Any overlap
                 // event counts, so this also catches segments that TryGetCutSurfaceInfo rejected.
-                var evts = Intersection.CurveSurface(seg, brep.Faces[0], 1.0, 1.0);
+                var evts = Intersection.CurveSurface(seg, brep.Faces[0], 1.0, OverlapTolerance);
                 if (evts == null) continue;
                 foreach (var evt in evts)
                     if (evt.IsOverlap) return s;
@@ -560,13 +560,13 @@ namespace cyrolor.Components.Generate
                         continue;
                     if (trim.Edge == null) continue;
                     if (!seenEdgeIndices.Add(trim.Edge.EdgeIndex)) continue;
-                    var dup = ((Curve)trim.Edge).DuplicateCurve();
+                    var dup = trim.Edge.DuplicateCurve();
                     if (dup != null) edgeCurves.Add(dup);
                 }
                 if (edgeCurves.Count < 2) { log.Add($"    Surface {surfIdx}: fewer than 2 boundary edges, skipped"); continue; }
 
                 // Detect overlapping portion between seg and this surface
-                var intEvents = Intersection.CurveSurface(seg, surf, 1.0, 1.0);
+                var intEvents = Intersection.CurveSurface(seg, surf, 1.0, OverlapTolerance);
                 List<Curve> overlapCurves = new List<Curve>();
                 if (intEvents != null)
                 {
@@ -762,7 +762,7 @@ namespace cyrolor.Components.Generate
         /// with the previously added point. Cut-surface segments contribute their divided points.
         /// Tracks line direction for each point.
         /// </summary>
-        private static List<PointInfo> CollectPoints(List<SegmentInfo> segments, double divDist = 10.0)
+        private static List<PointInfo> CollectPoints(List<SegmentInfo> segments, double divDist = DefaultCurveDivisionDistance)
         {
             var points = new List<PointInfo>();
             for (int i = 0; i < segments.Count; i++)
@@ -784,13 +784,13 @@ namespace cyrolor.Components.Generate
                     // The inserted segment start is a linear move only when the previous segment
                     // in the same path was also a cut-surface segment. Otherwise it is a joint
                     // move into the cut.
-                    bool prevIsCutNC = (i > 0 && !info.IsPathStart && segments[i - 1].IsCutSurface);
+                    bool prevIsCut = (i > 0 && !info.IsPathStart && segments[i - 1].IsCutSurface);
 
                     // Insert segment start if it differs from first cut pt and previous point
                     if (segStart.DistanceTo(firstPt) > 0.01 &&
                         (info.IsPathStart || points.Count == 0 ||
                          points[points.Count - 1].Point.DistanceTo(segStart) > 0.01))
-                        points.Add(new PointInfo { Point = segStart, IsLIN = prevIsCutNC, LineDir = tangent });
+                        points.Add(new PointInfo { Point = segStart, IsLIN = prevIsCut, LineDir = tangent });
 
                     // N+1 cut-surface points
                     for (int j = 0; j < info.CutPoints.Count; j++)
@@ -848,7 +848,7 @@ namespace cyrolor.Components.Generate
         /// Cut surface points get planes from the surface normal and the path direction;
         /// other points are interpolated between or copied from neighbouring cut-surface planes.
         /// </summary>
-        private static (List<Plane>, List<bool>) BuildPlanesWithTypes(List<SegmentInfo> segments, Plane initialRobotPlane, double divDist = 10.0)
+        private static (List<Plane>, List<bool>) BuildPlanesWithTypes(List<SegmentInfo> segments, Plane initialRobotPlane, double divDist = DefaultCurveDivisionDistance)
         {
             var pointInfos = CollectPoints(segments, divDist);
             if (pointInfos.Count == 0)
@@ -858,7 +858,7 @@ namespace cyrolor.Components.Generate
             Plane[] planes = new Plane[count];
             // Indices are added in ascending order, so the reverse and forward scans below find
             // the nearest cut point before and after i.
-            var planeFlipped = new System.Collections.Generic.List<int>(count); // indices of cut-surface points
+            var cutSurfaceIndices = new List<int>(count);
             Plane lastCutSurfacePlane = Plane.Unset;
 
             // Pass 1: assign cut-surface planes from the surface normal and the path direction
@@ -874,7 +874,7 @@ namespace cyrolor.Components.Generate
                 // Path direction, orthogonalised against the surface normal (surface-tangent component only).
                 planes[i] = ComputeCutSurfacePlane(info.Point, normal, info.LineDir, lastCutSurfacePlane);
                 lastCutSurfacePlane = planes[i];
-                planeFlipped.Add(i);
+                cutSurfaceIndices.Add(i);
             }
 
             for (int i = 0; i < count; i++)
@@ -883,28 +883,28 @@ namespace cyrolor.Components.Generate
                 if (info.IsCutSurface && info.CutSurface != null) continue;
 
                 // Find nearest cut-surface point before and after
-                int prevNC = -1, nextNC = -1;
-                for (int j = planeFlipped.Count - 1; j >= 0; j--)
-                    if (planeFlipped[j] < i) { prevNC = planeFlipped[j]; break; }
-                for (int j = 0; j < planeFlipped.Count; j++)
-                    if (planeFlipped[j] > i) { nextNC = planeFlipped[j]; break; }
+                int prevCut = -1, nextCut = -1;
+                for (int j = cutSurfaceIndices.Count - 1; j >= 0; j--)
+                    if (cutSurfaceIndices[j] < i) { prevCut = cutSurfaceIndices[j]; break; }
+                for (int j = 0; j < cutSurfaceIndices.Count; j++)
+                    if (cutSurfaceIndices[j] > i) { nextCut = cutSurfaceIndices[j]; break; }
 
                 var pt = info.Point;
-                if (prevNC >= 0 && nextNC >= 0)
+                if (prevCut >= 0 && nextCut >= 0)
                 {
-                    // t is the index fraction between the two cut points. For example, prevNC = 3,
-                    // nextNC = 7 and i = 5 give t = 0.5.
-                    double t = (double)(i - prevNC) / (double)(nextNC - prevNC);
-                    planes[i] = PlaneUtility.SlerpPlane(planes[prevNC], planes[nextNC], t, pt);
+                    // t is the index fraction between the two cut points. For example, prevCut = 3,
+                    // nextCut = 7 and i = 5 give t = 0.5.
+                    double t = (double)(i - prevCut) / (nextCut - prevCut);
+                    planes[i] = PlaneUtility.SlerpPlane(planes[prevCut], planes[nextCut], t, pt);
                 }
-                else if (nextNC >= 0)
+                else if (nextCut >= 0)
                 {
-                    var nr = planes[nextNC];
+                    var nr = planes[nextCut];
                     planes[i] = new Plane(pt, nr.XAxis, nr.YAxis);
                 }
-                else if (prevNC >= 0)
+                else if (prevCut >= 0)
                 {
-                    var pr = planes[prevNC];
+                    var pr = planes[prevCut];
                     planes[i] = new Plane(pt, pr.XAxis, pr.YAxis);
                 }
                 else

@@ -157,7 +157,7 @@ namespace cyrolor.Components.Generate
             bool     save        = false;
             double   maxRotStep  = 15.0;
             Plane    initRobotPl = Plane.WorldXY;
-            bool     flipMirror   = false;
+            bool     flipToolRoll = false;
             List<int> hscBranches = new List<int>();
             string   hscOptions   = DefaultHscOptions;
 
@@ -168,7 +168,7 @@ namespace cyrolor.Components.Generate
             DA.GetData(5, ref save);
             DA.GetData(6, ref maxRotStep);
             DA.GetData(7, ref initRobotPl);
-            DA.GetData(8, ref flipMirror);
+            DA.GetData(8, ref flipToolRoll);
             DA.GetDataList(9, hscBranches);
             DA.GetData(10, ref hscOptions);
 
@@ -217,7 +217,7 @@ namespace cyrolor.Components.Generate
                 string programName = multi ? fileName + (bi + 1).ToString() : fileName;
 
                 string nc = ProcessBranch(
-                    branches[bi], feedRate, programName, toolNumber, maxRotStep, initRobotPl, flipMirror,
+                    branches[bi], feedRate, programName, toolNumber, maxRotStep, initRobotPl, flipToolRoll,
                     hscSet.Contains(bi + 1) ? hscOptions : null,
                     multi ? programName : string.Empty,
                     out var interpOut, out string infoStr);

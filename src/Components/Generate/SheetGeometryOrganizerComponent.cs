@@ -152,12 +152,12 @@ namespace cyrolor.Components.Generate
             {
                 // Branch i always matches sheet i and OriginVectors item i. A sheet that receives
                 // no items simply has no branch in the geometry trees.
-                var pA = new GH_Path(i);
+                var path = new GH_Path(i);
                 var r = sheets[i];
                 // Rectangle3d is a struct, so this moves only the local copy and the input list
                 // keeps the original positions.
                 r.Transform(Transform.Translation(sheetOffsets[i]));
-                sheetOut.Append(new GH_Rectangle(r), pA);
+                sheetOut.Append(new GH_Rectangle(r), path);
             }
 
             // Counts every skipped item from the primary lists so one warning can report them all.
@@ -305,21 +305,21 @@ namespace cyrolor.Components.Generate
             var statusLines = new List<string>();
             for (int i = 0; i < n; i++)
             {
-                var pA = new GH_Path(i);
+                var path = new GH_Path(i);
                 // Every tree is checked with PathExists because a sheet that got no items of a
                 // kind has no branch for it.
-                int wc = wallOut.PathExists(pA)    ? wallOut.get_Branch(pA).Count    : 0;
-                int cc = cutOut.PathExists(pA)     ? cutOut.get_Branch(pA).Count     : 0;
-                int rc = routeOut.PathExists(pA)   ? routeOut.get_Branch(pA).Count   : 0;
-                int sc2 = surfaceOut.PathExists(pA)? surfaceOut.get_Branch(pA).Count : 0;
-                int dc = drillPtOut.PathExists(pA) ? drillPtOut.get_Branch(pA).Count : 0;
-                int tc = topCircOut.PathExists(pA) ? topCircOut.get_Branch(pA).Count : 0;
-                int pc = padOut.PathExists(pA)     ? padOut.get_Branch(pA).Count     : 0;
+                int wc = wallOut.PathExists(path)    ? wallOut.get_Branch(path).Count    : 0;
+                int cc = cutOut.PathExists(path)     ? cutOut.get_Branch(path).Count     : 0;
+                int rc = routeOut.PathExists(path)   ? routeOut.get_Branch(path).Count   : 0;
+                int sc = surfaceOut.PathExists(path) ? surfaceOut.get_Branch(path).Count : 0;
+                int dc = drillPtOut.PathExists(path) ? drillPtOut.get_Branch(path).Count : 0;
+                int tc = topCircOut.PathExists(path) ? topCircOut.get_Branch(path).Count : 0;
+                int pc = padOut.PathExists(path)     ? padOut.get_Branch(path).Count     : 0;
                 // Sheets are numbered from 1 for display, while tree paths start at 0. Bottom
                 // cuts, bottom circles and normals are left out because they mirror their
                 // partners.
                 statusLines.Add($"Sheet{i + 1}: walls={wc}, cuts={cc}, routes={rc}, " +
-                                $"surfaces={sc2}, drills={dc}, topCircles={tc}, pads={pc}");
+                                $"surfaces={sc}, drills={dc}, topCircles={tc}, pads={pc}");
             }
             if (leftover > 0)
             {
