@@ -84,11 +84,9 @@ namespace cyrolor.Components.Path
             // Surface center normal → CAngle/BAngle. Tilted surfaces (non-axis-aligned normal)
             // produce B ≠ 0.
             var face = surfaceInput.Faces[0];
-            ((Surface)face).ClosestPoint(face.GetBoundingBox(true).Center, out double u0, out double v0);
-            var normal = ((Surface)face).NormalAt(u0, v0);
-            var (c, b) = CoordinateTransform.NormalToCB(normal);
-            double cAngle = c;
-            double bAngle = b;
+            face.ClosestPoint(face.GetBoundingBox(true).Center, out double u0, out double v0);
+            var normal = face.NormalAt(u0, v0);
+            var (cAngle, bAngle) = CoordinateTransform.NormalToCB(normal);
 
             // Approximation: ZI = -yi * tan(B) keeps Y_total = const.
             double tanB = Math.Tan(bAngle * Math.PI / 180.0);

@@ -165,7 +165,7 @@ namespace cyrolor.Components.Path
             // posted, so it never appears as a warning.
             logs.Insert(0, $"Generated {allOps.Count} operations from {featuresInput.Count} features");
 
-            var results = allOps.Select(op => (GH_FabOperation)new GH_FabOperation(op)).ToList();
+            var results = allOps.Select(op => new GH_FabOperation(op)).ToList();
             DA.SetDataList(0, results);
             DA.SetDataList(1, logs);
         }

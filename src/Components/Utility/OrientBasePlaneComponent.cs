@@ -76,7 +76,7 @@ namespace cyrolor.Components.Utility
             // Inputs 1 to 6 are optional, so only the BASE frame is required. Without a base plane
             // the solve stops before any output is set.
             for (int i = 1; i <= 6; i++)
-                ((IGH_Param)pManager[i]).Optional = true;
+                pManager[i].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -132,10 +132,7 @@ namespace cyrolor.Components.Utility
             // PlaneToPlane from the base frame to WorldXY expresses world points in base
             // coordinates. For example, a base origin at (100,0,0) rotated 90° about Z maps the
             // world point (100,10,0) to (10,0,0).
-            Plane fromPlane = basePlane;
-            Plane toPlane   = Plane.WorldXY;
-
-            Transform xform = Transform.PlaneToPlane(fromPlane, toPlane);
+            Transform xform = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
 
             GH_Structure<GH_ToolPathPlane> tppOut = new GH_Structure<GH_ToolPathPlane>();
             foreach (GH_Path path in tppInput.Paths)

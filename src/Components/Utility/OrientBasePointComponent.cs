@@ -86,7 +86,7 @@ namespace cyrolor.Components.Utility
 
             // Inputs 1 to 8 are optional, so only the BASE origin is required.
             for (int i = 1; i <= 8; i++)
-                ((IGH_Param)pManager[i]).Optional = true;
+                pManager[i].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
