@@ -51,27 +51,27 @@ namespace cyrolor.Components.Utility
             pManager.AddNumberParameter(
                 "A01Length", "d1",
                 "Base height HD7 (default 645 mm)",
-                GH_ParamAccess.item, 645.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA01Length);
             pManager.AddNumberParameter(
                 "A01Offset", "a1",
                 "Shoulder offset HD11 (default 330 mm)",
-                GH_ParamAccess.item, 330.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA01Offset);
             pManager.AddNumberParameter(
                 "A02Length", "a2",
                 "Upper arm HD8 (default 1150 mm)",
-                GH_ParamAccess.item, 1150.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA02Length);
             pManager.AddNumberParameter(
                 "A03Length", "a3",
                 "Forearm HD9 (default 1120 mm)",
-                GH_ParamAccess.item, 1120.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA03Length);
             pManager.AddNumberParameter(
                 "A03Offset", "d3",
                 "Forearm offset |HD12| (default 115 mm)",
-                GH_ParamAccess.item, 115.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA03Offset);
             pManager.AddNumberParameter(
                 "A04Length", "d6",
                 "Tool length HD10 (default 215 mm)",
-                GH_ParamAccess.item, 215.0);
+                GH_ParamAccess.item, KR210Kinematics.DefaultA04Length);
 
             // Allow inputs to be optional — user may connect only what they need
             pManager[6].Optional = true;  // TCPPlane
@@ -115,8 +115,9 @@ namespace cyrolor.Components.Utility
 
             // Cartesian dimensions: default to KR210 nominal; override from
             // optional inputs so the same component can drive other robots.
-            double A01Length = 645.0, A01Offset = 330.0;
-            double A02Length = 1150.0, A03Length = 1120.0, A03Offset = 115.0, A04Length = 215.0;
+            double A01Length = KR210Kinematics.DefaultA01Length, A01Offset = KR210Kinematics.DefaultA01Offset;
+            double A02Length = KR210Kinematics.DefaultA02Length, A03Length = KR210Kinematics.DefaultA03Length;
+            double A03Offset = KR210Kinematics.DefaultA03Offset, A04Length = KR210Kinematics.DefaultA04Length;
             DA.GetData(8,  ref A01Length);
             DA.GetData(9,  ref A01Offset);
             DA.GetData(10, ref A02Length);
