@@ -55,7 +55,7 @@ namespace cyrolor.Components.Analyze
 
             var logTree     = new DataTree<string>();
             var featureTree = new DataTree<IFeatureBase>();
-            var codeTree    = new DataTree<Brep>();
+            var contourTree    = new DataTree<Brep>();
             var holeTree    = new DataTree<Brep>();
             var pocketTree  = new DataTree<Brep>();
             var bossTree    = new DataTree<Brep>();
@@ -80,7 +80,7 @@ namespace cyrolor.Components.Analyze
 
                 // Each feature type has its own counter, so the feature indices in the geometry
                 // trees count within a type and do not match positions in ExtractedFeatures.
-                int codeIdx = 0, holeIdx = 0, pocketIdx = 0, bossIdx = 0, stepIdx = 0;
+                int contourIdx = 0, holeIdx = 0, pocketIdx = 0, bossIdx = 0, stepIdx = 0;
                 foreach (var feat in engine.ExtractedFeatures)
                 {
                     // The checks run in order and the first matching type wins. A feature of any
@@ -89,7 +89,7 @@ namespace cyrolor.Components.Analyze
                     {
                         // A face contour contributes only its base face, while the other types
                         // output all their faces.
-                        codeTree.Add(cf.BaseFace, new GH_Path(bi, codeIdx++));
+                        contourTree.Add(cf.BaseFace, new GH_Path(bi, contourIdx++));
                     }
                     else if (feat is HoleFeature hf)
                     {
@@ -112,7 +112,7 @@ namespace cyrolor.Components.Analyze
 
             DA.SetDataTree(0, logTree);
             DA.SetDataTree(1, featureTree);
-            DA.SetDataTree(2, codeTree);
+            DA.SetDataTree(2, contourTree);
             DA.SetDataTree(3, holeTree);
             DA.SetDataTree(4, pocketTree);
             DA.SetDataTree(5, bossTree);

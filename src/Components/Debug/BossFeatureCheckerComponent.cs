@@ -73,7 +73,7 @@ namespace cyrolor.Components.Debug
 
                 IFeatureBase feature = ghFeature.Value;
 
-                // Skipped only when both the type tag is Boss and the runtime type is BossFeature.
+                // Kept only when both the type tag is Boss and the runtime type is BossFeature.
                 if (feature.FeatureType != FeatureType.Boss)
                     continue;
 

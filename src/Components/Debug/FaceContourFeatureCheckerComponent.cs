@@ -71,7 +71,7 @@ namespace cyrolor.Components.Debug
 
                 IFeatureBase feature = ghFeature.Value;
 
-                // Skipped only when both the type tag is FaceContour and the runtime type is
+                // Kept only when both the type tag is FaceContour and the runtime type is
                 // FaceContourFeature.
                 if (feature.FeatureType != FeatureType.FaceContour)
                     continue;

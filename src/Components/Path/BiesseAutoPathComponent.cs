@@ -134,9 +134,9 @@ namespace cyrolor.Components.Path
             foreach (var contour in faceContours)
             {
                 // 1. Generate this contour's operations
-                var childGen = new FabContourGenerator(contour, tools, thickness, jigThickness, boardTopZ, overcut);
-                var contourOps = childGen.GenerateOperations();
-                CollectMessages(childGen.errorMessages, childGen.warningMessages, logs);
+                var contourGen = new FabContourGenerator(contour, tools, thickness, jigThickness, boardTopZ, overcut);
+                var contourOps = contourGen.GenerateOperations();
+                CollectMessages(contourGen.errorMessages, contourGen.warningMessages, logs);
                 allOps.AddRange(contourOps);
 
                 if (contourOps.Count > 0)
@@ -180,8 +180,8 @@ namespace cyrolor.Components.Path
 
             // ---- Coordinate translation (World Point-Search → Local Origin PUOS) ----
             Point3d originPt = materialBbox.Min;
-            Vector3d toolPosition = new Vector3d(-originPt.X, -originPt.Y, 0);
-            FabOperationTranslator.Translate(allOps, toolPosition);
+            Vector3d translation = new Vector3d(-originPt.X, -originPt.Y, 0);
+            FabOperationTranslator.Translate(allOps, translation);
 
             // ---- Sequence prefix on operation IDs ----
             for (int i = 0; i < allOps.Count; i++)

@@ -75,7 +75,7 @@ namespace cyrolor.Components.Path
             }
 
             // ── REQUIRED ──────────────────────────────────────────────────────────
-            var featureTree = new GH_Structure<GH_Feature>();
+            GH_Structure<GH_Feature> featureTree;
             // A missing or empty feature tree stops the solve before any output is set.
             if (!DA.GetDataTree("Features", out featureTree) || featureTree == null || featureTree.PathCount == 0)
             {
@@ -101,10 +101,10 @@ namespace cyrolor.Components.Path
                 return;
             }
 
-            Point3d robotHomePoint_ = Point3d.Unset;
+            Point3d robotHomePoint = Point3d.Unset;
             // Point3d.Unset also counts as missing, so an unset home point stops the solve rather
             // than being placed at an undefined location.
-            if (!DA.GetData("RobotHome", ref robotHomePoint_) || robotHomePoint_ == Point3d.Unset)
+            if (!DA.GetData("RobotHome", ref robotHomePoint) || robotHomePoint == Point3d.Unset)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No Robot Home Point provided");
                 return;
@@ -177,7 +177,7 @@ namespace cyrolor.Components.Path
             double faceOffset = pathConfig.HomePositionOffset;
             // Home plane starts with its normal along world Z before OrientHomePlane adjusts its
             // frame.
-            Plane robotHomePosition = new Plane(robotHomePoint_, Vector3d.ZAxis);
+            Plane robotHomePosition = new Plane(robotHomePoint, Vector3d.ZAxis);
             robotHomePosition = ToolPathUtility.OrientHomePlane(robotHomePosition);
 
             List<ToolDefinition> validTools =
@@ -312,17 +312,17 @@ namespace cyrolor.Components.Path
                     logList.Add($"i: {i} out of toal: {allFeaturesWithTools.Count()}");
                     logList.Add($"i: {i} Home Position Final is : {homeForThisFeature.Origin.ToString()}");
 
-                    List<Plane> TransitionMovements = new List<Plane>();
+                    List<Plane> transitionMovements = new List<Plane>();
                     var transitionMovementToolPath = new List<ToolPathPlaneModel>();
                     // Until a feature has produced planes, each feature gets an approach move from
                     // robot home, so the first one that produces them starts with it.
                     if (firstFeature)
                     {
                         logList.Add("Case0: first feature, approach from robotHome");
-                        TransitionMovements = new List<Plane> {
+                        transitionMovements = new List<Plane> {
                                         MovePathUtility.GetApproachPlane(robotHomePosition,homeForThisFeature)};
 
-                        foreach (var p in TransitionMovements)
+                        foreach (var p in transitionMovements)
                         {
                             transitionMovementToolPath.Add(new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP"));
                         }
@@ -333,19 +333,19 @@ namespace cyrolor.Components.Path
                         // The index of this feature in the contour list, the face the routing
                         // leaves out of its detours; -1 for other features, which try every face.
                         int idx = faceContourFeatures.IndexOf(feature as FaceContourFeature);
-                        TransitionMovements = MovePathUtility.FaceHomeToFaceHomeMovement(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
+                        transitionMovements = MovePathUtility.FaceHomeToFaceHomeMovement(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
                         transitionMovementToolPath = MovePathUtility.FaceHomeToFaceHomeMovementModels(currentHomePosition, homeForThisFeature, idx, originalBrep, faceContourFeatures);
                     }
 
                     // With a robot loaded, the move from the previous home through the waypoints to
                     // this feature's home is PTP-interpolated; without one the raw waypoints stay.
-                    if (_cachedRobot != null && !string.IsNullOrEmpty(robotSystemName) && TransitionMovements.Count > 0)
+                    if (_cachedRobot != null && !string.IsNullOrEmpty(robotSystemName) && transitionMovements.Count > 0)
                     {
-                        TransitionMovements = InterpolatePTPTransition(i == 0 ? robotHomePosition : currentHomePosition, TransitionMovements, homeForThisFeature, _cachedRobot, robotBase, transitionSteps);
-                        transitionMovementToolPath = TransitionMovements.Select(p => new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP")).ToList();
+                        transitionMovements = InterpolatePTPTransition(i == 0 ? robotHomePosition : currentHomePosition, transitionMovements, homeForThisFeature, _cachedRobot, robotBase, transitionSteps);
+                        transitionMovementToolPath = transitionMovements.Select(p => new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP")).ToList();
                     }
 
-                    logList.Add($"TransitionWaypointsCount: {TransitionMovements.Count()}");
+                    logList.Add($"TransitionWaypointsCount: {transitionMovements.Count()}");
 
                     bool addedOutput = false;
                     // pathIndex advances for every feature, including ones that produce nothing,
@@ -377,7 +377,7 @@ namespace cyrolor.Components.Path
                                     // and ends at robot home.
                                     AddToolChangePlanesIfNeeded(toolIDUsed, lastToolIDUsed, addToolChangePath, toolChangePathModel, robotHomePosition, currentPath, planeListTree, toolPathPlaneListTree);
                                 }
-                                planeListTree.AddRange(TransitionMovements, currentPath);
+                                planeListTree.AddRange(transitionMovements, currentPath);
                                 toolPathPlaneListTree.AddRange(transitionMovementToolPath, currentPath);
                                 planeListTree.AddRange(faceContourGen.planeList, currentPath);
                                 toolPathCurveTree.AddRange(faceContourGen.toolPathCurve, currentPath);
@@ -418,8 +418,8 @@ namespace cyrolor.Components.Path
                                     AddToolChangePlanesIfNeeded(toolIDUsed, lastToolIDUsed, addToolChangePath, toolChangePathModel, robotHomePosition, currentPath, planeListTree, toolPathPlaneListTree);
                                 }
 
-                                planeListTree.AddRange(TransitionMovements, currentPath);
-                                logList.Add($"Transition Planes added to pocket: {TransitionMovements.Count()}");
+                                planeListTree.AddRange(transitionMovements, currentPath);
+                                logList.Add($"Transition Planes added to pocket: {transitionMovements.Count()}");
                                 logList.Add($"Transition Models added to pocket: {transitionMovementToolPath.Count()}");
                                 toolPathPlaneListTree.AddRange(transitionMovementToolPath, currentPath);
                                 planeListTree.AddRange(pocketGen.planeList, currentPath);
@@ -452,7 +452,7 @@ namespace cyrolor.Components.Path
                                 {
                                     AddToolChangePlanesIfNeeded(toolIDUsed, lastToolIDUsed, addToolChangePath, toolChangePathModel, robotHomePosition, currentPath, planeListTree, toolPathPlaneListTree);
                                 }
-                                planeListTree.AddRange(TransitionMovements, currentPath);
+                                planeListTree.AddRange(transitionMovements, currentPath);
                                 toolPathPlaneListTree.AddRange(transitionMovementToolPath, currentPath);
                                 planeListTree.AddRange(holeGen.planeList, currentPath);
                                 toolPathCurveTree.AddRange(holeGen.toolPathCurve, currentPath);
@@ -485,7 +485,7 @@ namespace cyrolor.Components.Path
                                 {
                                     AddToolChangePlanesIfNeeded(toolIDUsed, lastToolIDUsed, addToolChangePath, toolChangePathModel, robotHomePosition, currentPath, planeListTree, toolPathPlaneListTree);
                                 }
-                                planeListTree.AddRange(TransitionMovements, currentPath);
+                                planeListTree.AddRange(transitionMovements, currentPath);
                                 toolPathPlaneListTree.AddRange(transitionMovementToolPath, currentPath);
                                 planeListTree.AddRange(bossGen.planeList, currentPath);
                                 toolPathCurveTree.AddRange(bossGen.toolPathCurve, currentPath);
@@ -518,7 +518,7 @@ namespace cyrolor.Components.Path
                                 {
                                     AddToolChangePlanesIfNeeded(toolIDUsed, lastToolIDUsed, addToolChangePath, toolChangePathModel, robotHomePosition, currentPath, planeListTree, toolPathPlaneListTree);
                                 }
-                                planeListTree.AddRange(TransitionMovements, currentPath);
+                                planeListTree.AddRange(transitionMovements, currentPath);
                                 toolPathPlaneListTree.AddRange(transitionMovementToolPath, currentPath);
                                 planeListTree.AddRange(stepGen.planeList, currentPath);
                                 toolPathCurveTree.AddRange(stepGen.toolPathCurve, currentPath);
@@ -597,9 +597,8 @@ namespace cyrolor.Components.Path
             var intermediate = new List<Plane>();
             for (int i = 0; i < seg.Count - 1; i++)
             {
-                var ptp = RobotsUtility.RobotsPTPSimulator.Simulate(
+                var (path, _) = RobotsUtility.RobotsPTPSimulator.Simulate(
                     ToLocal(seg[i]), ToLocal(seg[i + 1]), robot, steps);
-                var path = ptp.Item1;
                 // After the first segment, frame 0 repeats the previous segment's last frame, so
                 // it is skipped to avoid duplicate targets.
                 for (int j = (i == 0 ? 0 : 1); j < path.Count; j++)
@@ -712,18 +711,17 @@ namespace cyrolor.Components.Path
 
         private static List<ToolPathPlaneModel> BuildToolChangePlanes(Plane homePosition, ToolPathPlaneModel toolChangePath)
         {
-            Plane oldHomePosition = toolChangePath.ToolPathPlane;
+            Plane toolChangePlane = toolChangePath.ToolPathPlane;
             string toolID = toolChangePath.ToolID;
 
             // The tool-change plane's origin is projected onto the home plane, so the change
             // approach starts at home height.
-            homePosition.ClosestParameter(oldHomePosition.Origin, out double u, out double v);
+            homePosition.ClosestParameter(toolChangePlane.Origin, out double u, out double v);
             Point3d transitionPoint = homePosition.PointAt(u, v);
 
             // The projected point keeps the change plane's orientation, and the arc blends towards
             // that plane.
-            Plane oldHomePositionToolChange = new Plane(transitionPoint, oldHomePosition.XAxis, oldHomePosition.YAxis);
-            Plane changedToolChangePath = oldHomePosition;
+            Plane projectedToolChangePlane = new Plane(transitionPoint, toolChangePlane.XAxis, toolChangePlane.YAxis);
 
             // Curved transition — three intermediate waypoints via SLERP.
             // At each step: orientation is SLERP-blended at t = 0.25, 0.5, 0.75,
@@ -740,9 +738,9 @@ namespace cyrolor.Components.Path
             Point3d arcOrigin2 = homeOrigin + 0.50  * direct + Math.Sin(Math.PI * 0.50) * arcAmplitude * arcUp;
             Point3d arcOrigin3 = homeOrigin + 0.75  * direct + Math.Sin(Math.PI * 0.75) * arcAmplitude * arcUp;
 
-            var transition1 = SlerpPlane(homePosition, oldHomePositionToolChange, 0.25, arcOrigin1);
-            var transition2 = SlerpPlane(homePosition, oldHomePositionToolChange, 0.50, arcOrigin2);
-            var transition3 = SlerpPlane(homePosition, oldHomePositionToolChange, 0.75, arcOrigin3);
+            var transition1 = SlerpPlane(homePosition, projectedToolChangePlane, 0.25, arcOrigin1);
+            var transition2 = SlerpPlane(homePosition, projectedToolChangePlane, 0.50, arcOrigin2);
+            var transition3 = SlerpPlane(homePosition, projectedToolChangePlane, 0.75, arcOrigin3);
 
             // There-and-back sequence: home, arc, projected point, change plane, then the same
             // waypoints in reverse, so the robot ends where it began.
@@ -752,9 +750,9 @@ namespace cyrolor.Components.Path
                 new ToolPathPlaneModel(transition1,                ToolPathType.ToolChange, toolID),
                 new ToolPathPlaneModel(transition2,                ToolPathType.ToolChange, toolID),
                 new ToolPathPlaneModel(transition3,                ToolPathType.ToolChange, toolID),
-                new ToolPathPlaneModel(oldHomePositionToolChange,  ToolPathType.ToolChange, toolID),
-                new ToolPathPlaneModel(changedToolChangePath,      ToolPathType.ToolChange, toolID),
-                new ToolPathPlaneModel(oldHomePositionToolChange,  ToolPathType.ToolChange, toolID),
+                new ToolPathPlaneModel(projectedToolChangePlane,   ToolPathType.ToolChange, toolID),
+                new ToolPathPlaneModel(toolChangePlane,            ToolPathType.ToolChange, toolID),
+                new ToolPathPlaneModel(projectedToolChangePlane,   ToolPathType.ToolChange, toolID),
                 new ToolPathPlaneModel(transition3,                ToolPathType.ToolChange, toolID),
                 new ToolPathPlaneModel(transition2,                ToolPathType.ToolChange, toolID),
                 new ToolPathPlaneModel(transition1,                ToolPathType.ToolChange, toolID),

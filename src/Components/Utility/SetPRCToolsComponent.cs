@@ -55,7 +55,7 @@ namespace cyrolor.Components.Utility
 
             // Keyed case-insensitively by tool ID; when two definitions share an ID, the later one
             // wins.
-            var toolNumberByToolId = new Dictionary<string, ToolDataModels.ToolDefinition>(StringComparer.OrdinalIgnoreCase);
+            var toolDefinitionByToolId = new Dictionary<string, ToolDataModels.ToolDefinition>(StringComparer.OrdinalIgnoreCase);
             foreach (var toolDefinition in toolDefinitions)
             {
                 // Null definitions are skipped so one empty input item does not stop the lookup
@@ -64,7 +64,7 @@ namespace cyrolor.Components.Utility
                 {
                     continue;
                 }
-                toolNumberByToolId[toolDefinition.Value.ToolId] = toolDefinition.Value;
+                toolDefinitionByToolId[toolDefinition.Value.ToolId] = toolDefinition.Value;
             }
 
             var toolCommandByNumber = new Dictionary<int, IGH_Goo>();
@@ -110,7 +110,7 @@ namespace cyrolor.Components.Utility
                     var idBranch = toolIdTree.get_Branch(path);
                     if (idBranch != null && idBranch.Count > 0)
                     {
-                        toolId = (idBranch[0] as GH_String)?.Value;
+                        toolId = idBranch[0]?.Value;
                     }
                 }
 
@@ -121,7 +121,7 @@ namespace cyrolor.Components.Utility
                 {
                     toolNumber = lastToolNumber;
                 }
-                else if (toolNumberByToolId.TryGetValue(toolId, out ToolDataModels.ToolDefinition toolMatch)
+                else if (toolDefinitionByToolId.TryGetValue(toolId, out ToolDataModels.ToolDefinition toolMatch)
                          && toolMatch.Machines.TryGetValue("kuka_kr210", out ToolDataModels.MachineToolRef machineRef))
                 {
                     toolNumber = machineRef.ToolNumber;
@@ -133,13 +133,12 @@ namespace cyrolor.Components.Utility
                 }
 
                 var pathItems = new List<IGH_Goo>();
-                // Branch items that are not IGH_Goo are dropped from the output branch.
-                var branch = commandTree.get_Branch(path) as System.Collections.IEnumerable;
+                // Null items are dropped from the output branch.
+                var branch = commandTree.get_Branch(path);
                 if (branch != null)
                 {
-                    foreach (var item in branch)
+                    foreach (var goo in branch)
                     {
-                        var goo = item as IGH_Goo;
                         if (goo != null)
                         {
                             pathItems.Add(goo);
