@@ -11,10 +11,10 @@ namespace cyrolor.ToolPathGenerator
 {
     public static class MovePathUtility
     {
-        private const double SINGULARITY_ROTATION_THRESHOLD_DEG = 30.0; //2025.05.14. 07 : tunable rotation limit, deg.
+        private const double SINGULARITY_ROTATION_THRESHOLD_DEG = 30.0; // Tunable rotation limit, deg.
         private const double SINGULARITY_ESCAPE_HEIGHT = 150.0;
 
-        //2025.06.09. 1510 : home plane for a face, offset along the face normal from the face center.
+        // Home plane for a face, offset along the face normal from the face center.
         public static Plane SearchHomePositionForFace(BrepFace brepFace, Brep originalBrep, double faceOffset = 100)
         {
             AreaMassProperties areaProps = AreaMassProperties.Compute(brepFace);
@@ -32,7 +32,7 @@ namespace cyrolor.ToolPathGenerator
 
             Point3d faceCenter = hitPoints?.Length > 0 ? hitPoints[0] : centroid;
 
-            //2025.06.09. 1510 : bounding-box hit along the normal, then against it if the first ray misses.
+            // Bounding-box hit along the normal, then against it if the first ray misses.
             BoundingBox bbox = originalBrep.GetBoundingBox(false);
             var brepBBox = bbox.ToBrep();
             Point3d[] bboxHits = Rhino.Geometry.Intersect.Intersection.RayShoot(new Ray3d(faceCenter, normal), new List<GeometryBase> { brepBBox }, 1);
@@ -57,7 +57,7 @@ namespace cyrolor.ToolPathGenerator
             return new Plane(originPoint, normal);
         }
 
-        //2025.06.09. 1510 : classify which BoundingBox face (±X/±Y/±Z) a point sits on via minimum axis distance.
+        // Classify which BoundingBox face (±X/±Y/±Z) a point sits on via minimum axis distance.
         private static Vector3d GetBBoxFaceNormal(Point3d point, BoundingBox bbox)
         {
             var distances = new[]
@@ -180,7 +180,7 @@ namespace cyrolor.ToolPathGenerator
             return new List<Plane> { Plane.Unset };
         }
 
-        //2025.06.10. 14 : model-emitting counterpart of FaceHomeToFaceHomeMovement (same search/validation); each transit plane is a PTP model with an averaged orientation.
+        // Model-emitting counterpart of FaceHomeToFaceHomeMovement (same search/validation); each transit plane is a PTP model with an averaged orientation.
         public static List<ToolPathPlaneModel> FaceHomeToFaceHomeMovementModels(Plane lastHomePosition, Plane thisHomePosition, int currentIndex, Brep originalBrep, IList<FaceContourFeature> faceContourFeatures)
         {
             double tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
@@ -223,11 +223,11 @@ namespace cyrolor.ToolPathGenerator
             // This failure model carries Plane.Unset, just as the plane-only version does.
             return new List<ToolPathPlaneModel>
             {
-                new ToolPathPlaneModel(Plane.Unset, ToolPathType.PTP, "PTP") // 2025.06.10. 14 : no clear path found.
+                new ToolPathPlaneModel(Plane.Unset, ToolPathType.PTP, "PTP") // No clear path found.
             };
         }
 
-        //2025.06.10. 14 : orientation halfway between two planes, placed at the given origin.
+        // Orientation halfway between two planes, placed at the given origin.
         private static Plane AveragedPlane(Plane first, Plane second, Point3d origin)
         {
             Vector3d zAxis = first.ZAxis + second.ZAxis;
@@ -321,7 +321,7 @@ namespace cyrolor.ToolPathGenerator
             return new List<Plane> { Plane.Unset };
         }
 
-        //2025.05.14. 07 : snaps the plane normal to the nearest world axis, keeping the X axis as close as possible.
+        // Snaps the plane normal to the nearest world axis, keeping the X axis as close as possible.
         private static Plane SnapNormalToCardinal(Plane plane)
         {
             Vector3d[] cardinals = { Vector3d.XAxis, -Vector3d.XAxis, Vector3d.YAxis, -Vector3d.YAxis, Vector3d.ZAxis, -Vector3d.ZAxis };
@@ -348,7 +348,7 @@ namespace cyrolor.ToolPathGenerator
             return new Plane(plane.Origin, xAxis, yAxis);
         }
 
-        //2025.05.30. 42 : dense slerp subdivision; the origin follows the path via the closest point on lastPlane, split in proportion to distance.
+        // Dense slerp subdivision; the origin follows the path via the closest point on lastPlane, split in proportion to distance.
         private static List<Plane> SmoothSegmentSlowApproach(Plane lastPlane, Plane thisPlane, bool removeStartPoint, double maxAngleDeg = 15)
         {
             Point3d closestOnLast = lastPlane.ClosestPoint(thisPlane.Origin);
@@ -528,7 +528,7 @@ namespace cyrolor.ToolPathGenerator
             qSlerp.GetRotation(out Plane pSlerp);
             return new Plane(origin, pSlerp.XAxis, pSlerp.YAxis);
         }
-        //2025.05.30. 15 : rotation matrix of WorldXY -> plane converted with the branch-on-largest-term scheme.
+        // Rotation matrix of WorldXY -> plane converted with the branch-on-largest-term scheme.
         private static Quaternion QuaternionFromPlane(Plane plane)
         {
             // Only the upper-left 3x3 rotation block of the plane-to-plane transform is read;
@@ -614,7 +614,7 @@ namespace cyrolor.ToolPathGenerator
             slerped.Unitize();
             return slerped;
         }
-        //2025.05.30. 15 : shared clear-path check.
+        // Shared clear-path check.
         private static bool CurveIntersectsBrep(Curve curve, Brep brep, double tolerance)
         {
             Curve[] overlaps; Point3d[] points;
