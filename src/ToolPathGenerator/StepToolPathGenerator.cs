@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Rhino.Collections;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using cyrolor.AllConfig;
@@ -37,8 +36,8 @@ namespace cyrolor.ToolPathGenerator
         public List<string> errorMessages = new List<string>();
         public List<string> warningMessages = new List<string>();
 
-        private double PlaneInterval = 5.0;
-        public double SmallestArea = 100.0;
+        private double PlaneInterval = DefaultPathConfig.PlaneInterval;
+        public double SmallestArea = DefaultPathConfig.SmallestArea;
 
         private const double EPSILON = 0.01;
         private const double NEAR_DIST = 0.1;
@@ -362,7 +361,6 @@ namespace cyrolor.ToolPathGenerator
                     rawPocketCurve = union.OrderByDescending(c => AreaMassProperties.Compute(c)?.Area ?? 0).First();
             }
 
-            var doc = RhinoDoc.ActiveDoc;
             this.warningMessages.Add("appling check crossing exterior");
             // The floor's own unprojected loop is what gets expanded against the projected
             // outline. A null result falls back to that loop.
@@ -384,8 +382,6 @@ namespace cyrolor.ToolPathGenerator
 
             var layers = BuildStepDepthLayers(baseFace, isoCurves, baseNormal, toolToUse);
 
-            var attr = new ObjectAttributes();
-            attr.Name = "DEBUG_isolayerCurve";
             foreach (var layerCurves in layers)
             {
                 foreach (var c in layerCurves)

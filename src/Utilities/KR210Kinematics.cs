@@ -43,9 +43,9 @@ namespace cyrolor.Utilities
         public static Plane ForwardKinematics(
             double a1Deg, double a2Deg, double a3Deg,
             double a4Deg, double a5Deg, double a6Deg,
-            double a01length = 645, double a01offset = 330,
-            double a02length = 1150, double a03length = 1120,
-            double a03offset = 115, double a04length = 215)
+            double a01length = DefaultA01Length, double a01offset = DefaultA01Offset,
+            double a02length = DefaultA02Length, double a03length = DefaultA03Length,
+            double a03offset = DefaultA03Offset, double a04length = DefaultA04Length)
         {
             // The IK routine negates the offsets the same way, so forward and inverse results only
             // agree while both keep this sign rule.
@@ -106,9 +106,9 @@ namespace cyrolor.Utilities
         /// </summary>
         public static List<double[]> InverseKinematics(
             Plane target,
-            double a01length = 645, double a01offset = 330,
-            double a02length = 1150, double a03length = 1120,
-            double a03offset = 115, double a04length = 215)
+            double a01length = DefaultA01Length, double a01offset = DefaultA01Offset,
+            double a02length = DefaultA02Length, double a03length = DefaultA03Length,
+            double a03offset = DefaultA03Offset, double a04length = DefaultA04Length)
         {
             double a01 = -a01offset;
             double a03 = -a03offset;
@@ -218,9 +218,9 @@ namespace cyrolor.Utilities
         public static double[] InverseKinematicsNearest(
             Plane target,
             double[] preferred = null,
-            double a01length = 645, double a01offset = 330,
-            double a02length = 1150, double a03length = 1120,
-            double a03offset = 115, double a04length = 215)
+            double a01length = DefaultA01Length, double a01offset = DefaultA01Offset,
+            double a02length = DefaultA02Length, double a03length = DefaultA03Length,
+            double a03offset = DefaultA03Offset, double a04length = DefaultA04Length)
         {
             var candidates = InverseKinematics(target,
                 a01length, a01offset, a02length, a03length, a03offset, a04length);

@@ -168,7 +168,7 @@ namespace cyrolor.Utilities
             // When B leaves the -90..90 range, the equivalent triple (A+180, 180-B, C+180)
             // describes the same orientation with B folded back into range.
             if (b > 90.0) { a = a + 180.0; b = 180.0 - b; c = c + 180.0; }
-            else if (b < DefaultWorkBaseC) { a = a + 180.0; b = -180.0 - b; c = c + 180.0; }
+            else if (b < -90.0) { a = a + 180.0; b = -180.0 - b; c = c + 180.0; }
 
             // All three angles end in -180..180. For example, A = 270 becomes -90.
             a = NormalizeAngle180(a);

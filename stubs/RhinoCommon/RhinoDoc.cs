@@ -41,12 +41,3 @@ namespace Rhino
         public Guid AddCurve(Geometry.Curve curve) { m_objects.Add(curve); return Guid.NewGuid(); }
     }
 }
-
-namespace Rhino.DocObjects
-{
-    /// <summary>The name and other attributes a document object is added with.</summary>
-    public class ObjectAttributes
-    {
-        public string Name { get; set; }
-    }
-}
