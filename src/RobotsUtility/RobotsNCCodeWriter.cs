@@ -85,7 +85,7 @@ namespace cyrolor.RobotsUtility
         }
 
         /// <summary>単発の G01 行を整形して返す。</summary>
-        static string G01Line(Plane p, double w, double u, double r, double f) =>
-            System.FormattableString.Invariant($"G01 X{p.OriginX:F4} Y{p.OriginY:F4} Z{p.OriginZ:F4} A{w:F4} B{u:F4} C{r:F4} F{f}");
+        static string G01Line(Plane p, double a, double b, double c, double feedRate) =>
+            System.FormattableString.Invariant($"G01 X{p.OriginX:F4} Y{p.OriginY:F4} Z{p.OriginZ:F4} A{a:F4} B{b:F4} C{c:F4} F{feedRate}");
     }
 }

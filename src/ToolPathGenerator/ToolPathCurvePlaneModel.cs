@@ -31,9 +31,9 @@ namespace cyrolor.ToolPathGenerator
         public string ToolID { get; set; }
         public ToolPathType ToolPathType { get; set; } = ToolPathType.None;
 
-        public ToolPathPlaneModel(Plane pathCurve, ToolPathType toolPathType, string toolID)
+        public ToolPathPlaneModel(Plane pathPlane, ToolPathType toolPathType, string toolID)
         {
-            ToolPathPlane = pathCurve;
+            ToolPathPlane = pathPlane;
             ToolPathType = toolPathType;
             ToolID=toolID;
         }

@@ -178,13 +178,11 @@ namespace cyrolor.ToolPathGenerator
         {
             if (planeList.Count == 0) return;
 
-            Vector3d? targetX = GetTargetXFromNormal(homePosition.ZAxis);
-            // GetTargetXFromNormal always returns a value, so this early return never fires.
-            if (!targetX.HasValue) return;
+            Vector3d targetX = GetTargetXFromNormal(homePosition.ZAxis);
 
             for (int i = 0; i < planeList.Count; i++)
             {
-                var newPlane = ReorientPlane(planeList[i], targetX.Value);
+                var newPlane = ReorientPlane(planeList[i], targetX);
                 planeList[i] = newPlane;
                 if (i < toolPathPlaneModels.Count && toolPathPlaneModels.Count != 0)
                 {

@@ -21,12 +21,12 @@ namespace cyrolor.Utilities
         // Fit arcs to a given curve. CAM generated curve is polycurve, the method fits but not checks this.
         public static List<ArcSegment> FitCurve(Curve curve, double tolerance = 0.01)
         {
-            var sgs = new List<ArcSegment>();
+            var segments = new List<ArcSegment>();
 
             // A null curve yields an empty list, not an exception.
             if (curve == null)
             {
-                return sgs;   //out
+                return segments;   //out
             }
 
 
@@ -57,7 +57,7 @@ namespace cyrolor.Utilities
                     var s = leaf.PointAtStart;
                     var e = leaf.PointAtEnd;
                     // Only X and Y are kept. Any Z change is dropped.
-                    sgs.Add(new ArcSegment(
+                    segments.Add(new ArcSegment(
                         ArcSegmentType.Line,
                         e.X - s.X,
                         e.Y - s.Y,
@@ -67,14 +67,14 @@ namespace cyrolor.Utilities
 
                 if (leaf.TryGetArc(out var arc, tolerance))
                 {
-                    AddArcSegment(sgs, arc);
+                    AddArcSegment(segments, arc);
                     continue;
                 }
 
                 // FreeForm: convert to arcs, may fall back to polyline
-                FitFreeformCurve(sgs, leaf, tolerance);
+                FitFreeformCurve(segments, leaf, tolerance);
             }
-            return MergeCollinearLines(sgs);
+            return MergeCollinearLines(segments);
         }
         // Emit a single arc segment with sign-correct radius. Start/End are not
         // stored — the ArcSegment type tag plus DeltaX/DeltaY/Radius fully

@@ -43,13 +43,13 @@ namespace cyrolor.Utilities
             int index)
         {
             // Depth per pass from tool or default; B angle from normal
-            double cb = tool.Defaults.StepDown > 0 ? tool.Defaults.StepDown : 14.5;
-            double cc = CoordinateTransform.NormalToCB(normal).BAngle;
+            double depthPerPass = tool.Defaults.StepDown > 0 ? tool.Defaults.StepDown : 14.5;
+            double bAngle = CoordinateTransform.NormalToCB(normal).BAngle;
 
             // Handle vertical normals
             if (Math.Abs(normal.Z + 1) < 1e-6)
             {
-                cc = 90;
+                bAngle = 90;
             }
 
             // Calculate C axis angle from cut direction
@@ -73,8 +73,8 @@ namespace cyrolor.Utilities
                 TravelDistance = travelDistance,
                 NumPasses = 2,
                 CAngle = cAngle,
-                BAngle = cc,
-                DepthPerPass = cb,
+                BAngle = bAngle,
+                DepthPerPass = depthPerPass,
                 QX = qX,
                 QY = qY,
                 QZ = -209.0,
@@ -139,8 +139,6 @@ namespace cyrolor.Utilities
                     Vector3d toolAxisVector = pBottom - pTop;
                     if (toolAxisVector.Unitize()) toolAxis = toolAxisVector;
                     var angles = CoordinateTransform.DirectionToCB(toolAxis);
-                    double roundCC = angles.CAngle;
-                    double roundCB = angles.BAngle;
 
                     double? velocity = null;
                     // Only the first point carries the plunge rate, and point 3 switches to the
@@ -151,7 +149,7 @@ namespace cyrolor.Utilities
                     else if (k == 3)
                         velocity = feedRate;
 
-                    var pt = new ToolpathPoint(midPoint, roundCC, roundCB, velocity);
+                    var pt = new ToolpathPoint(midPoint, angles.CAngle, angles.BAngle, velocity);
                     pass.Points.Add(pt);
                 }
 
@@ -246,8 +244,6 @@ namespace cyrolor.Utilities
                     Vector3d toolAxisVector = pBottom - pTop;
                     if (toolAxisVector.Unitize()) toolAxis = toolAxisVector;
                     var angles = CoordinateTransform.DirectionToCB(toolAxis);
-                    double roundCC = angles.CAngle;
-                    double roundCB = angles.BAngle;
 
                     double? velocity = null;
                     // The index counts top samples, so the plunge and feed changes follow sample
@@ -257,7 +253,7 @@ namespace cyrolor.Utilities
                     else if (i == 3)
                         velocity = feedRate;
 
-                    var pt = new ToolpathPoint(midPoint, roundCC, roundCB, velocity);
+                    var pt = new ToolpathPoint(midPoint, angles.CAngle, angles.BAngle, velocity);
                     pass.Points.Add(pt);
                 }
 
@@ -447,7 +443,7 @@ namespace cyrolor.Utilities
             double enterStepDown = tool.Defaults.StepDown > 0 ? tool.Defaults.StepDown : 6.5;
 
             // Calculate 5-axis angles
-            var (cc, cb) = CoordinateTransform.NormalToCB(normal);
+            var (cAngle, bAngle) = CoordinateTransform.NormalToCB(normal);
 
             return new DrillOp
             {
@@ -455,8 +451,8 @@ namespace cyrolor.Utilities
                 Tool = (ToolDefinition)tool.Clone(),
                 Position = position,
                 Depth = depth,
-                CAngle = cc,
-                BAngle = cb,
+                CAngle = cAngle,
+                BAngle = bAngle,
                 StartZ = drillStartZ,
                 PeckCycle = new PeckCycle(enterStepDown, RetractMode.FullRetract)
             };
@@ -509,7 +505,7 @@ namespace cyrolor.Utilities
                 (bb.Min.Z + bb.Max.Z) / 2);
 
             // Get the boundary curve
-            Curve? boundaryCurve = (brep.Faces[0]).OuterLoop?.To3dCurve();
+            Curve? boundaryCurve = face.OuterLoop?.To3dCurve();
 
             // Get the face plane for offset calculations
             Plane facePlane;
@@ -736,7 +732,7 @@ namespace cyrolor.Utilities
         public static FabOperation? CreateCircleDrillOrRouteOp(
             Circle topCircle,
             Circle? bottomCircle,
-            System.Collections.Generic.List<ToolDefinition> tools,
+            List<ToolDefinition> tools,
             double thickness,
             int index,
             double jigThickness = 0,
@@ -788,9 +784,9 @@ namespace cyrolor.Utilities
         /// 10-bin parameter sample is used. `forceDivisions` > 0 uses
         /// parameter-uniform sampling instead.
         /// </summary>
-        private static System.Collections.Generic.List<Point3d> SampleTopCurve(Curve topCurve, int forceDivisions)
+        private static List<Point3d> SampleTopCurve(Curve topCurve, int forceDivisions)
         {
-            var points = new System.Collections.Generic.List<Point3d>();
+            var points = new List<Point3d>();
 
             // Parameter-uniform sampling when caller forced a division count
             if (forceDivisions > 0)
@@ -820,7 +816,7 @@ namespace cyrolor.Utilities
             // Walk the curve for non-polyline boundaries. Curved segments get a
             // number of bins proportional to their length. Linear segments contribute
             // just their endpoints — no tessellation.
-            var segments = new System.Collections.Generic.List<Curve>();
+            var segments = new List<Curve>();
             if (topCurve is PolyCurve rootPoly)
             {
                 // This flattens the caller's PolyCurve in place.
@@ -872,10 +868,10 @@ namespace cyrolor.Utilities
             return ClampSampleCount(points, 2000);
         }
 
-        private static System.Collections.Generic.List<Point3d> ClampSampleCount(System.Collections.Generic.List<Point3d> pts, int maxSamples)
+        private static List<Point3d> ClampSampleCount(List<Point3d> pts, int maxSamples)
         {
             if (pts.Count <= maxSamples) return pts;
-            var clamped = new System.Collections.Generic.List<Point3d>(maxSamples);
+            var clamped = new List<Point3d>(maxSamples);
             for (int i = 0; i < maxSamples; i++)
             {
                 // The indices spread evenly and include the first and last points. For example,

@@ -204,11 +204,11 @@ namespace cyrolor.Utilities
 
             // Select edges based on 30-degree threshold
             // Rule: If both edges < 30°, keep the longer one. If one edge < 30°, keep that one.
-            bool isPrimaryEdgeAboveThreshold = IsEdgeHorizontalWithin30Degrees(primaryDir);
-            bool isSecondaryEdgeAboveThreshold = IsEdgeHorizontalWithin30Degrees(secondaryDir);
+            bool isPrimaryEdgeHorizontal = IsEdgeHorizontalWithin30Degrees(primaryDir);
+            bool isSecondaryEdgeHorizontal = IsEdgeHorizontalWithin30Degrees(secondaryDir);
 
             List<Line> selectedLines;
-            if (isPrimaryEdgeAboveThreshold && isSecondaryEdgeAboveThreshold)
+            if (isPrimaryEdgeHorizontal && isSecondaryEdgeHorizontal)
             {
                
                     // edge1/edge2 run along the primary axis and edge3/edge4 along the secondary;
@@ -222,11 +222,11 @@ namespace cyrolor.Utilities
                         selectedLines = new List<Line> { edge3, edge4 };
                     
             }
-            else if (isPrimaryEdgeAboveThreshold)
+            else if (isPrimaryEdgeHorizontal)
             {
                 selectedLines = new List<Line> { edge1, edge2 };
             }
-            else if (isSecondaryEdgeAboveThreshold)
+            else if (isSecondaryEdgeHorizontal)
             {
                 selectedLines = new List<Line> { edge3, edge4 };
             }

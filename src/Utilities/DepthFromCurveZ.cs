@@ -20,7 +20,7 @@ namespace cyrolor.Utilities
             if (overcut < 0) overcut = 0;
 
             // 用 boardTopZ 与曲线起点 Z 之差反推所需切削深 cutMax；曲线不低于板面时按铣穿处理。
-            double crvZ = curve != null ? (double)curve.PointAtStart.Z : 0.0;
+            double crvZ = curve != null ? curve.PointAtStart.Z : 0.0;
             // Depth comes only from the curve start Z, so a sloped curve is cut to the depth of
             // its start.
             double cutMax = boardTopZ - crvZ;

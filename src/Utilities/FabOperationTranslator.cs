@@ -45,7 +45,7 @@ namespace cyrolor.Utilities
                 case SurfaceOp surface:
                     if (surface.SourceSurface != null)
                     {
-                        surface.SourceSurface = (Brep)surface.SourceSurface.DuplicateBrep();
+                        surface.SourceSurface = surface.SourceSurface.DuplicateBrep();
                         surface.SourceSurface.Translate(offset);
                     }
                     if (surface.Boundary != null)

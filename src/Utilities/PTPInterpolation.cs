@@ -199,7 +199,7 @@ namespace cyrolor.Utilities
         /// input: KP convention target plane
         /// output: 분기별 A1-A6 joint 각도 (deg) 목록
         /// 
-        /// TALVIDOR 변환은 포함하지 않음 (TalvidorToKp/KpToEmarf로 분리)
+        /// TALVIDOR 변환은 포함하지 않음 (TalvidorToKp/KpToTalvidor로 분리)
         /// </summary>
         public static List<double[]> Ik(
             Plane targetKp, double a01l, double a01o, double a02l, double a03l, double a03o,
@@ -387,12 +387,12 @@ namespace cyrolor.Utilities
             // where IkByStatus reads them back, so the same branch is solved again.
             double a1 = -joints[0] * Math.PI / 180.0;
             int sen = wristCenter.X * Math.Cos(a1) + wristCenter.Y * Math.Sin(a1) >= 0 ? 1 : 0;  // 1=front of A1
-            double wA = joints[3];
-            int elb = (joints[4] >= 0 && wA < 180 || wA < -180) ? 1 : 0;
+            double a4 = joints[3];
+            int elb = (joints[4] >= 0 && a4 < 180 || a4 < -180) ? 1 : 0;
             // The threshold comes from the forearm offset. It is the A3 angle at which the offset
             // link lines up; behind A1 the elbow branches swap sides of it.
-            double a3 = System.Math.Atan(a03offset / a03length) * 180.0 / Math.PI;  // singularity threshold
-            int sh = (joints[2] < a3) == (sen == 1) ? 1 : 0;
+            double a3Threshold = Math.Atan(a03offset / a03length) * 180.0 / Math.PI;  // singularity threshold
+            int sh = (joints[2] < a3Threshold) == (sen == 1) ? 1 : 0;
 
             return elb.ToString() + sen.ToString() + sh.ToString();
         }
@@ -442,12 +442,9 @@ namespace cyrolor.Utilities
             r6_a = r6;
 
             // Solution B 
-            double r4_b_val = r4 + Math.PI;
-            double r5_b_val = -alpha;
-            double r6_b_val = r6 + Math.PI;
-            r4_b = -r4_b_val;
-            r5_b = -r5_b_val;
-            r6_b = r6_b_val;
+            r4_b = -(r4 + Math.PI);
+            r5_b = alpha;
+            r6_b = r6 + Math.PI;
         }
 
         private static double[,] MatTransposeMul(double[,] A, double[,] B)

@@ -189,20 +189,20 @@ namespace cyrolor.Utilities
             // Move current into prev's 360° band, then also try one band up and one band down.
             // Example: prev = 370, current = -10 gives band 1 and 350 → 710; the candidates are
             // 710, 1070 and 350, and 350 is closest to 370.
-            double prevRecursion = Math.Floor(prev / 360.0);
+            double prevTurns = Math.Floor(prev / 360.0);
             double truncCurrent = current - Math.Floor(current / 360.0) * 360.0;
-            double candidateA = prevRecursion * 360.0 + truncCurrent;
+            double candidateA = prevTurns * 360.0 + truncCurrent;
 
             double result = candidateA;
             double minD = Math.Abs(candidateA - prev);
 
-            double candidateC = candidateA + 360.0;
-            double distC = Math.Abs(candidateC - prev);
+            double candidatePlus = candidateA + 360.0;
+            double distPlus = Math.Abs(candidatePlus - prev);
             // A strict < keeps the earlier candidate on a tie.
-            if (distC < minD) { result = candidateC; minD = distC; }
+            if (distPlus < minD) { result = candidatePlus; minD = distPlus; }
 
-            double candidateM = candidateA - 360.0;
-            if (Math.Abs(candidateM - prev) < minD) result = candidateM;
+            double candidateMinus = candidateA - 360.0;
+            if (Math.Abs(candidateMinus - prev) < minD) result = candidateMinus;
 
             return result;
         }
@@ -217,12 +217,12 @@ namespace cyrolor.Utilities
             double result = raw;
             double minD = Math.Abs(raw - prev);
 
-            double candidateC = raw + 360.0;
-            double distC = Math.Abs(candidateC - prev);
-            if (distC < minD) { result = candidateC; minD = distC; }
+            double candidatePlus = raw + 360.0;
+            double distPlus = Math.Abs(candidatePlus - prev);
+            if (distPlus < minD) { result = candidatePlus; minD = distPlus; }
 
-            double candidateM = raw - 360.0;
-            if (Math.Abs(candidateM - prev) < minD) result = candidateM;
+            double candidateMinus = raw - 360.0;
+            if (Math.Abs(candidateMinus - prev) < minD) result = candidateMinus;
 
             return result;
         }

@@ -65,7 +65,7 @@ namespace cyrolor.Utilities
 
             // Depth is the straight distance between the two centroids, not a distance along the
             // pocket axis. Any failed mass computation, or a null curve, gives 0.
-            var baseFaceCenter = AreaMassProperties.Compute((Surface)baseFace);
+            var baseFaceCenter = AreaMassProperties.Compute(baseFace);
             if (baseFaceCenter == null) return 0;
 
             var pocketCenter = AreaMassProperties.Compute(pocketEdgeLoopCurve);
@@ -89,7 +89,7 @@ namespace cyrolor.Utilities
                 var pocketCenter = AreaMassProperties.Compute(pocketEdgeLoopCurve);
                 if (pocketCenter != null)
                 {
-                    var baseFaceCenter = AreaMassProperties.Compute((Surface)baseFace);
+                    var baseFaceCenter = AreaMassProperties.Compute(baseFace);
                     if (baseFaceCenter != null)
                     {
                         // When both centroids exist, this direction replaces the face normal
