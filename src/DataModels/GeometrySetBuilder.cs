@@ -338,7 +338,7 @@ namespace cyrolor.DataModels
             if (brep == null || brep.Faces.Count == 0) return false;
             // The normal is taken from the shown helper; its sign does not matter because the
             // absolute dot product is compared.
-            var normal = GeoemtryCalculations.GetFaceNormal(brep);
+            var normal = GeometryCalculations.GetFaceNormal(brep);
             return Math.Abs(normal * Vector3d.ZAxis) > threshold;
         }
 

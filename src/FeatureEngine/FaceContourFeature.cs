@@ -81,7 +81,7 @@ namespace cyrolor.FeatureEngine
             // The tool comes at the face against its outward normal, as for step base faces.
             if (FaceAccessVectors.Count == 0)
             {
-                var normal = GeoemtryCalculations.GetFaceNormal(BaseFace);
+                var normal = GeometryCalculations.GetFaceNormal(BaseFace);
                 if (normal.IsValid)
                     FaceAccessVectors.Add(new FaceAccessVector { AccessVector = -normal, isBidirectional = false });
             }

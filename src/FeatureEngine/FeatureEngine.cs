@@ -106,13 +106,13 @@ namespace cyrolor.FeatureEngine
             if (!_concave.TryGetValue(edge.EdgeIndex, out bool concave))
             {
                 var faces = edge.AdjacentFaces().Distinct().ToList();
-                concave = faces.Count == 2 && GeoemtryCalculations.IsConcaveEdge(edge, _brep.Faces[faces[0]], _brep.Faces[faces[1]], Logs, false);
+                concave = faces.Count == 2 && GeometryCalculations.IsConcaveEdge(edge, _brep.Faces[faces[0]], _brep.Faces[faces[1]], Logs, false);
                 _concave[edge.EdgeIndex] = concave;
             }
             return concave;
         }
 
-        private Vector3d Normal(BrepFace face) => GeoemtryCalculations.GetFaceNormal(face.DuplicateFace(false));
+        private Vector3d Normal(BrepFace face) => GeometryCalculations.GetFaceNormal(face.DuplicateFace(false));
 
         private static bool IsCurved(BrepFace face)
         {

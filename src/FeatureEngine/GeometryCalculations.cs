@@ -7,7 +7,7 @@ namespace cyrolor.FeatureEngine
     /// <summary>
     /// Face normals and edge convexity shared by the feature classes.
     /// </summary>
-    public static class GeoemtryCalculations
+    public static class GeometryCalculations
     {
         /// <summary>
         /// The unit outward normal of a one-face Brep, at the middle of its domain. Unset when

@@ -147,7 +147,7 @@ namespace cyrolor.FeatureEngine
         private void FindBaseFaceByNormalAngleForStepPocket()
         {
             RhinoApp.WriteLine("Finding Base Face For Step Pocket");
-            Vector3d parentNormal=GeoemtryCalculations.GetFaceNormal(ParentFace);
+            Vector3d parentNormal=GeometryCalculations.GetFaceNormal(ParentFace);
             if(!parentNormal.IsValid)
             {
                 return;
@@ -162,7 +162,7 @@ namespace cyrolor.FeatureEngine
                     RhinoApp.WriteLine("Finding Base Face For Step Pocket 2: No wall faces");
                     continue;
                 }
-                Vector3d faceNormal=GeoemtryCalculations.GetFaceNormal(face);
+                Vector3d faceNormal=GeometryCalculations.GetFaceNormal(face);
                 if(!faceNormal.IsValid)
                 {
                     RhinoApp.WriteLine("Finding Base Face For Step Pocket 2: Invalid wall normal");
@@ -202,7 +202,7 @@ namespace cyrolor.FeatureEngine
             if (BaseFaces.Count == 0 || OtherFaces.Count == 0)
                 return;
 
-            Vector3d baseFaceNormal = GeoemtryCalculations.GetFaceNormal(BaseFaces[0]);
+            Vector3d baseFaceNormal = GeometryCalculations.GetFaceNormal(BaseFaces[0]);
             if (!baseFaceNormal.IsValid)
                 return;
 
@@ -217,7 +217,7 @@ namespace cyrolor.FeatureEngine
                 if (otherFace == null || otherFace.Faces.Count == 0)
                     continue;
 
-                Vector3d otherFaceNormal = GeoemtryCalculations.GetFaceNormal(otherFace);
+                Vector3d otherFaceNormal = GeometryCalculations.GetFaceNormal(otherFace);
                 if (!otherFaceNormal.IsValid)
                     continue;
 

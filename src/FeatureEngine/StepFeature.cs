@@ -306,7 +306,7 @@ namespace cyrolor.FeatureEngine
                 }
 
                 // Calcular el vector de acceso de ESTA base face
-                Vector3d baseFaceNormal = GeoemtryCalculations.GetFaceNormal(bFace);
+                Vector3d baseFaceNormal = GeometryCalculations.GetFaceNormal(bFace);
                 // The tool approaches against the base normal, so the normal's orientation decides
                 // the access side.
                 Vector3d accessVector = -baseFaceNormal;

@@ -499,7 +499,7 @@ namespace cyrolor.ToolPathGenerator
 
                     var faceA = baseFace.Brep.Faces[adjFaces[0]];
                     var faceB = baseFace.Brep.Faces[adjFaces[1]];
-                    if (GeoemtryCalculations.IsConcaveEdge(edge, faceA, faceB, null, false))
+                    if (GeometryCalculations.IsConcaveEdge(edge, faceA, faceB, null, false))
                         continue;
 
                     isStepEdge = false;

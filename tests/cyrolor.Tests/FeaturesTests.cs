@@ -246,12 +246,12 @@ namespace cyrolor.Tests
             var block = Brep.JoinBreps(new[] { front, back, Surface.CreateExtrusion(profile, new Vector3d(0, 50, 0)).ToBrep() }, 0.001).Single();
             Assert.True(block.IsSolid);
             BrepEdge EdgeAt(double x, double z) => block.Edges.Single(e => e.PointAtNormalizedLength(0.5).DistanceTo(new Point3d(x, 25, z)) < 1e-6);
-            bool Concave(BrepEdge e) { var f = e.AdjacentFaces(); return GeoemtryCalculations.IsConcaveEdge(e, block.Faces[f[0]], block.Faces[f[1]], null, false); }
+            bool Concave(BrepEdge e) { var f = e.AdjacentFaces(); return GeometryCalculations.IsConcaveEdge(e, block.Faces[f[0]], block.Faces[f[1]], null, false); }
             Assert.True(Concave(EdgeAt(60, 10)));
             Assert.False(Concave(EdgeAt(60, 20)));
             Assert.False(Concave(EdgeAt(100, 10)));
-            Assert.Equal(new Vector3d(0, 0, 1), GeoemtryCalculations.GetFaceNormal(Parts.Face(block, (n, c) => n.Z > 0.5 && c.Z < 15)));
-            Assert.False(GeoemtryCalculations.GetFaceNormal(null).IsValid);
+            Assert.Equal(new Vector3d(0, 0, 1), GeometryCalculations.GetFaceNormal(Parts.Face(block, (n, c) => n.Z > 0.5 && c.Z < 15)));
+            Assert.False(GeometryCalculations.GetFaceNormal(null).IsValid);
         }
 
         [Fact]
