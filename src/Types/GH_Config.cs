@@ -40,9 +40,9 @@ namespace cyrolor.Types
         {
             // Stores the incoming reference, not a copy, so later edits to source show through
             // this wrapper.
-            if (source as IConfigBase != null)
+            if (source is IConfigBase config)
             {
-                Value = source as IConfigBase;
+                Value = config;
                 return true;
             }
             return base.CastFrom(source);

@@ -39,9 +39,9 @@ namespace cyrolor.Types
         public override bool CastFrom(object source)
         {
             // Keeps the same Path instance; no copy is made on the way in.
-            if (source as Path != null)
+            if (source is Path path)
             {
-                Value = source as Path;
+                Value = path;
                 return true;
             }
             return base.CastFrom(source);

@@ -40,16 +40,16 @@ namespace cyrolor.Types
         {
             // IElement is tested first, so an input that already is an element is stored by
             // reference, not rewrapped.
-            if (source as IElement != null)
+            if (source is IElement element)
             {
-                Value = source as IElement;
+                Value = element;
                 return true;
             }
-            else if (source as GH_Brep != null)
+            else if (source is GH_Brep ghBrep)
             {
                 // A Brep from a Grasshopper parameter is wrapped in a new BrepElement, so geometry
                 // wires can feed element inputs directly.
-                Value = new BrepElement((source as GH_Brep).Value);
+                Value = new BrepElement(ghBrep.Value);
                 return true;
             }
             return base.CastFrom(source);

@@ -38,10 +38,10 @@ namespace cyrolor.Types
 
         public override bool CastFrom(object source)
         {
-            if (source as IFeatureBase != null)
+            if (source is IFeatureBase feature)
             {
                 // Keeps the caller's instance, so edits made to it elsewhere show up here.
-                Value = source as IFeatureBase;
+                Value = feature;
                 return true;
             }
             return base.CastFrom(source);

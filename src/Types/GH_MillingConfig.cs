@@ -39,9 +39,9 @@ namespace cyrolor.Types
         public override bool CastFrom(object source)
         {
             // The stored reference is the caller's own object.
-            if (source as MillingConfig != null)
+            if (source is MillingConfig millingConfig)
             {
-                Value = source as MillingConfig;
+                Value = millingConfig;
                 return true;
             }
             return base.CastFrom(source);

@@ -38,10 +38,10 @@ namespace cyrolor.Types
 
         public override bool CastFrom(object source)
         {
-            if (source as Sheet != null)
+            if (source is Sheet sheet)
             {
                 // Stores the caller's Sheet by reference.
-                Value = source as Sheet;
+                Value = sheet;
                 return true;
             }
             return base.CastFrom(source);

@@ -38,10 +38,10 @@ namespace cyrolor.Types
 
         public override bool CastFrom(object source)
         {
-            if (source as ToolPathPlaneModel != null)
+            if (source is ToolPathPlaneModel model)
             {
                 // Keeps the incoming model instance itself.
-                Value = source as ToolPathPlaneModel;
+                Value = model;
                 return true;
             }
             return base.CastFrom(source);
