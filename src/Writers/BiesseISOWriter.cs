@@ -8,7 +8,7 @@ using cyrolor.ToolDataModels;
 namespace cyrolor.Writers
 {
     /// <summary>
-    /// Generates Biesse BPP-style ISO file matching the TASK sample format.
+    /// Generates a Biesse BPP-style ISO file.
     /// </summary>
     public class BiesseISOWriter
     {
@@ -47,7 +47,7 @@ namespace cyrolor.Writers
         {
             var blockData = new Dictionary<string, string>();
 
-            // ── Generate data for all 5 centres (matching TASK file structure) ──
+            // ── Generate data for all 5 centres ──
 
             string toolLists = string.Join("\n", _ops.GetToolNames());
 

@@ -270,18 +270,18 @@ namespace cyrolor.ShopbotCAM.Elements
 
                
                 // Skips faces lying on the part's bottom.
-                bool z1 = Math.Abs(brepBBox.Min.Z - faceBBox.Center.Z) > 0.1;
+                bool aboveBottom = Math.Abs(brepBBox.Min.Z - faceBBox.Center.Z) > 0.1;
                 // The normal is sampled at the middle of the surface's parameter range. A dot
                 // product with Z above 0.5 in size means the face is tilted less than 60 degrees
                 // from horizontal.
                 var surface = faceBrep.Surfaces[0];
-                bool z2 = Math.Abs(Vector3d.Multiply(surface.NormalAt(surface.Domain(0).Mid, surface.Domain(1).Mid), Vector3d.ZAxis)) > 0.5;
+                bool nearlyHorizontal = Math.Abs(Vector3d.Multiply(surface.NormalAt(surface.Domain(0).Mid, surface.Domain(1).Mid), Vector3d.ZAxis)) > 0.5;
 
                 // Skips faces lying on the part's top, so only faces between top and bottom become
                 // pockets.
-                bool cond3 = Math.Abs(brepBBox.Max.Z - faceBBox.Center.Z) > 0.1;
+                bool belowTop = Math.Abs(brepBBox.Max.Z - faceBBox.Center.Z) > 0.1;
 
-                if (z2 && cond3 && z1)
+                if (nearlyHorizontal && belowTop && aboveBottom)
                 {
                     topSurfaces.Add(faceBrep);
                 }
@@ -412,16 +412,16 @@ namespace cyrolor.ShopbotCAM.Elements
                 double tmin = crv.Domain.Min;
                 double tMax = crv.Domain.Max;
 
-                bool flag = true;
-                while (flag)
+                bool found = true;
+                while (found)
                 {
-                    flag = crv.GetNextDiscontinuity(Continuity.Gsmooth_continuous, tmin, tMax, out double t);
+                    found = crv.GetNextDiscontinuity(Continuity.Gsmooth_continuous, tmin, tMax, out double t);
 
                     // A non-finite parameter is replaced by 0 so the next search never starts from
                     // an invalid value.
                     if (!RhinoMath.IsValidDouble(t)) { t = 0; }
 
-                    if (flag)
+                    if (found)
                     {
                         tmin = t;
                         domainDividePoints.Add(t);

@@ -18,7 +18,7 @@ namespace cyrolor.ShopbotCAM.Models
         public int xSize { get; private set; }
         public int ySize { get; private set; }
         private readonly List<IElement> elements = new List<IElement>();
-        private readonly List<Screw> scerews = new List<Screw>();
+        private readonly List<Screw> screws = new List<Screw>();
         private readonly List<Curve> digging = new List<Curve>();
 
         public Sheet(int _id, Curve _region)
@@ -39,18 +39,16 @@ namespace cyrolor.ShopbotCAM.Models
             ySize = sheet.ySize;
             position = sheet.position;
             elements = sheet.elements;
-            scerews = sheet.scerews;
+            screws = sheet.screws;
             digging = sheet.digging;
         }
 
         private void SetSize(Curve _region)
         {
             var bbox = _region.GetBoundingBox(true);
-            var X = bbox.Diagonal.X;
-            var Y = bbox.Diagonal.Y;
             // The casts truncate; a width of 1219.9 becomes 1219.
-            this.xSize = (int)X;
-            this.ySize = (int)Y;
+            this.xSize = (int)bbox.Diagonal.X;
+            this.ySize = (int)bbox.Diagonal.Y;
         }
 
         private void SetPosition(Curve _region)
@@ -73,14 +71,14 @@ namespace cyrolor.ShopbotCAM.Models
         public void AddScrew(Screw screw) {
             // Overwrites the screw's sheet so it always matches the sheet it was added to.
             screw.sheet = id;
-            scerews.Add(screw);
+            screws.Add(screw);
         }
 
         public List<Screw> GetScrews()
         {
             // Returns a new list, so callers can't add or remove this sheet's screws; the Screw
             // objects themselves are shared.
-            return new List<Screw>(scerews);
+            return new List<Screw>(screws);
         }
 
         public List<PathItem> ToPathItem()
@@ -90,7 +88,7 @@ namespace cyrolor.ShopbotCAM.Models
             int num = 1;
             // One start_point array is shared by every PathItem this call makes.
             double[] start_point = new double[3];
-            double font_size = 70; ;
+            double font_size = 70;
             double font_angle = 0;
             int sheet = id;
 

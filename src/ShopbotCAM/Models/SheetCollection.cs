@@ -61,12 +61,8 @@ namespace cyrolor.ShopbotCAM.Models
                 pathItems.AddRange(items);
                 screws.AddRange(sheet.GetScrews());
             }
-            var bins = this.bins;
-            var material = this.millingConfig;
-            var thickness = this.thickness;
-            var finish = this.finish;
             // The nesting and screw flags are always false in a package built here.
-            return new Path(pathItems, bins, material, thickness, screws, finish, false, false);
+            return new Path(pathItems, this.bins, this.millingConfig, this.thickness, screws, this.finish, false, false);
         }
     }
 }
