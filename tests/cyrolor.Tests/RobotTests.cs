@@ -459,7 +459,13 @@ namespace cyrolor.Tests
             Assert.Contains(new Point3d(50, 50, -2), hole);
             Assert.NotEmpty(c.Params.Output[3].VolatileData.get_Branch(ids.Paths[1]));
 
-            c = Solve(new PlaneListComponent(), features, null, new List<Brep> { part }, home);
+            // A face that no tool cuts, sorted before them, may have its approach out of the robot's
+            // reach: that stops nothing, with tools or without.
+            home = new Point3d(100, 50, 600);
+            var near = new PathConfig { PlaneInterval = 10, HomePositionOffset = 80 };
+            c = Solve(new PlaneListComponent(), features, new List<ToolDefinition> { router, drill }, new List<Brep> { part }, home, near);
+            Assert.Equal(new[] { "r12", "r12", "d20", "NONE (Move)" }, c.Params.Output[4].VolatileData.AllData(true).Select(g => g.ToString()));
+            c = Solve(new PlaneListComponent(), features, null, new List<Brep> { part }, home, near);
             Assert.Contains("Hole 0: no tools", Out(c, 0));
             Assert.Equal("No tools provided", Messages(c, GH_RuntimeMessageLevel.Warning).Single());
         }

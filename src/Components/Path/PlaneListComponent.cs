@@ -341,8 +341,17 @@ namespace cyrolor.Components.Path
                     // this feature's home is PTP-interpolated; without one the raw waypoints stay.
                     if (_cachedRobot != null && !string.IsNullOrEmpty(robotSystemName) && transitionMovements.Count > 0)
                     {
-                        transitionMovements = InterpolatePTPTransition(i == 0 ? robotHomePosition : currentHomePosition, transitionMovements, homeForThisFeature, _cachedRobot, robotBase, transitionSteps);
-                        transitionMovementToolPath = transitionMovements.Select(p => new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP")).ToList();
+                        try
+                        {
+                            transitionMovements = InterpolatePTPTransition(i == 0 ? robotHomePosition : currentHomePosition, transitionMovements, homeForThisFeature, _cachedRobot, robotBase, transitionSteps);
+                            transitionMovementToolPath = transitionMovements.Select(p => new ToolPathPlaneModel(p, ToolPathType.PTP, "PTP")).ToList();
+                        }
+                        // A feature still waiting for planes may be out of the robot's reach and make
+                        // none, so its approach stays the raw waypoint instead of stopping the solve.
+                        catch (InvalidOperationException e) when (firstFeature)
+                        {
+                            logList.Add($"i: {i} approach not interpolated: {e.Message}");
+                        }
                     }
 
                     logList.Add($"TransitionWaypointsCount: {transitionMovements.Count()}");
